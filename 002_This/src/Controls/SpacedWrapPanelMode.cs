@@ -1,0 +1,8 @@
+namespace This.Controls
+{
+	public enum SpacedWrapPanelMode
+	{
+		Fixed,
+		Adaptive,
+	}
+}

@@ -1,0 +1,7 @@
+namespace This.Data
+{
+	public interface IExtensiblePropertyDescriptor
+	{
+		string Name { get; }
+	}
+}

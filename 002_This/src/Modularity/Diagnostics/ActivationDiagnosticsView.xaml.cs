@@ -1,0 +1,20 @@
+using System.Windows.Controls;
+using System.Windows.Markup;
+
+namespace This.Modularity.Diagnostics
+{
+	/// <summary>
+	/// Interaction logic for ActivationDiagnosticsView.xaml
+	/// </summary>
+	public partial class ActivationDiagnosticsView : UserControl
+	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="ActivationDiagnosticsView"/> class.
+		/// </summary>
+		public ActivationDiagnosticsView()
+		{
+			// Loads the XAML markup; the view declares no content of its own.
+			InitializeComponent();
+		} 
+	}
+}

@@ -1,0 +1,48 @@
+using MaterialDesignThemes.Wpf;
+using System;
+using System.Windows.Media;
+using MsgBox = MaterialDesignThemes.Wpf.DialogHost;
+
+namespace DrameDor.Models
+{
+    /// <summary>
+    /// Success, Failure, Problem and Info decide how a notification is styled.
+    /// </summary>
+    public enum NotificationType
+    {
+        Success,
+        Failure,
+        Problem,
+        Info
+    }
+
+    public class Notification
+    {
+        public NotificationType Type { get; set; }
+        public Exception Exception { get; set; }
+        public PackIconKind Icon { get; set; }
+        public string ShortContent { get; set; }
+        public string DetailContent { get; set; }
+        public Guid DialogBoxId { get; set; }
+        public bool ProgressSpinner { get; set; }
+        public Brush ForegroundBrush { get; set; }
+        public Brush BackgroundBrush { get; set; }
+        public DateTime NotificationTime { get; private set; }
+        public Notification()
+        {
+            // Every notification defaults to the same dialog host id, so all of them open in one
+            // shared DialogHost unless it is changed.
+            DialogBoxId = new Guid("{B67B8E2D-20B2-46DE-BACE-B3A3FF8A08F0}");
+        }
+
+        /// <summary>
+        /// Stamps the current local time and returns the same instance, so it can be chained when a
+        /// notification is renewed.
+        /// </summary>
+        public Notification Refresh()
+        {
+            this.NotificationTime = DateTime.Now;
+            return this;
+        }
+    }
+}
