@@ -21,6 +21,10 @@ namespace SharedFunctions
 
         public event ProgressChangedEventHandler ProgressChanged;
 
+        public ProgressDetailContainer() : this(default(T))
+        {
+        }
+
         public ProgressDetailContainer(T expectedEndValue)
         {
             // Progress<T> is created in the constructor, so callbacks go to the synchronization
