@@ -5,7 +5,6 @@ using This.Modularity;
 using This.ServiceLocation;
 using System.Diagnostics;
 using System.Reflection;
-using SharedEntities.Entities;
 using DrameDor.Services;
 using System.IO;
 using SharedFunctions;

@@ -108,6 +108,7 @@ namespace DrameDor
 			kernel.Bind<ILogger>().ToMethod(ctx => LoggerService.GetLogger()).InSingletonScope();
 			kernel.Bind<WindowWrapper<RecordWindow>>().ToSelf().InSingletonScope();
 			kernel.Bind<WindowWrapper<FullScreenWindow>>().ToSelf().InSingletonScope();
+			kernel.Bind<WindowWrapper<MainWindow>>().ToSelf().InSingletonScope();
 			kernel.Bind<RecordWindow>().ToSelf().InTransientScope();
 			kernel.Bind<FullScreenWindow>().ToSelf().InTransientScope();
 		}

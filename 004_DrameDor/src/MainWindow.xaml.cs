@@ -180,6 +180,30 @@ namespace DrameDor
             source.AddHook(HookProc);
         }
 
+        /// <summary>
+        /// A maximised borderless window would cover the taskbar, so the maximised size and
+        /// position are set to the work area of the monitor the window is on.
+        /// </summary>
+        private IntPtr HookProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg == WM_GETMINMAXINFO)
+            {
+                var mmi = System.Runtime.InteropServices.Marshal.PtrToStructure<MINMAXINFO>(lParam);
+                IntPtr monitor = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
+                if (monitor != IntPtr.Zero)
+                {
+                    var info = new MONITORINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<MONITORINFO>() };
+                    GetMonitorInfo(monitor, ref info);
+                    mmi.ptMaxPosition.x = Math.Abs(info.rcWork.left - info.rcMonitor.left);
+                    mmi.ptMaxPosition.y = Math.Abs(info.rcWork.top - info.rcMonitor.top);
+                    mmi.ptMaxSize.x = Math.Abs(info.rcWork.right - info.rcWork.left);
+                    mmi.ptMaxSize.y = Math.Abs(info.rcWork.bottom - info.rcWork.top);
+                    System.Runtime.InteropServices.Marshal.StructureToPtr(mmi, lParam, true);
+                }
+            }
+            return IntPtr.Zero;
+        }
+
         #region Ninject Root Application
 
         /// <summary>

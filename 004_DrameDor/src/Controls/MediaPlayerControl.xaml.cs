@@ -664,6 +664,45 @@ namespace DrameDor.Controls
             playerClickedLast = DateTime.UtcNow;
 
         }
+        /// <summary>
+        /// Moves this control into the full-screen window and, on the next call, back to the same
+        /// place in its parent.
+        /// </summary>
+        public void ToggleFullScreen(object sender, RoutedEventArgs e)
+        {
+            fullScreenWindow ??= This.ServiceLocation.ServiceLocator.Current.GetInstance<WindowWrapper<FullScreenWindow>>();
+            if (!isFullScreen)
+            {
+                visualParent = Parent;
+                if (visualParent is Panel panel)
+                {
+                    parentChildIndex = panel.Children.IndexOf(this);
+                    panel.Children.Remove(this);
+                }
+                else if (visualParent is ContentControl content)
+                {
+                    content.Content = null;
+                }
+                fullScreenWindow.WindowInstance.Content = this;
+                fullScreenWindow.WindowInstance.Show();
+            }
+            else
+            {
+                fullScreenWindow.WindowInstance.Content = null;
+                fullScreenWindow.WindowInstance.Hide();
+                if (visualParent is Panel panel)
+                {
+                    panel.Children.Insert(parentChildIndex, this);
+                }
+                else if (visualParent is ContentControl content)
+                {
+                    content.Content = this;
+                }
+            }
+            isFullScreen = !isFullScreen;
+            Focus();
+        }
+
         private static int GetSourceHash(LocalChunk[] source) => source.Aggregate(0, (total, next) => HashCode.Combine(total, next));
 
         private void OnPlaylistChanged(object sender, RoutedEventArgs e)

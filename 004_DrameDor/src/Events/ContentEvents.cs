@@ -1,5 +1,5 @@
 using MainDBEntities.Models;
-using Prism.Events;
+using This.Events;
 using System;
 using System.ComponentModel;
 using DrameDor.Models;

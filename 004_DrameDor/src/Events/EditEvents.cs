@@ -1,4 +1,4 @@
-using Prism.Events;
+using This.Events;
 
 namespace DrameDor.Events
 {

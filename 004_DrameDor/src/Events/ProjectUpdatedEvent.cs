@@ -18,7 +18,7 @@ namespace DrameDor.Events
         public Project OldValue { get; set; }
         public Project NewValue { get; set; }
         public UpdateType UpdateType { get; set; }
-        public ProjectUpdatedEventArgs(object sender, UpdateType updateType, Project newValue, Project oldValue)
+        public ProjectUpdatedEventArgs(object sender, UpdateType updateType, Project newValue, Project oldValue = null)
         {
             UpdateType = updateType;
             NewValue = newValue;

@@ -11,7 +11,7 @@ namespace DrameDor.Events
     /// </summary>
     public class UpdateRecordingOptionsEventArgs
     {
-        public UpdateRecordingOptionsEventArgs(SharpPlayer.RecordOptions recordOptions, bool showPreview)
+        public UpdateRecordingOptionsEventArgs(SharpPlayer.RecordOptions recordOptions, bool showPreview = true)
         {
             RecordOptions = recordOptions;
             ShowPreview = showPreview;

@@ -22,7 +22,7 @@ namespace DrameDor.Models
 		/// <summary>
 		/// Sync is enabled last, so setting fields here never triggers a save.
 		/// </summary>
-		public LocalChunk(Chunk chunk, string localFilePath, bool fileExists)
+		public LocalChunk(Chunk chunk, string localFilePath, bool fileExists = false)
 		{
 			Chunk = chunk;
 			LocalFilePath = localFilePath;

@@ -1,7 +1,6 @@
 using MaterialDesignThemes.Wpf;
 using System;
 using System.Windows.Media;
-using MsgBox = MaterialDesignThemes.Wpf.DialogHost;
 
 namespace DrameDor.Models
 {
@@ -13,12 +12,15 @@ namespace DrameDor.Models
         Success,
         Failure,
         Problem,
-        Info
+        Info,
+        /// <summary>
+        /// A long task is running; shown with the progress spinner.
+        /// </summary>
+        Wait
     }
 
-    public class Notification
+    public partial class Notification
     {
-        public NotificationType Type { get; set; }
         public Exception Exception { get; set; }
         public PackIconKind Icon { get; set; }
         public string ShortContent { get; set; }

@@ -3,11 +3,10 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using DrameDor.Services.Logging;
 
 namespace DrameDor.Models
 {
-	public class Notification : System.ComponentModel.INotifyPropertyChanged, IDisposable
+	public partial class Notification : System.ComponentModel.INotifyPropertyChanged, IDisposable
 	{
 		private bool isShowing;
 		private bool uiIsShowing;

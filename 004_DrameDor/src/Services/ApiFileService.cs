@@ -75,8 +75,7 @@ namespace DrameDor.Services
             string json = JsonConvert.SerializeObject(session);
             var data = new StringContent(json, Encoding.UTF8, "application/json");
 
-            // failOnLongRequest is set for all create and update calls.
-            BufferedNetworkRequest request = new BufferedNetworkRequest(uploadUrl, HttpMethod.Post, data, failOnLongRequest: true);
+            BufferedNetworkRequest request = new BufferedNetworkRequest(uploadUrl, HttpMethod.Post, data);
             await network.DoRequest(request, priority: NetworkBufferService.Priority.High);
         }
         
@@ -86,7 +85,7 @@ namespace DrameDor.Services
             string json = JsonConvert.SerializeObject(project);
             var data = new StringContent(json, Encoding.UTF8, "application/json");
 
-            BufferedNetworkRequest request = new BufferedNetworkRequest(uploadUrl, HttpMethod.Post, data, failOnLongRequest: true);
+            BufferedNetworkRequest request = new BufferedNetworkRequest(uploadUrl, HttpMethod.Post, data);
             await network.DoRequest(request, priority: NetworkBufferService.Priority.High);
         }
 
@@ -97,7 +96,7 @@ namespace DrameDor.Services
             string json = JsonConvert.SerializeObject(chunk);
             var data = new StringContent(json, Encoding.UTF8, "application/json");
 
-            BufferedNetworkRequest request = new BufferedNetworkRequest(putUrl, HttpMethod.Put, data, failOnLongRequest: true);
+            BufferedNetworkRequest request = new BufferedNetworkRequest(putUrl, HttpMethod.Put, data);
             await network.DoRequest(request, priority: NetworkBufferService.Priority.High);
         }
 
@@ -108,7 +107,7 @@ namespace DrameDor.Services
             string json = JsonConvert.SerializeObject(session);
             var data = new StringContent(json, Encoding.UTF8, "application/json");
 
-            BufferedNetworkRequest request = new BufferedNetworkRequest(putUrl, HttpMethod.Put, data, failOnLongRequest: true);
+            BufferedNetworkRequest request = new BufferedNetworkRequest(putUrl, HttpMethod.Put, data);
             await network.DoRequest(request, priority: NetworkBufferService.Priority.High);
         }
 
@@ -119,7 +118,7 @@ namespace DrameDor.Services
             string json = JsonConvert.SerializeObject(project);
             var data = new StringContent(json, Encoding.UTF8, "application/json");
 
-            BufferedNetworkRequest request = new BufferedNetworkRequest(putUrl, HttpMethod.Put, data, failOnLongRequest: true);
+            BufferedNetworkRequest request = new BufferedNetworkRequest(putUrl, HttpMethod.Put, data);
             await network.DoRequest(request, priority: NetworkBufferService.Priority.High);
         }
         

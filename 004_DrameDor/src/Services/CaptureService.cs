@@ -326,7 +326,7 @@ namespace DrameDor.Services
                 // 5 s to pass, so the chunk file is finished before processing it.
                 this.events.GetEvent<UpdateRecordingOptionsEvent>().Publish(new UpdateRecordingOptionsEventArgs(null, !IsWorkMode));
                 await UIStateManager.WaitForCondition(() => RecorderState == RecorderStateEnum.NONE, 5000, 100);
-                await this.processing.ProcessVideoChunk(segmentCounter, chunkCounter, true);
+                await this.processing.ProcessVideoChunk(segmentCounter, chunkCounter, true, "Research");
                 lock (lockObj)
                 {
                     // The counter advances only after the closed chunk has been queued with its

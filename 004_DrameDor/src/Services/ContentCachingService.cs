@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Threading;
-using MainDBEntities.Enums;
 using MainDBEntities.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -614,8 +613,8 @@ namespace DrameDor.Services
 					// that have not been viewed.
 					bool projectChangedSinceViewed = this.projects[project.ProjectId].isChanged;
 					return changesRequirePublishing || projectChangedSinceViewed
-						? PublishStatusEnum.PublishedChangedNotViewed
-						: PublishStatusEnum.Published;
+						? PublishStatusEnum.PublishedChanged
+						: PublishStatusEnum.PublishedUnchanged;
 				}
 				else
 				{

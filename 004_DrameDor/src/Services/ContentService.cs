@@ -16,17 +16,12 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using MainDBEntities.Models;
-using NetworkBufferService;
+using static DrameDor.Services.NetworkBufferService;
 using This.Events;
-using This.Events.Exceptions;
 using DrameDor.Events;
 using DrameDor.Models;
-using DrameDor.Models.Appstate;
-using DrameDor.Models.Redactions;
-using DrameDor.Networking;
 using DrameDor.Services.DispatcherInterface;
 using DrameDor.Utils;
-using DrameDor.View.Controls;
 using Image = System.Drawing.Image;
 using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;
@@ -673,7 +668,7 @@ namespace DrameDor.Services
             await dispatcher.InvokeAsync(async () =>
             {
                 var progressNotification = notification.Notify("Redacting...", NotificationType.Wait,
-                    "Redacting session: " + redactions.FirstOrDefault()?.SessionId, persistent: true);
+                    "Redacting session: " + redactions.FirstOrDefault()?.SessionId, progressSpinner: true);
                 // This loop renews the persistent "Redacting..." notice every 15 seconds while the
                 // redaction runs. It is not awaited on purpose. The continuation runs only when
                 // the loop faults. A normal cancel ends the task as cancelled, so the continuation

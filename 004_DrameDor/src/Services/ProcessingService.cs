@@ -13,16 +13,13 @@ using MainDBEntities.Models;
 using This.Events;
 using Serilog;
 using SharedFunctions;
-using SharedFunctions.Compression;
-using DrameDor.Annotations;
 using DrameDor.Configuration;
-using DrameDor.DatabaseEntityModelMapping;
 using DrameDor.Events;
-using DrameDor.Exceptions;
 using DrameDor.Models;
 using DrameDor.Services.DispatcherInterface;
 using DrameDor.Utils;
 using File = System.IO.File;
+using FileAttributes = System.IO.FileAttributes;
 using System.Reflection;
 
 namespace DrameDor.Services

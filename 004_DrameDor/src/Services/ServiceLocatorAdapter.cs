@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Ninject;
 using Ninject.Syntax;
 using This.ServiceLocation;
+using ActivationException = This.ServiceLocation.ActivationException;
 
 namespace DrameDor.Services
 {

@@ -100,7 +100,7 @@ namespace DrameDor.Utils
         /// <item><description>s:ff</description></item>
         /// </list>
         /// </returns>
-        public static string ToShortStringWithFrames(this TimeSpan t, double framerate)
+        public static string ToShortStringWithFrames(this TimeSpan t, double framerate = App.PlaybackFramesPerSecond)
         {
             // Frame number is 1-based: at 30 fps, 500 ms gives (int)(0.5 * 30) + 1 = 16.
             return $"{ToShortString(t)}:{(int)(t.Milliseconds / 1000d * framerate) + 1:d2}";

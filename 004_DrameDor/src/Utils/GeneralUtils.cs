@@ -4,9 +4,9 @@ using DrameDor.Models;
 
 namespace DrameDor.Utils
 {
-    public class GeneralUtils
+    public static class GeneralUtils
     {
-        public static T Clone<T>(T source)
+        public static T Clone<T>(this T source)
         {
             // Sync objects must go through CloneSyncObject so the copy has sync enabled.
             if (source is ISyncObject)
@@ -18,7 +18,7 @@ namespace DrameDor.Utils
             string serialized = JsonConvert.SerializeObject(source);
             return JsonConvert.DeserializeObject<T>(serialized);
         }
-        public static T CloneSyncObject<T>(T source) where T : ISyncObject
+        public static T CloneSyncObject<T>(this T source) where T : ISyncObject
         {
 
             string serialized = JsonConvert.SerializeObject(source);

@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using DrameDor.Utils;
 using System.Reflection;
 using SharedFunctions;
-using DrameDor.Handlers;
 using System.Linq;
 using DrameDor.Models;
 using Serilog;

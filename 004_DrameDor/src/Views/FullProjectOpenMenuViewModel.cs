@@ -8,8 +8,6 @@ using This.Modularity;
 using This.Events;
 using This;
 using Serilog;
-using SharedEntities.Commands;
-using SharedEntities.Data;
 using DrameDor.Events;
 using DrameDor.Models;
 using DrameDor.Services;

@@ -146,7 +146,7 @@ namespace DrameDor.Views
                 success = await auth.LogOut(this);
                 if (!success)
                 {
-                    notifications.Notify("Log out failed, retrying", NotificationType.Problem, exception: null, clickable: false);
+                    notifications.Notify("Log out failed, retrying", NotificationType.Problem, exception: null, progressSpinner: false);
                 }
                 attempts++;
             }
@@ -182,7 +182,7 @@ namespace DrameDor.Views
                 success = await auth.Login(this);
                 if (!success)
                 {
-                    notifications.Notify("Log in failed, retrying", NotificationType.Problem, exception: null, clickable: false);
+                    notifications.Notify("Log in failed, retrying", NotificationType.Problem, exception: null, progressSpinner: false);
                 }
                 attempts++;
             }

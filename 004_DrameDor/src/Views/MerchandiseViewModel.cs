@@ -276,7 +276,7 @@ namespace DrameDor.Views
 
     private void OnUploadFinished(LocalChunk chunk)
     {
-      if (chunk.Chunk.ChunkType == ChunkTypes.MerchVideo)
+      if (chunk.Chunk.ChunkType == (int)ChunkTypeEnum.Merchandise)
         IsSavingVideo = false;
     }
 

@@ -13,12 +13,10 @@ using This.ViewModels;
 using This.Events;
 using DrameDor.Events;
 using This.Modularity;
-using DrameDor.Models.IO;
 using static DrameDor.Services.NetworkBufferService;
 using System.Linq.Expressions;
 using Serilog;
 using DrameDor.Services.DispatcherInterface;
-using DrameDor.Media.Behaviors;
 using MainDBEntities.Models;
 using DrameDor.Models;
 

@@ -104,7 +104,7 @@ namespace DrameDor.Views
 
 			// A null merchandise video result sends the user to settings; the continuation runs
 			// off the UI thread, hence the dispatcher hop.
-			this.content.GetMerchandiseVideo(onlySharedData: false).ContinueWith(t =>
+			this.content.GetMerchandiseVideo(preferSaved: false).ContinueWith(t =>
 			{
 				if (t.Result == null)
 				{

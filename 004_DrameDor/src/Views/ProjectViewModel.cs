@@ -17,7 +17,7 @@ using DrameDor.Events;
 using DrameDor.Models;
 using DrameDor.Services;
 using DrameDor.Services.DispatcherInterface;
-using DrameDor.Services.NetworkBufferService;
+using static DrameDor.Services.NetworkBufferService;
 using DrameDor.Views;
 
 namespace DrameDor.Views

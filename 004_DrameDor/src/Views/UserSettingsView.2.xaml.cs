@@ -21,10 +21,8 @@ using DrameDor.Utils;
 using This.Events;
 using This.Modularity;
 using This.ViewModels;
-using UseCaseExtensions = This.Modularity.UseCaseExtensions;
 using JObject = Newtonsoft.Json.Linq.JObject;
 using Image = System.Windows.Controls.Image;
-using ThisStrings = This.Utils.ThisStrings;
 
 namespace DrameDor.Views
 {

@@ -14,7 +14,6 @@ using This.ViewModels;
 using DrameDor.UIStateMachine;
 using DrameDor.Utils;
 using Application = System.Windows.Application;
-using UseCaseExtensions = This.Modularity.UseCaseExtensions;
 using WindowState = System.Windows.WindowState;
 
 namespace DrameDor.Views

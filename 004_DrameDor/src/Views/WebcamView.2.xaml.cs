@@ -17,7 +17,6 @@ using SharpPlayer;
 using System.IO;
 using DrameDor.Models;
 using System.Drawing;
-using This.Windows.Events;
 using DrameDor.UIStateMachine;
 using System.Diagnostics.CodeAnalysis;
 
@@ -205,9 +204,5 @@ namespace DrameDor.Views
     [ExcludeFromCodeCoverage]
     public partial class WebcamView : UserControl
     {
-        public WebcamView()
-        {
-            InitializeComponent();
-        }
     }
 }

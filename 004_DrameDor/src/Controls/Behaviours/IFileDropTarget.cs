@@ -4,11 +4,9 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Drawing;
 using System.Windows.Media.Animation;
-using Prism.Events;
-using Microsoft.Shell;
+using This.Events;
 using Point = System.Windows.Point;
 using System.Collections.Concurrent;
-using SharedInterop.Enum;
 using DrameDor.Controls.Behaviours;
 using System.Runtime.CompilerServices;
 
