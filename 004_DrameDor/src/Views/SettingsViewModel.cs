@@ -125,7 +125,7 @@ namespace DrameDor.Views {
                         Title = "Video and Link";
                         // The user tab opens the tutorial variant while IsTutorial is set, so
                         // IsTutorial must be set before this is called.
-                        Manager.GetUseCase(IsTutorial ? UserTutorial : UserSettings).ActivatePath();
+                        Manager.GetUseCase(IsTutorial ? MerchandiseSetupTutorial : MerchandiseSetup).ActivatePath();
                         break;
                     case SettingsTabEnum.AV:
                         Title = "A V";
