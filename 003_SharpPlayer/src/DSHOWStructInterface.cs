@@ -117,11 +117,19 @@ namespace SharpPlayer
         public int[] BitsPerFrame;
     }
 
+    /// <summary>
+    /// The engine's state codes 0/1/2. The upper-case names are the ones the main app waits on:
+    /// NONE, STOPPED and Ready for the idle code after a stop, RecordActive for the running one.
+    /// </summary>
     public enum RecorderStateEnum
     {
         Stopped,
         Running,
-        Error
+        Error,
+        NONE = Stopped,
+        STOPPED = Stopped,
+        Ready = Stopped,
+        RecordActive = Running
     }
 
     public enum OutType

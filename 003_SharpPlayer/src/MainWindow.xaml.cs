@@ -116,6 +116,14 @@ namespace SharpPlayer
                 }
             }
         }
+        public void AboutFrameUpdate(ref FrameInfo _frameInfo)
+        {
+            // Copied into a local because a ref parameter cannot be captured; Invoke waits, so the
+            // engine's frame is still valid while the bitmap is made.
+            var frameInfo = _frameInfo;
+            if (frameInfo.type == (int)StreamTypeEnum.VS_VIDEO)
+                Dispatcher.Invoke(() => Draw(WebcamControl.FrameToBitmap(frameInfo)));
+        }
         public void AboutMessage(ref Message _frameInfo)
         {
         }

@@ -365,20 +365,12 @@ namespace SharpPlayer
                     {
                         if (frameInfo.type == (int)StreamTypeEnum.VS_VIDEO && (ShowPreview || NewFrameCommand != null)) // webcam
                         {
-                            // Buffer size is stride times height, e.g. 1920 × 480 for a 640-wide
-                            // BGR24 frame.
-                            var byteArray = new byte[*frameInfo.linalise * frameInfo.height];
-                            Marshal.Copy((IntPtr)(*frameInfo.frame), byteArray, 0, *frameInfo.linalise * frameInfo.height);
-                            var width = frameInfo.width;
-                            var height = frameInfo.height;
-                            var stride = *frameInfo.linalise;
-                            
                             if (ShowPreview)
                             {
                                 // Display frame
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
-                                    var imageSource = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgr24, null, byteArray, stride);
+                                    var imageSource = FrameToBitmap(frameInfo);
                                     CameraDisplay.Source = imageSource;
                                 });
                             }
@@ -388,7 +380,7 @@ namespace SharpPlayer
                             {
                                 // Built as a separate bitmap from the preview copy, because a
                                 // BitmapSource belongs to the thread that creates it.
-                                OnFrame(BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgr24, null, byteArray, stride));
+                                OnFrame(FrameToBitmap(frameInfo));
                             }
                         }               
                     });
@@ -397,6 +389,19 @@ namespace SharpPlayer
             catch (Exception)
             {
             }
+        }
+
+        /// <summary>
+        /// Copies a packed BGR24 video frame into a bitmap; call it while the engine's callback
+        /// still holds the frame, on the thread that will use the bitmap.
+        /// </summary>
+        public static unsafe BitmapSource FrameToBitmap(FrameInfo frameInfo)
+        {
+            // Buffer size is stride times height, e.g. 1920 × 480 for a 640-wide BGR24 frame.
+            var stride = *frameInfo.linalise;
+            var byteArray = new byte[stride * frameInfo.height];
+            Marshal.Copy((IntPtr)(*frameInfo.frame), byteArray, 0, byteArray.Length);
+            return BitmapSource.Create(frameInfo.width, frameInfo.height, 96, 96, PixelFormats.Bgr24, null, byteArray, stride);
         }
 
         public void MessageCallback(ref Message frameInfo)
