@@ -94,7 +94,7 @@ namespace This
 			}
 		}
 
-		public static IEnumerable<T> CollectResult<T>(int count, Func<int, T> action)
+		public static IEnumerable<T> CollectResult<T>(this int count, Func<int, T> action)
 		{
 			if (action == null || count <= 0)
 				yield break;

@@ -78,4 +78,33 @@ namespace This.Commands
             CommandManager.InvalidateRequerySuggested();
         }
     }
+
+    /// <summary>
+    /// The parameterless form that CommandBindingExtensions.Run builds; it ignores the command
+    /// parameter.
+    /// </summary>
+    public class RelayCommand : RelayCommand<object>
+    {
+        public RelayCommand(Action executeMethod)
+            : this(String.Empty, executeMethod, null)
+        {
+        }
+
+        public RelayCommand(string header, Action executeMethod)
+            : this(header, executeMethod, null)
+        {
+        }
+
+        public RelayCommand(Action executeMethod, Func<bool> canExecuteMethod)
+            : this(String.Empty, executeMethod, canExecuteMethod)
+        {
+        }
+
+        public RelayCommand(string header, Action executeMethod, Func<bool> canExecuteMethod)
+            : base(header,
+                executeMethod == null ? null : new Action<object>(p => executeMethod()),
+                canExecuteMethod == null ? null : new Predicate<object>(p => canExecuteMethod()))
+        {
+        }
+    }
 }

@@ -9,6 +9,13 @@ namespace This.Data
 	#region Origin Properties
 
 	/// <summary>
+	/// Untyped form, so that definitions of any property type share one dictionary.
+	/// </summary>
+	public interface IDefineOriginProperty
+	{
+	}
+
+	/// <summary>
 	/// Fluent setup for an extension property that wraps the origin's property. Each method returns
 	/// the builder so calls can be chained.
 	/// </summary>

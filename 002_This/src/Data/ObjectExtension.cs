@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Windows;
 using This.Internal;
-using This.Reflection;
 
 namespace This.Data {
 
@@ -322,7 +321,7 @@ namespace This.Data {
             return (V)value;
         }
 
-        internal bool HasExtensionValue<V>(ExtensiblePropertyDescriptor descriptor) {
+        internal bool HasExtensionValue(ExtensiblePropertyDescriptor descriptor) {
             Guard.ThrowArgumentNullException(descriptor);
             if (extensionValues == null) {
                 return false;

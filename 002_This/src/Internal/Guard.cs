@@ -17,7 +17,7 @@ namespace This.Internal
     /// <summary>
     /// Without an explicit name, the message names the calling method, taken from stack frame 1.
     /// </summary>
-    public static void ThrowArgumentNullException(object argument)
+    public static void ThrowArgumentNullException(this object argument)
     {
       if (argument == null)
       {

@@ -2,10 +2,10 @@ using System.Windows.Controls;
 using System.Text;
 using System.Collections.Generic;
 using DD = This.Data;
+using This.Data;
 using This.Internal;
 using This.Regions;
 using This.ServiceLocation;
-using This.Windows.Input;
 
 namespace This.Modularity.Diagnostics
 {
@@ -63,14 +63,14 @@ namespace This.Modularity.Diagnostics
             collection.ExtendsWith(regionExtension);
             collection.ExtendsWith(regionPartExtension);
             collection.ExtendsWith(regionPartLifetimeExtension);
-            collection.Filter(OnRegionFilter);
+            collection.Filter<object>(OnRegionFilter);
             regionExpander = collection
-                .ExpandedChanged()
+                .ExpandedChanged<object>()
                 .WithTree()
                 .AutoExpand(i => true)
                 .Editor();
             regionelector = collection
-                .SelectionChanged(OnSelectionChanged)
+                .SelectionChanged<object>(OnSelectionChanged)
                 .Editor();
             this.Regions = collection;
         }

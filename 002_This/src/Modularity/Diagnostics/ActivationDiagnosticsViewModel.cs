@@ -11,12 +11,10 @@ using System.Windows.Media;
 using This.ViewModels;
 using System.Windows.Threading;
 using This.Configuration;
-using This.Windows.Input;
 using This.Data;
 using This.ServiceLocation;
 using This.Internal;
 using This.Regions;
-using This.Adorners;
 using This.Commands;
 
 namespace This.Modularity.Diagnostics
@@ -70,8 +68,8 @@ namespace This.Modularity.Diagnostics
 
             // Register commands
             this.CommandBindings
-                .Run(DiagnosticsCommands.Activate, OnActivateUseCase, OnCanActivateUseCase)
-                .Run(DiagnosticsCommands.Deactivate, OnDeactivateUseCase, OnCanDeactivateUseCase)
+                .Run<UseCase>(DiagnosticsCommands.Activate, OnActivateUseCase, OnCanActivateUseCase)
+                .Run<UseCase>(DiagnosticsCommands.Deactivate, OnDeactivateUseCase, OnCanDeactivateUseCase)
                 .Run(DiagnosticsCommands.ExpandDetails, OnShowDetails, OnCanShowDetails)
                 .Run(DiagnosticsCommands.CopyToClipboard, OnCopyToClipboard, OnCanCopyToClipboard)
                 .Run(DiagnosticsCommands.RunGarbageCollector, OnRunGarbageCollector, OnCanRunGarbageCollector)
@@ -145,13 +143,13 @@ namespace This.Modularity.Diagnostics
             // The expander has to exist before OnShowDetails runs, because that method collapses
             // and re-expands the selected node through it.
             itemExpander = collection
-                .ExpandedChanged()
+                .ExpandedChanged<object>()
                 .WithTree()
                 .AutoExpand(i => true)
                 .Editor();
-            collection.Filter(OnFilter);
+            collection.Filter<object>(OnFilter);
             itemSelector = collection
-                .SelectionChanged(OnSelectionChanged)
+                .SelectionChanged<object>(OnSelectionChanged)
                 .Editor();
             this.UICollection = collection;
 
