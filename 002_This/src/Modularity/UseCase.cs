@@ -169,7 +169,7 @@ namespace This.Modularity
         {
             UseCase result = TryGet(key);
             if (result == null)
-                throw new IndexOutOfRangeException(Strings.UseCaseKeyNotFoundException);
+                throw new IndexOutOfRangeException(string.Format(Strings.UseCaseKeyNotFoundException, key, Key));
 
             return result;
         }

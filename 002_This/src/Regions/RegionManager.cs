@@ -255,7 +255,7 @@ namespace This.Regions
                 // skipped rather than rejected.
                 if (ri.Attribute.UseCaseKey == null || ri.Attribute.RegionKey == null) continue;
                 #endregion
-                Add(new RegionView(ri.Attribute.RegionKey, ri.Type, ri.UseCase, ri.Attribute.UseCasePartKey));
+                Add(new RegionView(ri.Attribute.RegionKey, ri.Type, ri.UseCase.Key, ri.Attribute.UseCasePartKey));
             }
         }
 
@@ -286,8 +286,6 @@ namespace This.Regions
                     #region Validate
                     if (attribute.UseCaseKey == null || attribute.RegionKey == null) continue;
                     #endregion
-                    // This overload passes the raw use case key, where the filtered overload
-                    // passes the resolved UseCase.
                     Add(new RegionView(attribute.RegionKey, ri.Type, attribute.UseCaseKey, attribute.UseCasePartKey));
                 }
             }

@@ -5,6 +5,12 @@ namespace This.Modularity.Diagnostics
         /// <summary>
         /// Key of the activation diagnostics use case.
         /// </summary>
-        ActivationDiagnostics
+        ActivationDiagnostics,
+
+        /// <summary>
+        /// The names the application uses for the same use case.
+        /// </summary>
+        Diagnostics = ActivationDiagnostics,
+        DiagnosticsWindow = ActivationDiagnostics
     }
 }
