@@ -40,9 +40,10 @@ namespace DrameDor.Views
 
         public bool HasWebcam => hardware.SelectedWebcam?.IsErrorDevice == false;
 
-        public VideoBioRecordButtonsViewModel(CaptureService captureService, ProcessingService processingService, IContentService contentService, IEventAggregator eventAggregator, UIStateManager stateManager, IConfigService configService, HardwareService hardwareService, ILogger logger) : base(eventAggregator, stateManager, captureService, configService, logger)
+        public VideoBioRecordButtonsViewModel(CaptureService captureService, ProcessingService processingService, IContentService contentService, IEventAggregator eventAggregator, UIStateManager stateManager, IConfigService configService, HardwareService hardwareService, WindowWrapper<MainWindow> window, ILogger logger) : base(eventAggregator, stateManager, captureService, configService, logger)
         {
             capture = captureService;
+            this.window = window;
             processing = processingService;
             content = contentService;
             hardware = hardwareService;
@@ -263,8 +264,6 @@ namespace DrameDor.Views
 
         private void OnMinimise()
         {
-            // window is never assigned in the shown constructor, so this call depends on it being
-            // set elsewhere.
             window.WindowInstance.WindowState = WindowState.Minimized;
         }
     }
