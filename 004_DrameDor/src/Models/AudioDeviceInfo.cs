@@ -75,5 +75,7 @@ namespace DrameDor.Models
             // Devices are equal when their Ids match, whatever their type or name.
             return Id == other?.Id;
         }
+
+        public override int GetHashCode() => Id?.GetHashCode() ?? 0;
     }
 }

@@ -117,5 +117,7 @@ namespace DrameDor.Models
 		{
 			return Id == other?.Id;
 		}
+
+		public override int GetHashCode() => Id?.GetHashCode() ?? 0;
 	}
 }

@@ -233,9 +233,7 @@ namespace DrameDor.Services
 					if (device.Equals(selectedDevice))
 					{
 						selectedDevice = null;
-						// Every Selected event raised from this method carries SelectedWebcam,
-						// whatever device type is being processed.
-						events.GetEvent<HardwareChangedEvent>().Publish(new HardwareChangedEventArgs(DeviceEventType.Selected, SelectedWebcam));
+						events.GetEvent<HardwareChangedEvent>().Publish(new HardwareChangedEventArgs(DeviceEventType.Selected, selectedDevice));
 					}
 				}
 			}
@@ -246,7 +244,7 @@ namespace DrameDor.Services
 				// set default selected
 				selectedDevice = cachedDevices.FirstOrDefault(m => m.Id == defaultString);
 				events.GetEvent<HardwareChangedEvent>()
-					.Publish(new HardwareChangedEventArgs(DeviceEventType.Selected, SelectedWebcam));
+					.Publish(new HardwareChangedEventArgs(DeviceEventType.Selected, selectedDevice));
 			}
 
 			// An empty scan leaves only the error device in the list.
@@ -282,7 +280,7 @@ namespace DrameDor.Services
 				// set error device
 				selectedDevice = currentDevices.FirstOrDefault() ?? errorDevice;
 				events.GetEvent<HardwareChangedEvent>()
-					.Publish(new HardwareChangedEventArgs(DeviceEventType.Selected, SelectedWebcam));
+					.Publish(new HardwareChangedEventArgs(DeviceEventType.Selected, selectedDevice));
 			}
 		}
 		private void StartDeviceWatcher()
