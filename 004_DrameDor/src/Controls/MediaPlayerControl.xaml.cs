@@ -737,9 +737,8 @@ namespace DrameDor.Controls
                 }
                 else if (savedTimeAtLoad is not null)
                 {
-                    // savedTimeAtLoad is timeline milliseconds but is divided by this chunk's
-                    // Length only.
-                    mediaPlayer!.Position = (float)(savedTimeAtLoad / mediaPlayer.Length)!;
+                    // savedTimeAtLoad is timeline milliseconds, so the earlier chunks' offset comes off.
+                    mediaPlayer!.Position = (float)((savedTimeAtLoad - cachedProgressOffset) / mediaPlayer.Length)!;
                     savedTimeAtLoad = null;
                 }
                 else

@@ -651,7 +651,7 @@ namespace DrameDor.Services
 			{
 				return null;
 			}
-			return this.sessions.ContainsKey(sessionId) ? this.sessions[sessionId].Local.Clone() : null;
+			return this.sessions.ContainsKey(sessionId) ? this.sessions[sessionId].Local?.Clone() : null;
 		}
 
 		public void DeleteSession(Guid sessionId)
@@ -1032,7 +1032,7 @@ namespace DrameDor.Services
 						if (LocalChunk == null)
 						{
 							// Chunk has been deleted
-							break;
+							continue;
 						}
 
 						await this.api.Update(LocalChunk.Chunk);
@@ -1073,8 +1073,7 @@ namespace DrameDor.Services
 					// Session is new, an has been deleted before it was ever published.
 					// No need to do anything because it doesn't exist on the server
 					this.sessions.Remove(session.SessionId, out _);
-					// break stops the loop, so the sessions after this one are not reset.
-					break;
+					continue;
 				}
 
 				// Fetch the remote represenation of the session from the server
@@ -1207,8 +1206,6 @@ namespace DrameDor.Services
 							if (this.sessions.ContainsKey(deletedItem))
 							{
 								this.DeleteSession(deletedItem);
-								// After DeleteSession, Local is null and GetSession throws on
-								// Local.Clone(). The LoadChanges catch handles this.
 								Project parentProject = this.GetProject(this.GetSession(deletedItem)?.ProjectId ?? Guid.Empty);
 								this.MarkProjectChanged(parentProject);
 							}
@@ -1334,6 +1331,11 @@ namespace DrameDor.Services
 				// affect the cache.
 				this.projects[project.ProjectId] = (Actual, project.Clone(), true);
 				this.events.GetEvent<ProjectUpdatedEvent>().Publish(new ProjectUpdatedEventArgs(this, UpdateType.Changed, project, project));
+			}
+			else
+			{
+				// Changes restored by LoadChanges keep their saved LastModified and raise no event.
+				this.projects[project.ProjectId] = (this.projects[project.ProjectId].Actual, this.projects[project.ProjectId].Local, true);
 			}
 		}
 

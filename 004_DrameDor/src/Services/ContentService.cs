@@ -495,7 +495,7 @@ namespace DrameDor.Services
             return NewProject(null, name);
         }
 
-        public Project NewProject(Guid? guid = null, string name = null)
+        public Project NewProject(Guid? guid = null, string name = null, string description = null)
         {
             Project newProject = new Project
             {
@@ -503,6 +503,7 @@ namespace DrameDor.Services
                 IsPublished = false,
                 PublishedId = null,
                 Title = name ?? "Test Video Bibliography",
+                Description = description,
                 Created = DateTime.UtcNow,
                 LastModified = DateTime.UtcNow,
                 OwnerId = Guid.Empty
@@ -567,8 +568,6 @@ namespace DrameDor.Services
         public async Task DeleteProject(Guid projectId)
         {
             await cache.DeleteProject(projectId);
-            notification.Notify("Video Bibliography deleted", NotificationType.Success,
-                $"Video Bibliography deleted: ({projectId})");
 
             var properties = new Dictionary<string, string>
             {

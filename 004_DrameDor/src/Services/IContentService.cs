@@ -65,7 +65,7 @@ namespace DrameDor.Services
         /// Loads the user's content; other reads depend on it having run first.
         /// </summary>
         Task InitContent();
-        Project NewProject(Guid? guid = null, string name = null);
+        Project NewProject(Guid? guid = null, string name = null, string description = null);
         Project NewProject(string name);
         /// <summary>
         /// With save false, the session is created but not persisted yet.

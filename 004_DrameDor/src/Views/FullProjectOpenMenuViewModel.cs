@@ -209,12 +209,8 @@ namespace DrameDor.Views
                     Projects.AddRange(list);
                 }
 
-                // Toggle only for a repeat of the same order, so the next request for it reverses
-                // direction.
-                if (order == lastsortedBy)
-                {
-                    lastsortedInverted = !lastsortedInverted;
-                }
+                // A repeat of the same order toggles the direction; another order starts ascending.
+                lastsortedInverted = order == lastsortedBy && !lastsortedInverted;
                 lastsortedBy = order;
             }
         }

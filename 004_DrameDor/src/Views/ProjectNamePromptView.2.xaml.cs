@@ -152,9 +152,7 @@ namespace DrameDor.Views
                 }
                 else
                 {
-                    // Only the name reaches the new project; the description typed here is not
-                    // passed to NewProject.
-                    var project = content.NewProject(ProjectName);
+                    var project = content.NewProject(null, ProjectName, projectDescription);
                     events.GetEvent<ProjectSelectedEvent>().Publish(content.GetProjectUIWrapper(project.ProjectId, NetworkBufferService.Priority.Normal));
                 }
             }

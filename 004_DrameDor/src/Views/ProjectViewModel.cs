@@ -335,9 +335,8 @@ namespace DrameDor.Views
                 return;
             }
 
-            // Matches by reference against the loaded project, so an update carrying a different
-            // instance of the same project is ignored.
-            if (args.OldValue != null && args.OldValue == project?.Project)
+            // Matched by id, as updates carry fresh copies of the project.
+            if (args.OldValue != null && args.OldValue.ProjectId == project?.Project?.ProjectId)
             {
                 logger.Debug("Active project updated externally, refreshing");
                 if (args.NewValue != null)

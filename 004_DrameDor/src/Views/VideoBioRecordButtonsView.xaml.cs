@@ -247,8 +247,7 @@ namespace DrameDor.Views
 
                 await ActivatePlaybackMode();
 
-                // Publishes the video bio even in merchandise mode.
-                events.GetEvent<ChunkUploadingFinishedEvent>().Publish(await content.GetVideoBio());
+                events.GetEvent<ChunkUploadingFinishedEvent>().Publish(IsMerchandiseMode ? await content.GetMerchandiseVideo() : await content.GetVideoBio());
                 // Triggers UserSettingsViewModel to check the merchandise video again and refresh
                 // validation.
                 events.GetEvent<DoSaveVideoBioEvent>().Publish(true);
