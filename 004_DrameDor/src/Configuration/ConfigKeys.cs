@@ -40,6 +40,10 @@ namespace DrameDor.Configuration
         ShirtLogoSize,
         ShirtLogoPosition,
         PlaybackAudioVolume,
-        ConditionsAgreed
+        ConditionsAgreed,
+        /// <summary>
+        /// The address that the connectivity check pings.
+        /// </summary>
+        ConnectivityCheckAddress
     }
 }

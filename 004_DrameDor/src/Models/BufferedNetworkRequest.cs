@@ -138,7 +138,8 @@ namespace DrameDor.Models
 
         public override void FailPermanently(string reason, Exception e = null)
         {
-            completionSource.SetException(new InvalidOperationException(reason, e));
+            // Invalid JSON reaches the awaiter as the JsonReaderException that ApiFileService catches.
+            completionSource.SetException(e is JsonReaderException ? e : new InvalidOperationException(reason, e));
         }
 
         public override void Cancel()

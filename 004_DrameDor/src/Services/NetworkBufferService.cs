@@ -257,15 +257,6 @@ namespace DrameDor.Services
                         //Retry
                         logger.Debug($"Retrying request ({request})");
                     }
-                    else if (response != null && request != null)
-                    {
-                        request.Response = response;
-                        if (response.StatusCode == HttpStatusCode.NotFound)
-                            logger.Debug($"HttpRequest ({request}) returned failure response {response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
-                        else
-                            logger.Warning($"HttpRequest ({request}) returned failure response {response.StatusCode}: {await response.Content.ReadAsStringAsync()}\nRequest details: url={request.Url} content={request.Content}");
-                        request = null;
-                    }
                     else if (response?.StatusCode == HttpStatusCode.BadRequest)
                     {
                         request.Response = response;
@@ -282,6 +273,11 @@ namespace DrameDor.Services
                     }
                     else if(response != null)
                     {
+                        request.Response = response;
+                        if (response.StatusCode == HttpStatusCode.NotFound)
+                            logger.Debug($"HttpRequest ({request}) returned failure response {response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
+                        else
+                            logger.Warning($"HttpRequest ({request}) returned failure response {response.StatusCode}: {await response.Content.ReadAsStringAsync()}\nRequest details: url={request.Url} content={request.Content}");
                         request.RetryCount++;
                     }
 
@@ -342,7 +338,7 @@ namespace DrameDor.Services
             try
             {
                 // Ping.Send is synchronous, so this blocks the calling worker for up to 300 ms.
-                PingReply reply = pingSender.Send(IPAddress.Parse("8.8.8.8"), timeout, buffer, options);
+                PingReply reply = pingSender.Send(IPAddress.Parse(config.Get<string>(ConfigKeys.ConnectivityCheckAddress)), timeout, buffer, options);
                 wasGoogleReachable = reply.Status == IPStatus.Success;
             }
             catch
