@@ -22,6 +22,7 @@ namespace DrameDor
                 // The mutex stays held for the whole of app.Run and is released on disposal after
                 // the application exits.
                 var app = new App();
+                app.InitializeComponent();
                 app.Run();
             }
             else

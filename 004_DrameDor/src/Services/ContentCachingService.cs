@@ -729,6 +729,7 @@ namespace DrameDor.Services
 
 				await this.DownloadChunkFile(chunk);
 			}
+			this.events.GetEvent<ReplacingFilesEvent>().Publish(false);
 
 			var proj = this.GetProject(this.GetSession(sessionId).ProjectId);
 			this.events.GetEvent<ProjectUpdatedEvent>().Publish(new ProjectUpdatedEventArgs(this, UpdateType.Redownload, proj, proj));

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using DrameDor.Controls.Behaviours;
 
 namespace DrameDor.Views
 {
@@ -13,6 +15,17 @@ namespace DrameDor.Views
         public ExternalMediaView()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Hands files dropped on the drop area to the view model.
+        /// </summary>
+        private void DragArea_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
+            {
+                (DataContext as IFileDropTarget)?.OnFilesDropped(files);
+            }
         }
     }
 }

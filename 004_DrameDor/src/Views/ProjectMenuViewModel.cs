@@ -626,7 +626,7 @@ namespace DrameDor.Views
 		private void Reauthorise(object obj)
 		{
 			DialogService.OpenDialog("Error", "Your login session has expired, click ok to renew it", DialogResult.Ok);
-			dispatcher.Invoke(() => this.Manager.GetUseCase(UseCaseKeys.Login).ActivatePath(this.SelectedProject));
+			dispatcher.Invoke(() => this.Manager.GetUseCase(UseCaseKeys.Login).ActivatePath(this.SelectedProject?.Project));
 		}
 
 		private void RefreshState(EditState state)

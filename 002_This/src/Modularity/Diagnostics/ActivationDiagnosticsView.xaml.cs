@@ -13,7 +13,7 @@ namespace This.Modularity.Diagnostics
 		/// </summary>
 		public ActivationDiagnosticsView()
 		{
-			// Loads the XAML markup; the view declares no content of its own.
+			// Loads the XAML markup: the use case and region trees and their options.
 			InitializeComponent();
 		} 
 	}
