@@ -11,12 +11,10 @@
 #ifdef _WIN32
 #include <windows.h>
 #include <process.h>
+#include <io.h>
+#include <fcntl.h>
 #define EXPORT __declspec(dllexport)
 #define CB __stdcall
-#define popen _popen
-#define pclose _pclose
-/* cmd.exe strips the outer quotes of a command line, so the whole line gets one more pair. */
-#define Q "\""
 typedef HANDLE thread_t;
 static uint64_t now_ms(void) { return GetTickCount64(); }
 static void sleep_ms(int ms) { Sleep(ms); }
@@ -25,7 +23,6 @@ static void sleep_ms(int ms) { Sleep(ms); }
 #include <time.h>
 #define EXPORT __attribute__((visibility("default")))
 #define CB
-#define Q ""
 typedef pthread_t thread_t;
 static uint64_t now_ms(void) { struct timespec t; clock_gettime(CLOCK_MONOTONIC, &t); return (uint64_t)t.tv_sec * 1000 + t.tv_nsec / 1000000; }
 static void sleep_ms(int ms) { struct timespec t = { 0, ms * 1000000L }; nanosleep(&t, NULL); }
@@ -85,14 +82,19 @@ static AboutMessage onMessage;
 
 static void report(Manager *m, int state) { AboutStateChange f = m->onState; if (f) f(state); }
 
-/* An output's size and rate are its own where set, else those of its first source, else a default. */
+/* An output's size and rate are its own where set, else those of its first source (a desktop's crop
+   in otherOptions, {"options":[{"name":"crop",...,"width":W,"height":H}]}, first), else a default. */
 static void settle(Manager *m, const OutOptionHandle *o, int *w, int *h, AVRational *r)
 {
     const SourceOptionsHandle *s = NULL;
     for (int i = 0; i < m->srcCount && !s; i++)
         if (m->src[i].sourceID == o->sourcesID[0] && m->src[i].type == o->type) s = &m->src[i];
-    *w = o->width > 0 ? o->width : s && s->width > 0 ? s->width : 640;
-    *h = o->height > 0 ? o->height : s && s->height > 0 ? s->height : 480;
+    int cw = 0, ch = 0;
+    const char *crop = s ? strstr(s->otherOptions, "\"crop\"") : NULL, *p;
+    if (crop && (p = strstr(crop, "\"width\":"))) cw = atoi(p + 8);
+    if (crop && (p = strstr(crop, "\"height\":"))) ch = atoi(p + 9);
+    *w = o->width > 0 ? o->width : cw > 0 ? cw : s && s->width > 0 ? s->width : 640;
+    *h = o->height > 0 ? o->height : ch > 0 ? ch : s && s->height > 0 ? s->height : 480;
     *r = o->framerate.num > 0 && o->framerate.den > 0 ? o->framerate
         : s && s->framerate.num > 0 && s->framerate.den > 0 ? s->framerate : (AVRational){ 30, 1 };
 }
@@ -108,14 +110,58 @@ static void ffmpeg_path(char *path, size_t size)
 #endif
 }
 
+/* ffmpeg with a pipe to its stdin, into which Stop writes "q". */
+#ifdef _WIN32
+typedef struct { FILE *in; HANDLE proc; } Pipe;
+/* _popen gives a GUI program (SharpPlayer, DrameDor) no working stream: ffmpeg is started directly,
+   with no console window. */
+static Pipe pipe_open(char *cmd)
+{
+    Pipe p = { NULL, NULL };
+    SECURITY_ATTRIBUTES sa = { sizeof sa, NULL, TRUE };
+    STARTUPINFOA si = { sizeof si };
+    PROCESS_INFORMATION pi;
+    HANDLE rd, wr;
+    if (!CreatePipe(&rd, &wr, &sa, 0)) return p;
+    SetHandleInformation(wr, HANDLE_FLAG_INHERIT, 0);
+    si.dwFlags = STARTF_USESTDHANDLES;
+    si.hStdInput = rd;
+    si.hStdOutput = GetStdHandle(STD_OUTPUT_HANDLE);
+    si.hStdError = GetStdHandle(STD_ERROR_HANDLE);
+    if (CreateProcessA(NULL, cmd, NULL, NULL, TRUE, CREATE_NO_WINDOW, NULL, NULL, &si, &pi))
+    {
+        CloseHandle(pi.hThread);
+        p.proc = pi.hProcess;
+        p.in = _fdopen(_open_osfhandle((intptr_t)wr, _O_WRONLY), "w");
+    }
+    else
+        CloseHandle(wr);
+    CloseHandle(rd);
+    return p;
+}
+static int pipe_close(Pipe p)
+{
+    DWORD code = 1;
+    fclose(p.in);
+    WaitForSingleObject(p.proc, INFINITE);
+    GetExitCodeProcess(p.proc, &code);
+    CloseHandle(p.proc);
+    return (int)code;
+}
+#else
+typedef struct { FILE *in; } Pipe;
+static Pipe pipe_open(char *cmd) { Pipe p = { popen(cmd, "w") }; return p; }
+static int pipe_close(Pipe p) { return pclose(p.in); }
+#endif
+
 /* One ffmpeg per file name: the outputs that share it give it a blank video and a silent audio track. */
-static FILE *open_file(Manager *m, OutOptionHandle *out, int n, int first)
+static Pipe open_file(Manager *m, OutOptionHandle *out, int n, int first)
 {
     char cmd[2048], exe[1024];
     int w, h, video = 0, audio = 0;
     AVRational r;
     ffmpeg_path(exe, sizeof exe);
-    int len = snprintf(cmd, sizeof cmd, Q "\"%s\" -y -loglevel error", exe);
+    int len = snprintf(cmd, sizeof cmd, "\"%s\" -y -loglevel error", exe);
     for (int j = first; j < n; j++)
     {
         if (strcmp(out[j].fileName, out[first].fileName) != 0 || out[j].outType < 1) continue;
@@ -125,11 +171,12 @@ static FILE *open_file(Manager *m, OutOptionHandle *out, int n, int first)
         else if (out[j].type != 1 && !video++)
         {
             settle(m, &out[j], &w, &h, &r);
-            len += snprintf(cmd + len, sizeof cmd - len, " -re -f lavfi -i color=c=black:s=%dx%d:r=%d/%d -pix_fmt yuv420p", w, h, r.num, r.den);
+            len += snprintf(cmd + len, sizeof cmd - len, " -re -f lavfi -i color=c=black:s=%dx%d:r=%d/%d", w, h, r.num, r.den);
         }
     }
-    snprintf(cmd + len, sizeof cmd - len, " \"%s\"" Q, out[first].fileName);
-    return popen(cmd, "w");
+    /* Output options go after all inputs, or ffmpeg applies them to the input that follows. */
+    snprintf(cmd + len, sizeof cmd - len, "%s \"%s\"", video ? " -pix_fmt yuv420p" : "", out[first].fileName);
+    return pipe_open(cmd);
 }
 
 static void run(Manager *m)
@@ -138,7 +185,7 @@ static void run(Manager *m)
     int n = m->outCount, w[8], h[8], sent[8] = { 0 }, stride[8];
     AVRational r[8];
     uint8_t *buf[8] = { 0 };
-    FILE *file[8] = { 0 };
+    Pipe file[8] = { { 0 } };
     memcpy(out, m->out, sizeof out);
     for (int i = 0; i < n; i++)
     {
@@ -168,10 +215,10 @@ static void run(Manager *m)
     for (int i = 0; i < n; i++)
     {
         free(buf[i]);
-        if (!file[i]) continue;
-        fputs("q\n", file[i]);
-        fflush(file[i]);
-        if (pclose(file[i]) != 0 && onMessage)
+        if (!file[i].in) continue;
+        fputs("q\n", file[i].in);
+        fflush(file[i].in);
+        if (pipe_close(file[i]) != 0 && onMessage)
         {
             Message msg = { 1, 0, "" };
             snprintf(msg.message, sizeof msg.message, "ffmpeg could not write %s", out[i].fileName);

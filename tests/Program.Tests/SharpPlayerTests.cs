@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
+using SharedFunctions;
 using SharpPlayer;
 using Xunit;
 
@@ -81,6 +84,51 @@ namespace Program.Tests
             var baseline = new BaseOptions<object[]>(new object[1]);
             baseline.options[0] = new ObjectOption<string, int, int, int, int>("crop", 10, 20, 1920, 1080);
             Assert.Equal("{\"options\":[{\"name\":\"crop\",\"left\":10,\"top\":20,\"width\":1920,\"height\":1080}]}", JsonConvert.SerializeObject(baseline));
+        }
+
+        [Fact]
+        public async Task DesktopCaptureIsWrittenAtItsCropSize()
+        {
+            // The handles MainWindow's start button builds for desktop capture alone, cropped to 800x600.
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
+            var sHandles = new SourceOptionsHandle[8];
+            var oHndls = new OutOptionHandle[8];
+            for (int i = 0; i < 8; i++)
+            {
+                sHandles[i].init();
+                oHndls[i].init();
+            }
+            sHandles[0].format = "gdigrab";
+            sHandles[0].name = "desktop";
+            sHandles[0].sourceID = 0;
+            sHandles[0].enable = 1;
+            sHandles[0].type = 0;
+            sHandles[0].otherOptions = JsonConvert.SerializeObject(new { options = new object[] { new { name = "crop", left = 100, top = 50, width = 800, height = 600 } } });
+            sHandles[0].framerate = new AVRational(30, 1);
+            oHndls[0].crf = 23;
+            oHndls[0].preset = "medium";
+            oHndls[0].codecName = "h264_qsv";
+            oHndls[0].format = "";
+            oHndls[0].type = 0;
+            oHndls[0].sourcesID[0] = 0;
+            oHndls[0].outType = 1;
+            oHndls[0].fileName = file;
+
+            var stopped = new ManualResetEventSlim();
+            SharpIntrface.AboutStateChange onState = state => { if (state == 0) stopped.Set(); };
+            var video = new SharpIntrface();
+            SharpIntrface.SetStateChangeDelegate(video.manager, onState);
+            Assert.Equal(0, SharpIntrface.OpenSource(video.manager, sHandles, 1, oHndls, 1));
+            SharpIntrface.Start(video.manager);
+            await Task.Delay(3000);
+            SharpIntrface.Stop(video.manager);
+            Assert.True(stopped.Wait(15000));
+            GC.KeepAlive(onState);
+
+            var size = await VideoUtils.RunFfmpeg($@"-v error -select_streams v:0 -show_entries stream=width,height -of csv=p=0 ""{file}""", 30000, true);
+            Assert.Equal("800,600", size.Trim());
+            Assert.Equal(3.0, (await VideoUtils.GetVideoDuration(file)).TotalSeconds, 0);
+            File.Delete(file);
         }
     }
 }
