@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using DrameDor.Configuration;
 using DrameDor.Services;
@@ -34,16 +35,30 @@ namespace Program.Tests
             {
                 Assert.True(json[key].ToObject<float>() > 0, key);
             }
-            foreach (var key in new[] { nameof(ConfigKeys.ProcessingPath), nameof(ConfigKeys.AppId), nameof(ConfigKeys.RecordSystemAudio),
-                nameof(ConfigKeys.SelectedCamera), nameof(ConfigKeys.SelectedMonitor), nameof(ConfigKeys.SelectedMicrophone), nameof(ConfigKeys.SelectedAudioDevice) })
+            // Every key the code reads is shipped (LocalStoneApiUrl and AllowOfflineMode are read nowhere): a missing one
+            // is written back on its first read, a null default as the text "null", which no later read parses.
+            foreach (var key in Enum.GetValues<ConfigKeys>().Except(new[] { ConfigKeys.LocalStoneApiUrl, ConfigKeys.AllowOfflineMode }))
             {
-                Assert.True(json.ContainsKey(key), key);
+                Assert.True(json.ContainsKey(key.ToString()), key.ToString());
             }
+            // Read back as the code's defaults: no position or folder saved, so the record window and the cache choose their own.
+            foreach (var key in new[] { ConfigKeys.WebcamXPos, ConfigKeys.WebcamYPos, ConfigKeys.RecordControlsXPos, ConfigKeys.RecordControlsYPos })
+            {
+                Assert.Null(json[key.ToString()].ToObject<double?>());
+            }
+            Assert.Null(json[nameof(ConfigKeys.LocalSaveDirectory)].ToObject<string>());
+            Assert.Null(json[nameof(ConfigKeys.LocalChangesDirectory)].ToObject<string>());
+            Assert.False(json[nameof(ConfigKeys.DeleteFilesOnExit)].ToObject<bool>());
+            Assert.Equal(100d, json[nameof(ConfigKeys.PlaybackAudioVolume)].ToObject<double>());
 
-            // The terms screen copies the terms from here; the audio import and the default logo read these images.
+            // The terms screen copies the terms from here; the audio import and the default logo read these images, link
+            // icons and session posters fall back to the blank ones, and the sign-in view plays the animation.
             Assert.StartsWith("{\\rtf", File.ReadAllText(Path.Combine(folder, "TermsAndConditions.Rtf")));
-            Assert.True(File.Exists(Path.Combine(folder, "Images", "ExternalAudioBackground.png")));
-            Assert.True(File.Exists(Path.Combine(folder, "Images", "logo-highres.png")));
+            foreach (var file in new[] { "Images/ExternalAudioBackground.png", "Images/logo-highres.png", "Images/EditIcon.png",
+                "Images/projectView/fakeScreen1@4x.png", "Resources/fossilanim5.m4v" })
+            {
+                Assert.True(File.Exists(Path.Combine(folder, file)), file);
+            }
         }
     }
 }

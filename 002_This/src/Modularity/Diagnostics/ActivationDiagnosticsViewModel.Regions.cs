@@ -39,6 +39,7 @@ namespace This.Modularity.Diagnostics
             regionExtension.ExtendsWithChildren("Kids", i => new DD.CompositeCollection<object>(i.RegionsParts, i.LifetimeRegionsParts));
             regionExtension.ExtendsWithProperty("IsCollected", i => !i.IsAlive);
             regionExtension.ExtendsAsExpandable();
+            regionExtension.ExtendsAsSelectable();
 
             // Create RegionPart extension
             var regionPartExtension = new DD.ObjectExtensionDescriptor<RegionPart>();
@@ -48,6 +49,7 @@ namespace This.Modularity.Diagnostics
             regionPartExtension.ExtendsWithChildren<RegionPart, IEnumerable<object>>("Kids", i => null);
             regionPartExtension.ExtendsWithProperty("IsCollected", i => !i.IsAlive);
             regionPartExtension.ExtendsAsExpandable();
+            regionPartExtension.ExtendsAsSelectable();
 
             // Create RegionPartLifetime extension
             var regionPartLifetimeExtension = new DD.ObjectExtensionDescriptor<RegionPartLifetime>();
@@ -57,6 +59,7 @@ namespace This.Modularity.Diagnostics
             regionPartLifetimeExtension.ExtendsWithChildren<RegionPartLifetime, IEnumerable<object>>("Kids", i => null);
             regionPartLifetimeExtension.ExtendsWithProperty("IsCollected", i => !i.IsAlive);
             regionPartLifetimeExtension.ExtendsAsExpandable();
+            regionPartLifetimeExtension.ExtendsAsSelectable();
 
             // Initialize Regions collection
             var collection = new DD.ObjectExtensionCollection();

@@ -66,10 +66,11 @@ namespace This.Modularity.Diagnostics
             // Create adorner context
             adornerContexts = new List<System.Tuple<AdornerLayer, Adorner>>();
 
-            // Register commands
+            // Register commands. Activate and Deactivate take the selected node's use case: the
+            // trees show extensions of the items, which a command parameter can't cast to UseCase.
             this.CommandBindings
-                .Run<UseCase>(DiagnosticsCommands.Activate, OnActivateUseCase, OnCanActivateUseCase)
-                .Run<UseCase>(DiagnosticsCommands.Deactivate, OnDeactivateUseCase, OnCanDeactivateUseCase)
+                .Run<UseCase>(DiagnosticsCommands.Activate, OnActivateUseCase, OnCanActivateUseCase, () => itemSelector?.SelectedItem as UseCase)
+                .Run<UseCase>(DiagnosticsCommands.Deactivate, OnDeactivateUseCase, OnCanDeactivateUseCase, () => itemSelector?.SelectedItem as UseCase)
                 .Run(DiagnosticsCommands.ExpandDetails, OnShowDetails, OnCanShowDetails)
                 .Run(DiagnosticsCommands.CopyToClipboard, OnCopyToClipboard, OnCanCopyToClipboard)
                 .Run(DiagnosticsCommands.RunGarbageCollector, OnRunGarbageCollector, OnCanRunGarbageCollector)
@@ -85,6 +86,7 @@ namespace This.Modularity.Diagnostics
             // item is active then and marking them all would carry no information.
             useCaseExtension.ExtendsWithProperty("IsRealActive", i => !ShowOnlyActiveItems && i.IsActive);
             useCaseExtension.ExtendsAsExpandable();
+            useCaseExtension.ExtendsAsSelectable();
             
             // Create UseCasePart extension
             var useCasePartExtension = new ObjectExtensionDescriptor<UseCasePart>();
@@ -94,6 +96,7 @@ namespace This.Modularity.Diagnostics
             useCasePartExtension.ExtendsWithChildren("Kids", i => GetUseCasePartChildren(i));
             useCasePartExtension.ExtendsWithProperty("IsRealActive", i => !ShowOnlyActiveItems && i.IsActive);
             useCasePartExtension.ExtendsAsExpandable();
+            useCasePartExtension.ExtendsAsSelectable();
 
             // Create PartView extension
             var partViewExtension = new ObjectExtensionDescriptor<PartView>();
@@ -103,6 +106,7 @@ namespace This.Modularity.Diagnostics
             partViewExtension.ExtendsWithChildren("Kids", i => i.Bindings);
             partViewExtension.ExtendsWithProperty("IsRealActive", i => !ShowOnlyActiveItems && i.View != null);
             partViewExtension.ExtendsAsExpandable();
+            partViewExtension.ExtendsAsSelectable();
 
             // Create PartViewBinding extension
             var partViewBindingExtension = new ObjectExtensionDescriptor<PartViewBinding>();
@@ -111,6 +115,7 @@ namespace This.Modularity.Diagnostics
             partViewBindingExtension.ExtendsWithProperty("Name", i => $"{i.Name}");
             partViewBindingExtension.ExtendsWithProperty("IsRealActive", i => false);
             partViewBindingExtension.ExtendsAsExpandable();
+            partViewBindingExtension.ExtendsAsSelectable();
             
             // Create PartViewModel extension
             var partViewModelExtension = new ObjectExtensionDescriptor<PartViewModel>();
@@ -120,6 +125,7 @@ namespace This.Modularity.Diagnostics
             partViewModelExtension.ExtendsWithChildren("Kids", i => i.Commands);
             partViewModelExtension.ExtendsWithProperty("IsRealActive", i => !ShowOnlyActiveItems && i.UseCase?.IsActive == true);
             partViewModelExtension.ExtendsAsExpandable();
+            partViewModelExtension.ExtendsAsSelectable();
             
             // Create PartViewModelCommand extension
             var partViewModelCommandExtension = new ObjectExtensionDescriptor<PartViewModelCommand>();
@@ -131,6 +137,7 @@ namespace This.Modularity.Diagnostics
             partViewModelCommandExtension.ExtendsWithChildren<PartViewModelCommand, IEnumerable<object>>("Kids", i => null);
             partViewModelCommandExtension.ExtendsWithProperty("IsRealActive", i => !ShowOnlyActiveItems && i.UseCase?.IsActive == true);
             partViewModelCommandExtension.ExtendsAsExpandable();
+            partViewModelCommandExtension.ExtendsAsSelectable();
             
             // Initialize UI collection
             var collection = new ObjectExtensionCollection();
