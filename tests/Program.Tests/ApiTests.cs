@@ -6,12 +6,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading.Tasks;
 using ApiServer;
 using DrameDor.Configuration;
 using DrameDor.Events;
 using DrameDor.Models;
 using DrameDor.Services;
+using DrameDor.Services.DispatcherInterface;
 using IdentityModel.OidcClient;
 using MainDBEntities.Models;
 using Microsoft.AspNetCore.Builder;
@@ -24,7 +26,7 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// 004's backend jobs through NetworkBufferService and ApiFileService, joined as Bootstrapper
+    /// 004's backend jobs through NetworkBufferService, ApiFileService and ContentService, joined as Bootstrapper
     /// joins them, against the stand-in stubs/ApiServer started in-process on a free loopback port.
     /// </summary>
     public class ApiTests : IClassFixture<ApiTests.Server>
@@ -115,6 +117,14 @@ namespace Program.Tests
             public void RemoveNotification(Notification notification) { }
         }
 
+        /// <summary>ContentCachingService starts a WPF DispatcherTimer; Redact's calls to the cache after the server's redaction are answered here.</summary>
+        public class Cache : DispatchProxy
+        {
+            public Session Session;
+            protected override object Invoke(MethodInfo method, object[] args) =>
+                method.Name == nameof(IContentCachingService.GetSession) ? Session : method.ReturnType == typeof(Task) ? Task.CompletedTask : null;
+        }
+
         private async Task<(Project project, Session session, LocalChunk chunk)> UploadChunk()
         {
             var project = new Project { ProjectId = Guid.NewGuid(), Title = "Trip", Description = "By the sea" };
@@ -160,12 +170,15 @@ namespace Program.Tests
         }
 
         [Fact(Timeout = TimeoutMs)]
-        public async Task RedactedVideoIsWhatTheChunkDownloadGetsAfterwards()
+        public async Task RedactReturnsOnceTheServerHasRedactedTheVideo()
         {
             var (_, session, chunk) = await UploadChunk();
-            await api.Redact(new List<VideoSectionUIModel> { new(Guid.NewGuid(), 200, 700, session.SessionId, "Face", false, true) });
-            byte[] redacted = await Download(chunk.Chunk);
-            Assert.NotEqual(File.ReadAllBytes(chunk.LocalFilePath), redacted);
+            var cache = DispatchProxy.Create<IContentCachingService, Cache>();
+            ((Cache)(object)cache).Session = session;
+            var content = new ContentService(api, null, cache, new EventAggregator(), new Notifications(), null, new TestDispatcherWrapper(), logger);
+            await content.Redact(new List<VideoSectionUIModel> { new(Guid.NewGuid(), 200, 700, session.SessionId, "Face", false, true) });
+            // Read at once: the playback reloaded after Redact must find the video redacted.
+            lock (data) Assert.NotEqual(File.ReadAllBytes(chunk.LocalFilePath), File.ReadAllBytes(Path.Combine(server.Backend.FilesFolder, data.Videos[chunk.Chunk.ChunkId])));
         }
 
         [Fact(Timeout = TimeoutMs)]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -206,15 +207,25 @@ namespace Program.Tests
         [Fact]
         public async Task GeolocationParsesGeoPluginAndCachesByIp()
         {
-            var answer = new Answer { Body = @"{""geoplugin_status"":200,""geoplugin_city"":""Berlin"",""geoplugin_countryCode"":""DE"",""geoplugin_inEU"":1,""geoplugin_latitude"":""52.5""}" };
-            var service = new GeolocationService(answer, NullLogger<GeolocationService>.Instance);
+            // geoPlugin's decimal points, read on a machine whose culture writes a decimal comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var answer = new Answer { Body = @"{""geoplugin_status"":200,""geoplugin_city"":""Berlin"",""geoplugin_countryCode"":""DE"",""geoplugin_inEU"":1,""geoplugin_latitude"":""52.5""}" };
+                var service = new GeolocationService(answer, NullLogger<GeolocationService>.Instance);
 
-            var location = await service.GetLocation(IPAddress.Parse("192.0.2.1"));
-            Assert.Equal(("Berlin", "DE", true, 52.5), (location.City, location.CountryCode, location.InEU, location.Latitude));
-            Assert.Equal("http://www.geoplugin.net/json.gp?ip=192.0.2.1", answer.Asked.Single().ToString());
+                var location = await service.GetLocation(IPAddress.Parse("192.0.2.1"));
+                Assert.Equal(("Berlin", "DE", true, 52.5), (location.City, location.CountryCode, location.InEU, location.Latitude));
+                Assert.Equal("http://www.geoplugin.net/json.gp?ip=192.0.2.1", answer.Asked.Single().ToString());
 
-            Assert.Same(location, await service.GetLocation(IPAddress.Parse("192.0.2.1")));
-            Assert.Single(answer.Asked);
+                Assert.Same(location, await service.GetLocation(IPAddress.Parse("192.0.2.1")));
+                Assert.Single(answer.Asked);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 
 namespace SharedFunctions.Tracking
@@ -40,24 +41,24 @@ namespace SharedFunctions.Tracking
             // Only the string "1" counts as inside the EU; anything else, including a missing
             // field, gives false.
             InEU = ((string)data["geoplugin_inEU"]) == "1";
-            // TryParse uses the current culture, so on a machine that uses a comma as decimal
-            // separator "12.5" may parse wrongly or fail. A missing or invalid value gives 0.
-            double.TryParse((string)data["geoplugin_euVATrate"], out double euVat);
+            // geoPlugin writes numbers with a decimal point whatever the machine's culture. A
+            // missing or invalid value gives 0.
+            double.TryParse((string)data["geoplugin_euVATrate"], NumberStyles.Float, CultureInfo.InvariantCulture, out double euVat);
             EuVATrate = euVat;
             ContinentCode = (string)data["geoplugin_continentCode"];
             ContinentName = (string)data["geoplugin_continentName"];
             // A failed parse leaves latitude and longitude at 0, which cannot be told apart from a
             // real 0,0 position.
-            double.TryParse((string)data["geoplugin_latitude"], out double latitude);
+            double.TryParse((string)data["geoplugin_latitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out double latitude);
             Latitude = latitude;
-            double.TryParse((string)data["geoplugin_longitude"], out double longitude);
+            double.TryParse((string)data["geoplugin_longitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out double longitude);
             Longitude = longitude;
-            double.TryParse((string)data["geoplugin_locationAccuracyRadius"], out double accuracy);
+            double.TryParse((string)data["geoplugin_locationAccuracyRadius"], NumberStyles.Float, CultureInfo.InvariantCulture, out double accuracy);
             LocationAccuracyRadius = accuracy;
             CurrencyCode = (string)data["geoplugin_currencyCode"];
             CurrencySymbol = (string)data["geoplugin_currencySymbol"];
             CurrencySymbol_UTF8 = (string)data["geoplugin_currencySymbol_UTF8"];
-            double.TryParse((string)data["geoplugin_currencyConverter"], out double conversionFactor);
+            double.TryParse((string)data["geoplugin_currencyConverter"], NumberStyles.Float, CultureInfo.InvariantCulture, out double conversionFactor);
             CurrencyConversionFactor = conversionFactor;
         }
 

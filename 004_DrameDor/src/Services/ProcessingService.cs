@@ -401,7 +401,7 @@ namespace DrameDor.Services
                 if (isAudioOnly)
                 {
                     var imagePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Images", "ExternalAudioBackground.png");
-                    encodingArgs = @"-y -loop 1 -i """ + imagePath + @""" -i """ + filePath + @""" -vf scale=1280:720:force_original_aspect_ratio=decrease,pad=1280:720:-1:-1:color=black -c:a copy -vcodec libx264 -g 1 -shortest -fflags +shortest -max_interleave_delta 100M -pix_fmt yuv420p -f segment -segment_time 30 -reset_timestamps 1 """ + outputDirectory + @"""/chunk%03d.mp4 ";
+                    encodingArgs = @"-y -loop 1 -i """ + imagePath + @""" -i """ + filePath + @""" -vf scale=1280:720:force_original_aspect_ratio=decrease,pad=1280:720:-1:-1:color=black -acodec aac -b:a 96k -vcodec libx264 -g 1 -shortest -fflags +shortest -max_interleave_delta 100M -pix_fmt yuv420p -f segment -segment_time 30 -reset_timestamps 1 """ + outputDirectory + @"""/chunk%03d.mp4 ";
                 }
 
                 // Progress is measured in milliseconds of source duration while encoding.

@@ -45,6 +45,11 @@ namespace DrameDor.Views
 		private bool hasShared;
 		private bool areButtonsDisabled;
 		private string listSortOrder;
+		/// <summary>
+		/// Every request that gets a 401 publishes AuthenticationFailedEvent, so the prompt is shown
+		/// once per expiry; cleared when the use case is activated again after the login.
+		/// </summary>
+		private bool isReauthenticating;
 
 		public ProjectMenuViewModel(IContentService contentService, IEventAggregator eventAggregator,
 			ISynchronisationService synchronisationService, INotificationService notificationService,
@@ -87,6 +92,7 @@ namespace DrameDor.Views
 		{
 			// if a project is provided to this usecase it will be first selected and others
 			// can be explored from the menu
+			this.isReauthenticating = false;
 			this.subTokens = new List<SubscriptionToken>()
 			{
 				events.GetEvent<ContentLoadedEvent>().Subscribe(this.OnNewContentLoaded),
@@ -625,7 +631,13 @@ namespace DrameDor.Views
 
 		private void Reauthorise(object obj)
 		{
-			DialogService.OpenDialog("Error", "Your login session has expired, click ok to renew it", DialogResult.Ok);
+			if (this.isReauthenticating)
+			{
+				return;
+			}
+			this.isReauthenticating = true;
+			// Published on a network worker thread; WPF windows are made on the UI thread.
+			dispatcher.Invoke(() => DialogService.OpenDialog("Error", "Your login session has expired, click ok to renew it", DialogResult.Ok));
 			dispatcher.Invoke(() => this.Manager.GetUseCase(UseCaseKeys.Login).ActivatePath(this.SelectedProject?.Project));
 		}
 

@@ -32,6 +32,12 @@ namespace DrameDor.Services.DispatcherInterface
         }
 
         /// <inheritdoc />
+        public async Task InvokeAsync(Func<Task> callback)
+        {
+            await await dispatcher.InvokeAsync(callback).Task;
+        }
+
+        /// <inheritdoc />
         public void Invoke(Action callback)
         {
             dispatcher.Invoke(callback);
@@ -65,6 +71,11 @@ namespace DrameDor.Services.DispatcherInterface
         {
             // Unlike the real dispatcher, this runs on a thread-pool thread.
             await Task.Run(() => callback.Invoke());
+        }
+
+        public async Task InvokeAsync(Func<Task> callback)
+        {
+            await Task.Run(callback);
         }
     }
 }

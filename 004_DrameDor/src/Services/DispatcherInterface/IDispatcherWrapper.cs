@@ -12,6 +12,10 @@ namespace DrameDor.Services.DispatcherInterface
         /// </summary>
         Dispatcher InternalDispatcher { get; }
         Task InvokeAsync(Action callback);
+        /// <summary>
+        /// Completes when the callback's task does, so an async callback is awaited to its end.
+        /// </summary>
+        Task InvokeAsync(Func<Task> callback);
         void Invoke(Action callback);
         /// <summary>
         /// Priority controls where the callback sits in the dispatcher queue.
