@@ -12,11 +12,8 @@ namespace Microsoft.WindowsAPICodePack.Shell
     {
         private ShellFile(string path)
         {
-            Path = path;
             Thumbnail = new ShellThumbnail(path);
         }
-
-        public string Path { get; }
 
         public ShellThumbnail Thumbnail { get; }
 

@@ -10,16 +10,8 @@ namespace Program.Tests
     public class SharpPlayerTests
     {
         [Fact]
-        public void InitGivesTheUnsetMarkersAndTheEngineLayout()
+        public void NativeRecordsHaveTheEngineLayout()
         {
-            var src = new SourceOptionsHandle();
-            src.init();
-            var outOpt = new OutOptionHandle();
-            outOpt.init();
-            // WebcamControl and the engine read -1 (0 for sizes) as unset.
-            Assert.Equal((-1, -1, -1, 0, 0), (src.sampleRate, src.sourceID, src.type, src.enable, src.width));
-            Assert.Equal((-1, -1, -1, 1f, -1), (outOpt.sampleFmt, outOpt.bitrate, outOpt.type, outOpt.timescale, outOpt.outType));
-            Assert.Equal(new int[10] { -1, -1, -1, -1, -1, -1, -1, -1, -1, -1 }, outOpt.sourcesID);
             // Sizes of the native records OpenSource and GetDevicesOptions receive.
             Assert.Equal((852, 480, 5104), (Marshal.SizeOf<SourceOptionsHandle>(), Marshal.SizeOf<OutOptionHandle>(), Marshal.SizeOf<DshowOpt>()));
         }

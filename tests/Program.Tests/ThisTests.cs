@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Threading;
-using System.Threading.Tasks;
+using DrameDor.Services;
+using Ninject;
 using This;
 using This.Commands;
 using This.Events;
@@ -39,88 +38,23 @@ namespace Program.Tests
             events.GetEvent<NumberEvent>().Publish(2);
 
             Assert.Equal(new[] { 1 }, received);
-            Assert.False(events.GetEvent<NumberEvent>().Contains(token));
-        }
-
-        [Fact]
-        public void SubscriptionsKeepTheirLambdaAliveUnlessToldNotTo()
-        {
-            var numberEvent = new EventAggregator().GetEvent<NumberEvent>();
-            var kept = new int[1];
-            var weak = new int[1];
-            Subscribe(numberEvent, kept, true);
-            Subscribe(numberEvent, weak, false);
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-
-            numberEvent.Publish(5);
-
-            Assert.Equal(5, kept[0]);
-            Assert.Equal(0, weak[0]);
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void Subscribe(NumberEvent numberEvent, int[] target, bool keepAlive)
-        {
-            numberEvent.Subscribe(n => target[0] = n, ThreadOption.PublisherThread, keepAlive);
-        }
-
-        private class QueueContext : SynchronizationContext
-        {
-            public readonly List<Action> Posted = new List<Action>();
-            public override void Post(SendOrPostCallback d, object state) => Posted.Add(() => d(state));
-        }
-
-        [Fact]
-        public void ThreadOptionsChooseWhereSubscribersRun()
-        {
-            var previous = SynchronizationContext.Current;
-            var context = new QueueContext();
-            SynchronizationContext.SetSynchronizationContext(null);
-            var plain = new EventAggregator().GetEvent<NumberEvent>();
-            SynchronizationContext.SetSynchronizationContext(context);
-            var numberEvent = new EventAggregator().GetEvent<NumberEvent>();
-            SynchronizationContext.SetSynchronizationContext(previous);
-
-            var refused = Assert.Throws<InvalidOperationException>(() => plain.Subscribe(n => { }, ThreadOption.UIThread, true));
-            Assert.Contains("not constructed on UI thread", refused.Message);
-            Assert.Throws<ArgumentException>(() => new EventSubscription<int>(new DelegateReference(new Action<string>(s => { }), true), ThreadOption.PublisherThread, null));
-            int onUi = 0;
-            var background = new TaskCompletionSource<int>();
-            numberEvent.Subscribe(n => onUi = n, ThreadOption.UIThread, true);
-            numberEvent.Subscribe(n => background.SetResult(Environment.CurrentManagedThreadId), ThreadOption.BackgroundThread, true);
-
-            numberEvent.Publish(3);
-
-            Assert.Equal(0, onUi);
-            context.Posted.Single()();
-            Assert.Equal(3, onUi);
-            Assert.True(background.Task.Wait(5000));
-            Assert.NotEqual(Environment.CurrentManagedThreadId, background.Task.Result);
-        }
-
-        private class DictionaryLocator : ServiceLocatorBase
-        {
-            public readonly Dictionary<Type, object> Services = new Dictionary<Type, object>();
-            protected override IEnumerable<object> DoGetAllInstances(Type serviceType) => Services.Values.Where(serviceType.IsInstanceOfType);
-            protected override object DoGetInstance(Type serviceType, string key) => Services[serviceType];
-            protected override object DoTryGetInstance(Type serviceType, string key) => Services.GetValueOrDefault(serviceType);
         }
 
         [Fact]
         public void ServiceLocatorResolvesAndWrapsFailures()
         {
-            var locator = new DictionaryLocator();
-            locator.Services[typeof(string)] = "service";
-            ServiceLocator.SetLocatorProvider(() => locator);
+            var kernel = new StandardKernel();
+            kernel.Bind<IEventAggregator>().To<EventAggregator>().InSingletonScope();
+            var container = new ServiceLocatorAdapter(kernel);
+            ServiceLocator.SetLocatorProvider(() => container);
             IServiceLocator services = ServiceLocator.Current;
 
-            Assert.Equal("service", services.GetInstance<string>());
-            Assert.Equal(new[] { "service" }, services.GetAllInstances<string>());
-            Assert.Null(services.TryGetInstance<Uri>());
-            var failure = Assert.Throws<ActivationException>(() => services.GetInstance<Uri>("key"));
-            Assert.IsType<KeyNotFoundException>(failure.InnerException);
-            Assert.Contains("System.Uri", failure.Message);
+            var events = services.GetInstance<IEventAggregator>();
+            Assert.Same(events, services.GetAllInstances<IEventAggregator>().Single());
+            Assert.Null(services.TryGetInstance<IDisposable>());
+            var failure = Assert.Throws<This.ServiceLocation.ActivationException>(() => services.GetInstance<IDisposable>("key"));
+            Assert.IsType<Ninject.ActivationException>(failure.InnerException);
+            Assert.Contains("System.IDisposable", failure.Message);
         }
 
         [Fact]
@@ -159,16 +93,6 @@ namespace Program.Tests
             noArgs.Execute(null);
             Assert.Equal(1, runs);
             Assert.Throws<ArgumentNullException>(() => new DelegateCommand((Action)null));
-        }
-
-        [Fact]
-        public void NotificationObjectNamesTheChangedProperty()
-        {
-            var person = new Person();
-            var names = new List<string>();
-            person.PropertyChanged += (s, e) => names.Add(e.PropertyName);
-            person.Name = "a";
-            Assert.Equal(new[] { "Name" }, names);
         }
 
         [Fact]

@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace This.Events
 {
     /// <summary>
-    /// Hands out one instance per event type. <see cref="ThreadOption.UIThread"/> subscriptions
-    /// post to the <see cref="SynchronizationContext"/> current when the aggregator is built.
+    /// Hands out one instance per event type.
     /// </summary>
     public class EventAggregator : IEventAggregator
     {
         private readonly Dictionary<Type, EventBase> events = new Dictionary<Type, EventBase>();
-        private readonly SynchronizationContext synchronizationContext = SynchronizationContext.Current;
 
         public TEventType GetEvent<TEventType>() where TEventType : EventBase, new()
         {
@@ -20,7 +17,7 @@ namespace This.Events
                 EventBase existing;
                 if (!this.events.TryGetValue(typeof(TEventType), out existing))
                 {
-                    existing = new TEventType { SynchronizationContext = this.synchronizationContext };
+                    existing = new TEventType();
                     this.events[typeof(TEventType)] = existing;
                 }
                 return (TEventType)existing;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 
 namespace This.Events
 {
@@ -11,12 +10,6 @@ namespace This.Events
     public abstract class EventBase
     {
         private readonly List<IEventSubscription> subscriptions = new List<IEventSubscription>();
-
-        /// <summary>
-        /// The context that <see cref="ThreadOption.UIThread"/> subscriptions post to; set by the
-        /// <see cref="EventAggregator"/> that creates the event.
-        /// </summary>
-        public SynchronizationContext SynchronizationContext { get; set; }
 
         protected virtual SubscriptionToken InternalSubscribe(IEventSubscription eventSubscription)
         {
@@ -28,19 +21,9 @@ namespace This.Events
 
         protected virtual void InternalPublish(params object[] arguments)
         {
-            var strategies = new List<Action<object[]>>();
+            List<Action<object[]>> strategies;
             lock (this.subscriptions)
-            {
-                foreach (var subscription in this.subscriptions.ToList())
-                {
-                    // A subscription without a strategy has lost its subscriber and is dropped.
-                    var strategy = subscription.GetExecutionStrategy();
-                    if (strategy == null)
-                        this.subscriptions.Remove(subscription);
-                    else
-                        strategies.Add(strategy);
-                }
-            }
+                strategies = this.subscriptions.Select(s => s.GetExecutionStrategy()).ToList();
             foreach (var strategy in strategies)
                 strategy(arguments);
         }
@@ -49,12 +32,6 @@ namespace This.Events
         {
             lock (this.subscriptions)
                 this.subscriptions.RemoveAll(s => s.SubscriptionToken.Equals(token));
-        }
-
-        public virtual bool Contains(SubscriptionToken token)
-        {
-            lock (this.subscriptions)
-                return this.subscriptions.Any(s => s.SubscriptionToken.Equals(token));
         }
     }
 }

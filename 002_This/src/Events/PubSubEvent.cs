@@ -13,13 +13,7 @@ namespace This.Events
         /// </summary>
         public SubscriptionToken Subscribe(Action<TPayload> action)
         {
-            return this.Subscribe(action, ThreadOption.PublisherThread, true);
-        }
-
-        public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption threadOption, bool keepSubscriberReferenceAlive)
-        {
-            var actionReference = new DelegateReference(action, keepSubscriberReferenceAlive);
-            return this.InternalSubscribe(new EventSubscription<TPayload>(actionReference, threadOption, this.SynchronizationContext));
+            return this.InternalSubscribe(new EventSubscription<TPayload>(new DelegateReference(action)));
         }
 
         public void Publish(TPayload payload)
