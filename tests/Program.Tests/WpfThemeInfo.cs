@@ -13,19 +13,17 @@ namespace Program.Tests
     /// </summary>
     internal static class WpfThemeInfo
     {
+        // One assembly for every request, also when tests running in parallel ask at once.
+        private static readonly Lazy<Assembly> Framework = new Lazy<Assembly>(Build);
+
         [ModuleInitializer]
         internal static void Register()
         {
-            AssemblyBuilder framework = null;
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
-            {
-                if (new AssemblyName(args.Name).Name != "PresentationFramework")
-                    return null;
-                return framework ??= Build();
-            };
+                new AssemblyName(args.Name).Name == "PresentationFramework" ? Framework.Value : null;
         }
 
-        private static AssemblyBuilder Build()
+        private static Assembly Build()
         {
             var assembly = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("PresentationFramework") { Version = new Version(10, 0, 0, 0) }, AssemblyBuilderAccess.Run);
             var module = assembly.DefineDynamicModule("PresentationFramework");
