@@ -57,6 +57,18 @@ namespace SharedFunctions
             return stdOut.ToString();
         }
 
+        private static async Task<bool> RunFfmpegSucceeded(string arguments, int timeout)
+        {
+            try
+            {
+                return await StartProcess(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "ffmpeg.exe"), arguments, null, timeout, new StringWriter(), new StringWriter()) == 0;
+            }
+            catch (TaskCanceledException)
+            {
+                return false;
+            }
+        }
+
         /// <summary>
         /// Turns ffmpeg "frame=" status lines from stderr into percent, speed and the current
         /// position in milliseconds.
@@ -168,10 +180,13 @@ namespace SharedFunctions
 
 
 
-            var result = await RunFfmpeg(args, 30000, false);
+            if (!await RunFfmpegSucceeded(args, 30000))
+            {
+                File.Delete(tempPath);
+                return;
+            }
 
-            // The short delay comes before overwriting the original with the temp output. If
-            // ffmpeg wrote no temp file, File.Copy throws.
+            // The short delay comes before overwriting the original with the temp output.
             await Task.Delay(200);
             File.Copy(tempPath, file, true);
         }
@@ -200,7 +215,11 @@ namespace SharedFunctions
             string args = @$"-i ""{file}"" -c:a aac -af ""aresample=async=1000"" -c:v copy -y ""{tempPath}""";
 
 
-            var result = await RunFfmpeg(args, 30000);
+            if (!await RunFfmpegSucceeded(args, 30000))
+            {
+                File.Delete(tempPath);
+                return;
+            }
 
             await Task.Delay(200);
 
@@ -225,7 +244,11 @@ namespace SharedFunctions
             // Video is re-encoded here, not copied.
             string args = $@" -i ""{videoPath}"" -filter:v ""crop={width}:{height}:{(originalWidth - width) / 2}:{(originalHeight-height) / 2}"" ""{tempPath}""";
 
-            await RunFfmpeg(args, 30000);
+            if (!await RunFfmpegSucceeded(args, 30000))
+            {
+                File.Delete(tempPath);
+                return;
+            }
 
             await Task.Delay(200);
 
@@ -280,9 +303,23 @@ namespace SharedFunctions
                 }).ReadAsync(x => process.ErrorDataReceived -= x, errorTextWriter, cancellationTokenSource.Token, progress));
             }
 
-            // When the timeout fires, the tasks are cancelled and TaskCanceledException propagates
-            // to RunFfmpeg; the process itself is not killed here.
-            await Task.WhenAll(tasks);
+            // When the timeout fires, the tasks are cancelled, the process is killed and
+            // TaskCanceledException propagates to RunFfmpeg.
+            try
+            {
+                await Task.WhenAll(tasks);
+            }
+            catch (TaskCanceledException)
+            {
+                try
+                {
+                    process.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                throw;
+            }
             return process.ExitCode;
         }
 

@@ -100,7 +100,21 @@ namespace Program.Tests
             Assert.Equal(TimeSpan.Zero, await VideoUtils.GetVideoDuration(missing));
             Assert.Equal(-1, await VideoUtils.GetVideoBitrate(missing));
             Assert.False(await VideoUtils.FileHasAudio(missing));
-            await Assert.ThrowsAsync<FileNotFoundException>(() => VideoUtils.AddSilentAudio(missing));
+            await VideoUtils.AddSilentAudio(missing);
+            Assert.False(File.Exists(missing));
+        }
+
+        [Fact]
+        public async Task FailedRewriteLeavesTheOriginal()
+        {
+            // mp4 can't hold ffv1, so ffmpeg fails after creating an empty temp file.
+            string clip = Path.Combine(dir.FullName, "clip.mkv");
+            await VideoUtils.RunFfmpeg($@"-f lavfi -i testsrc=size=160x120:duration=1 -f lavfi -i sine=duration=1 -c:v ffv1 -shortest -y ""{clip}""", 30000);
+            long length = new FileInfo(clip).Length;
+
+            await VideoUtils.ReprocessSound(clip);
+
+            Assert.Equal(length, new FileInfo(clip).Length);
         }
 
         [Fact]
@@ -121,11 +135,16 @@ namespace Program.Tests
         {
             var watch = Stopwatch.StartNew();
 
-            // -re reads in real time, so this run lasts 3 s; it is left to end on its own.
-            string output = await VideoUtils.RunFfmpeg("-re -f lavfi -i testsrc=duration=3 -f null -", 300);
+            // -re reads in real time, so this run would last 3 s, writing its progress as it goes.
+            string progress = Path.Combine(dir.FullName, "progress.txt");
+            string output = await VideoUtils.RunFfmpeg($@"-re -f lavfi -i testsrc=duration=3 -progress ""{progress}"" -stats_period 0.1 -f null -", 300);
 
             Assert.Equal("", output);
             Assert.True(watch.ElapsedMilliseconds < 2500);
+            await Task.Delay(300);
+            long length = new FileInfo(progress).Length;
+            await Task.Delay(500);
+            Assert.Equal(length, new FileInfo(progress).Length);
         }
 
         [Fact]
