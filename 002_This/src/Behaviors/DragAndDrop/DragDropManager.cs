@@ -447,6 +447,7 @@ namespace This.Behaviors.DragAndDrop
 		{
 			if (item == null) return false;
 			if (GetAllowAutoExpand(item)) return true;
+			if (!(item is Visual) && !(item is System.Windows.Media.Media3D.Visual3D)) return false;
 			return GetAncestorsAllowAutoExpand(VisualTreeHelper.GetParent(item));
 		}
 	}
