@@ -47,13 +47,23 @@ namespace This.Behaviors
             // Clear selected items and add new binding selected items
             if (SelectedItems != null)
             {
-                // Runs when the list was set before attach; no handlers are hooked here, so sync
-                // depends on SelectedItemsChanged having fired.
+                // Runs when the list was set before attach; handlers are hooked here because
+                // SelectedItemsChanged may have found no ListBox at that time.
                 AssociatedObject.SelectedItems.Clear();
                 foreach (object item in SelectedItems)
                 {
                     AssociatedObject.SelectedItems.Add(item);
                 }
+
+                var sourceCollection = SelectedItems as INotifyCollectionChanged;
+                if (sourceCollection != null)
+                {
+                    sourceCollection.CollectionChanged -= SourceCollectionChanged;
+                    sourceCollection.CollectionChanged += SourceCollectionChanged;
+                }
+
+                AssociatedObject.SelectionChanged -= ListBoxSelectionChanged;
+                AssociatedObject.SelectionChanged += ListBoxSelectionChanged;
             }
         }
 
@@ -125,20 +135,24 @@ namespace This.Behaviors
             {
                 _isUpdatingTarget = true;
 
+                var listBox = AssociatedObject ?? target;
+                if (listBox == null)
+                    return;
+
                 // Reset carries no OldItems, so the whole selection is cleared instead.
                 if (e.Action == NotifyCollectionChangedAction.Reset)
-                    AssociatedObject.SelectedItems.Clear();
+                    listBox.SelectedItems.Clear();
 
                 if (e.OldItems != null)
                 {
                     foreach (var item in e.OldItems)
-                        AssociatedObject.SelectedItems.Remove(item);
+                        listBox.SelectedItems.Remove(item);
                 }
 
                 if (e.NewItems != null)
                 {
                     foreach (var item in e.NewItems)
-                        AssociatedObject.SelectedItems.Add(item);
+                        listBox.SelectedItems.Add(item);
                 }
             }
             finally
