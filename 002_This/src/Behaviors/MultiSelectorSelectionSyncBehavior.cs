@@ -37,6 +37,11 @@ namespace This.Behaviors
                 {
                     AssociatedObject.SelectedItems.Add(item);
                 }
+
+                AssociatedObject.SelectionChanged += ListBoxSelectionChanged;
+                var sourceCollection = SelectedItems as INotifyCollectionChanged;
+                if (sourceCollection != null)
+                    sourceCollection.CollectionChanged += this.SourceCollectionChanged;
             }
         }
 
@@ -58,7 +63,7 @@ namespace This.Behaviors
         private static void SelectedItemsChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             var behavior = o as MultiSelectorSelectionSyncBehavior;
-            // A list set before attachment is ignored here, so no handlers are hooked for it.
+            // A list set before attachment is ignored here; OnAttached hooks its handlers.
             if (behavior == null || behavior.AssociatedObject == null)
                 return;
 
@@ -70,8 +75,7 @@ namespace This.Behaviors
                 behavior.AssociatedObject.SelectionChanged -= behavior.ListBoxSelectionChanged;
             }
 
-            // Hooked before the initial copy, but the clear below runs outside the guard and can
-            // write removals into the old list.
+            // Hooked before the initial copy; the clear and copy below run inside the guard.
             if (e.NewValue != null)
             {
                 behavior.AssociatedObject.SelectionChanged += behavior.ListBoxSelectionChanged;
@@ -84,8 +88,8 @@ namespace This.Behaviors
 
             if (newSourceCollection != null)
             {
-                behavior.AssociatedObject.SelectedItems.Clear();
                 behavior._isUpdatingTarget = true;
+                behavior.AssociatedObject.SelectedItems.Clear();
                 foreach (var item in (IEnumerable)newSourceCollection)
                     behavior.AssociatedObject.SelectedItems.Add(item);
                 behavior._isUpdatingTarget = false;
