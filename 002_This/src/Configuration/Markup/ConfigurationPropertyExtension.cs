@@ -21,7 +21,7 @@ namespace This.Configuration.Markup
 
         public ConfigurationPropertyExtension() { }
 
-        public ConfigurationPropertyExtension(T defaultValue) { }
+        public ConfigurationPropertyExtension(T defaultValue) { Default = defaultValue; }
 
         public virtual T Value
         {
