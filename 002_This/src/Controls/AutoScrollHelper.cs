@@ -143,13 +143,13 @@ namespace This.Controls
                 bool scrolled = false;
                 if (ms == 0)
                     ms = 1;
-                if (HorizontalScrollAmount > 0 && scrollViewer.HorizontalOffset < scrollViewer.ScrollableWidth || HorizontalScrollAmount < 0.0 && scrollViewer.HorizontalOffset >= 0.0)
+                if (HorizontalScrollAmount > 0 && scrollViewer.HorizontalOffset < scrollViewer.ScrollableWidth || HorizontalScrollAmount < 0.0 && scrollViewer.HorizontalOffset > 0.0)
                 {
                     scrollViewer.ScrollToHorizontalOffset(scrollViewer.HorizontalOffset + HorizontalScrollAmount * ms * SpeedFactor);
                     dX = HorizontalScrollAmount * ms * SpeedFactor;
                     scrolled = true;
                 }
-                if (VerticalScrollAmount > 0.0 && scrollViewer.VerticalOffset < scrollViewer.ScrollableHeight || VerticalScrollAmount < 0.0 && scrollViewer.VerticalOffset >= 0.0)
+                if (VerticalScrollAmount > 0.0 && scrollViewer.VerticalOffset < scrollViewer.ScrollableHeight || VerticalScrollAmount < 0.0 && scrollViewer.VerticalOffset > 0.0)
                 {
                     scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset + VerticalScrollAmount * ms * SpeedFactor);
                     dY = VerticalScrollAmount * ms * SpeedFactor;
