@@ -302,6 +302,7 @@ namespace This.Controls
             SelectionStart = 0;
             SelectionLength = 0;
             CaretBrush = Brushes.Transparent;
+            base.OnLostFocus(e);
         }
 
         protected override void OnGotFocus(RoutedEventArgs e)
@@ -314,6 +315,7 @@ namespace This.Controls
             }
 
             CaretBrush = Brushes.Black;
+            base.OnGotFocus(e);
         }
 
         /// <summary>
@@ -586,6 +588,9 @@ namespace This.Controls
                 Text = GetValueAsString(NumericValue.Value);
             }
 
+            // Text set here already reflects NumericValue, so it needs no re-parse.
+            isDirty = false;
+
             // The check applies only when EmptyValue is 0, which is also the default for
             // NumericValue.
             if (Text == "0" && EmptyValue == 0)
@@ -728,7 +733,7 @@ namespace This.Controls
             // clamped to the limits.
             if (NumericValue == null || float.IsNaN(NumericValue.Value))
             {
-                NumericValue = EnsureMinMaxLimits(increment);
+                NumericValue = IsPercentage ? EnsureMinMaxLimits(Increment) / 100f : EnsureMinMaxLimits(increment);
             }
             else
             {
@@ -736,7 +741,7 @@ namespace This.Controls
                 if (IsPercentage)
                 {
                     // Types precision is high so the value can be incremented with Increment value
-                    NumericValue = EnsureMinMaxLimits(incrValue);
+                    NumericValue = EnsureMinMaxLimits(incrValue * 100f) / 100f;
                 }
                 else
                 {
@@ -778,7 +783,7 @@ namespace This.Controls
             {
                 // With no current value, the step starts from zero, so the result is -Increment,
                 // clamped to the limits.
-                NumericValue = EnsureMinMaxLimits(-increment);
+                NumericValue = IsPercentage ? EnsureMinMaxLimits(-Increment) / 100f : EnsureMinMaxLimits(-increment);
             }
             else
             {
@@ -787,7 +792,7 @@ namespace This.Controls
                 if (IsPercentage)
                 {
                     // Types precision is high so the value can be incremented with Increment value
-                    NumericValue = EnsureMinMaxLimits(decrValue);
+                    NumericValue = EnsureMinMaxLimits(decrValue * 100f) / 100f;
                 }
                 else
                 {
