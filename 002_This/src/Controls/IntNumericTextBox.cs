@@ -167,7 +167,7 @@ namespace This.Controls
 
         /// <summary>
         /// The value is committed when focus leaves, and the caret is hidden. The base handler is
-        /// not called.
+        /// called afterwards.
         /// </summary>
         protected override void OnLostFocus(RoutedEventArgs e)
         {
@@ -176,6 +176,7 @@ namespace This.Controls
             SelectionStart = 0;
             SelectionLength = 0;
             CaretBrush = Brushes.Transparent;
+            base.OnLostFocus(e);
         }
 
         protected override void OnGotFocus(RoutedEventArgs e)
@@ -187,6 +188,7 @@ namespace This.Controls
                 SelectAll();
             }
             CaretBrush = Brushes.Black;
+            base.OnGotFocus(e);
         }
 
         /// <summary>
