@@ -267,6 +267,7 @@ namespace This.Controls
         /// </summary>
         void OnDragLeave(object sender, DragEventArgs e)
         {
+            if (dragContext == null) return;
             Point position = MouseUtilities.GetMousePosition(this);
             double scrollbarHeight = scrollViewerPart.ComputedHorizontalScrollBarVisibility == Visibility.Visible ? SystemParameters.HorizontalScrollBarHeight : 0;
             double scrollbarWidth = scrollViewerPart.ComputedVerticalScrollBarVisibility == Visibility.Visible ? SystemParameters.VerticalScrollBarWidth : 0;
@@ -288,6 +289,7 @@ namespace This.Controls
         /// </summary>
         void OnDragOverPanel(object sender, DragEventArgs e)
         {
+            if (dragContext == null) return;
             Point position = e.GetPosition(dropTargetPart);
             if (!dragContext.IsDragging)
             {
@@ -309,6 +311,7 @@ namespace This.Controls
         /// </summary>
         void OnDropOnPanel(object sender, DragEventArgs e)
         {
+            if (dragContext == null) return;
             if (ItemType == null)
             {
                 throw new InvalidOperationException("ItemType needs to be set.");
@@ -328,6 +331,7 @@ namespace This.Controls
         /// </summary>
         internal void OnDropOnCell(object sender, DragEventArgs e, MatrixCellDropLocation location)
         {
+            if (dragContext == null) return;
             e.Handled = true;
             object item = e.Data.GetData(ItemType);
             Point position = e.GetPosition(dropTargetPart);
@@ -349,6 +353,7 @@ namespace This.Controls
 
         internal void OnDragEnterOnCell(object sender, DragEventArgs e, MatrixCellDropLocation location)
         {
+            if (dragContext == null) return;
             object item = e.Data.GetData(ItemType);
             Point position = e.GetPosition(dropTargetPart);
             MatrixCell targetCell = sender as MatrixCell;
@@ -366,6 +371,7 @@ namespace This.Controls
 
         internal void OnDragLeaveOnCell(object sender, DragEventArgs e, MatrixCellDropLocation location)
         {
+            if (dragContext == null) return;
             Point position = e.GetPosition(dropTargetPart);
             object item = e.Data.GetData(ItemType);
             MatrixCell targetCell = sender as MatrixCell;
