@@ -12,6 +12,9 @@ namespace This.Controls {
       IsHitTestVisible = false;
 
       this.child = child;
+      child.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+      // Rendering happens in Arrange; an element never arranged paints nothing into the brush.
+      child.Arrange(new Rect(child.DesiredSize));
       brush = new VisualBrush(child);
     }//ctor
 
