@@ -12,12 +12,12 @@ namespace This.Controls
     public class SpacedUniformGrid : Panel
     {
         /// <summary>
-        /// Unlike the count properties, the margins carry no measure or arrange flag; their change
-        /// only reaches the virtual hook below.
+        /// Like the count properties, the margins affect measure; their change also reaches the
+        /// virtual hook below.
         /// </summary>
         public static readonly DependencyProperty RowMarginProperty = DependencyProperty.Register(
             "RowMargin", typeof(double), typeof(SpacedUniformGrid),
-            new UIPropertyMetadata((double)0, OnRowMarginChanged));
+            new FrameworkPropertyMetadata((double)0, FrameworkPropertyMetadataOptions.AffectsMeasure, OnRowMarginChanged));
 
         /// <summary>
         /// When true, a ContentPresenter counts as collapsed if its first visual child is
@@ -29,7 +29,7 @@ namespace This.Controls
 
         public static readonly DependencyProperty ColumnMarginProperty = DependencyProperty.Register(
             "ColumnMargin", typeof(double), typeof(SpacedUniformGrid),
-            new UIPropertyMetadata((double)0, OnColumnMarginChanged));
+            new FrameworkPropertyMetadata((double)0, FrameworkPropertyMetadataOptions.AffectsMeasure, OnColumnMarginChanged));
 
         public static readonly DependencyProperty FirstColumnProperty = DependencyProperty.Register(
             "FirstColumn", typeof(int), typeof(SpacedUniformGrid),
@@ -174,9 +174,9 @@ namespace This.Controls
             // Wrapping starts once the next cell would begin within one unit of the right edge or
             // beyond it.
             var maxWidth = arrangeSize.Width - 1;
-            // FirstColumn offsets the first row only, by whole cell widths. After a wrap, X goes
-            // back to 0.
-            rcChild.X += rcChild.Width * this.FirstColumn;
+            // FirstColumn offsets the first row only, by whole cell widths plus margins. After a
+            // wrap, X goes back to 0.
+            rcChild.X += (rcChild.Width + this.ColumnMargin) * this.FirstColumn;
 
             foreach (UIElement child in this.InternalChildren)
             {
