@@ -505,9 +505,9 @@ namespace This.Controls
 
                     if (DoubleUtil.GreaterThan(childSize.U, boundsSize.U))
                     {
-                        // The range [i, i+1) holds only the oversized child. The increment moves
-                        // firstInLine past it.
-                        arrangeLine(accumulatedV, childSize.V, i, ++i, useItemU, itemU);
+                        // The range [i, i+1) holds only the oversized child. The next line starts
+                        // after it.
+                        arrangeLine(accumulatedV, childSize.V, i, i + 1, useItemU, itemU);
                         accumulatedV += childSize.V + innerMargin;
                         lineSize = new UVSize(Orientation);
                         itemsAdded = false;
@@ -517,7 +517,7 @@ namespace This.Controls
                         itemsAdded = true;
                     }
 
-                    firstInLine = i;
+                    firstInLine = itemsAdded ? i : i + 1;
                 }
                 else
                 {
