@@ -180,6 +180,7 @@ namespace This.Controls
             SelectionStart = 0;
             SelectionLength = 0;
             CaretBrush = Brushes.Transparent;
+            base.OnLostFocus(e);
         }
 
         protected override void OnGotFocus(RoutedEventArgs e)
@@ -191,6 +192,7 @@ namespace This.Controls
                 SelectAll();
             }
             CaretBrush = Brushes.Black;
+            base.OnGotFocus(e);
         }
 
         /// <summary>
