@@ -26,7 +26,11 @@ namespace This.Converter
             // The single-value form compares the input with Value, so passing a bool here only
             // works when Value is that bool.
             bool isVisible = GetIsVisible(value);
+            return ToVisibility(isVisible, parameter);
+        }
 
+        private object ToVisibility(bool isVisible, object parameter)
+        {
             var mode = parameter is VisibilityConversionMode ? (VisibilityConversionMode)parameter : Mode;
 
             switch (mode)
@@ -45,12 +49,12 @@ namespace This.Converter
         }
 
         /// <summary>
-        /// Returns Invert when the value matches Value and the opposite otherwise; two nulls count
+        /// Returns !Invert when the value matches Value and the opposite otherwise; two nulls count
         /// as a match.
         /// </summary>
         private bool GetIsVisible(object value)
         {
-            bool result = Invert == true;
+            bool result = Invert == false;
             if (value == null && Value == null)
                 return result;
             if (value != null && value.Equals(Value))
@@ -81,9 +85,8 @@ namespace This.Converter
             {
                 result &= GetIsVisible(val);              
             }
-            // The combined bool is passed to Convert, which compares it with Value again; with
-            // Value left null, a bool never matches, so the result is !Invert.
-            return Convert(result, targetType, parameter, culture);
+            // The combined bool is mapped to a Visibility directly, without comparing it with Value again.
+            return ToVisibility(result, parameter);
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
