@@ -68,9 +68,8 @@ namespace This.Data
             // Added to the list before AddItems, since GetStartIndex throws for a source it cannot
             // find.
             itemsSources.Add(itemsSource);
-            // The source is cast to IList, so an IEnumerable<T> that is not an IList fails here
-            // after it has already been put in itemsSources.
-            AddItems(itemsSource, (IList)itemsSource, IsCountOne(itemsSource), 0);
+            // The source is copied to a list, so any IEnumerable<T> can be added.
+            AddItems(itemsSource, itemsSource.ToList(), IsCountOne(itemsSource), 0);
             // Only sources that raise change events are followed; the copy of any other source
             // does not change afterwards.
             if (itemsSource is INotifyCollectionChanged notifySource)
@@ -128,8 +127,8 @@ namespace This.Data
             int offset = GetStartIndex(sender);
             int index = offset + originStartIndex;
 
-            // A single item is reported as a single-item Add event; otherwise one range event
-            // covers every item.
+            // A single item is reported as a single-item Add event; otherwise each item gets its
+            // own single-item Add event.
             if (countIsOne)
             {
                 T newItem = (T)newItems[0];
@@ -140,8 +139,11 @@ namespace This.Data
             {
                 // OfType drops entries that are not T, so nulls and other types never reach items.
                 List<T> newItem = newItems.OfType<T>().ToList();
-                items.InsertRange(index, newItem);
-                RaiseCollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, newItem, index));
+                for (int i = 0; i < newItem.Count; i++)
+                {
+                    items.Insert(index + i, newItem[i]);
+                    RaiseCollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, newItem[i], index + i));
+                }
             }
 
             // Count is raised once per call, after the collection event.
@@ -197,11 +199,19 @@ namespace This.Data
                     RemoveItems(sender, e.OldStartingIndex, e.OldItems.Count);
                     break;
                 case NotifyCollectionChangedAction.Replace:
-                    // Replace, Reset and Move are refused, so a source that sends them, such as a
-                    // cleared ObservableCollection, throws back into the source's own change code.
+                    // Replace and Move are refused, so a source that sends them throws back into
+                    // the source's own change code.
                     throw new NotSupportedException();
                 case NotifyCollectionChangedAction.Reset:
-                    throw new NotSupportedException();
+                    {
+                        int start = GetStartIndex(sender);
+                        int oldCount = items.Count - itemsSources.Where(s => s != sender).Sum(s => s.Count());
+                        items.RemoveRange(start, oldCount);
+                        items.InsertRange(start, (IEnumerable<T>)sender);
+                        RaiseCollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+                        RaisePropertyChanged(() => Count);
+                    }
+                    break;
                 case NotifyCollectionChangedAction.Move:
                     throw new NotSupportedException();
                 default:
