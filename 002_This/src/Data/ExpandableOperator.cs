@@ -480,9 +480,10 @@ namespace This.Data
         internal override void Reset()
         {
             base.Reset();
-            // Only expandedItems is cleared here; expandedObjects and TreeNodes keep their
+            // expandedItems and expandedObjects are cleared here; TreeNodes keeps its
             // contents.
             expandedItems.Clear();
+            expandedObjects.Clear();
         }
     }
 }
