@@ -2,6 +2,7 @@ using This.Internal;
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace This.Data
@@ -50,18 +51,18 @@ namespace This.Data
 
 
         /// <summary>
-        /// These fields live on the descriptor and not on each extension, so an instance that is
-        /// shared between extensions also shares one rejected value.
+        /// Rejected values are kept per extension, so an instance that is shared between
+        /// extensions does not share a rejected value.
         /// </summary>
-        bool hasInvalidedValue = false;
-        object invalidedValue = null;
+        readonly ConditionalWeakTable<object, StrongBox<object>> invalidedValues = new ConditionalWeakTable<object, StrongBox<object>>();
 
         /// <inheritdoc />
         public override object GetValue(object component)
         {
             // After a rejected set, reads return the rejected input in place of the origin value,
             // so the UI keeps showing what the user typed.
-            object temp = hasInvalidedValue ? invalidedValue : Origin.GetValue(GetOrigin(component));
+            StrongBox<object> invalided;
+            object temp = invalidedValues.TryGetValue(component, out invalided) ? invalided.Value : Origin.GetValue(GetOrigin(component));
 
             if (PropertyValueBehavior != null && PropertyValueBehavior.ValueConverter != null)
                 temp = PropertyValueBehavior.ValueConverter.Convert(temp);
@@ -74,8 +75,7 @@ namespace This.Data
             // Resetting clears the rejected value and its error, so reads come from the origin
             // again.
             Origin.ResetValue(GetOrigin(component));
-            hasInvalidedValue = false;
-            invalidedValue = null;
+            invalidedValues.Remove(component);
             ObjectExtension<T> extension = GetExtension(component);
             extension.SetValidationError(this, Name, null, false);
         }
@@ -91,8 +91,7 @@ namespace This.Data
             // Any earlier rejected value is dropped before the new value is validated.
             ObjectExtension<T> extension = GetExtension(component);
             T origin = extension.Origin;
-            invalidedValue = null;
-            hasInvalidedValue = false;
+            invalidedValues.Remove(component);
             if (PropertyValueBehavior != null && PropertyValueBehavior.HasValidatorsWithReject)
             {
                 // Reject validators run before the origin is written; a failing result stops the
@@ -105,8 +104,7 @@ namespace This.Data
                 extension.SetValidationError(this, Name, result, true);
                 if (result != null && !result.IsValid)
                 {
-                    invalidedValue = value;
-                    hasInvalidedValue = true;
+                    invalidedValues.Add(component, new StrongBox<object>(value));
                     return;
                 }
             }
