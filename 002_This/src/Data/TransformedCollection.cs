@@ -398,10 +398,13 @@ namespace This.Data
 
             ResetItems(ItemsSource != null ? TranformCollection(ItemsSource) : null);
 
-            // Hooks the current source on every call. Calling RefreshSource directly without first
-            // unhooking through ItemsSource adds a second handler.
+            // Hooks the current source on every call, removing any earlier handler first so only
+            // one stays attached.
             if (ItemsSource is INotifyCollectionChanged)
+            {
+                ((INotifyCollectionChanged)ItemsSource).CollectionChanged -= OnSourceCollectionChanged;
                 ((INotifyCollectionChanged)ItemsSource).CollectionChanged += OnSourceCollectionChanged;
+            }
         }
 
         private void AddItem(R newItem, int startIndex)
