@@ -136,7 +136,7 @@ namespace This
                         object o = enumerator.Current;
                         // A null item is never given to the selector. It is returned as is.
                         if (o != null && typeof(TType).IsAssignableFrom(o.GetType()))
-                            current = selector((TType)Convert.ChangeType(o, typeof(TType)));
+                            current = selector((TType)o);
                         else
                             current = o;
                         return true;
@@ -151,11 +151,9 @@ namespace This
                         if (o != null && type.IsAssignableFrom(o.GetType()))
                         {
 
-                            // The item is converted once for the predicate and again for the
-                            // selector, so both callbacks see separately converted values.
-                            if (!predicate((TType)Convert.ChangeType(o, typeof(TType))))
+                            if (!predicate((TType)o))
                                 continue;
-                            current = selector((TType)Convert.ChangeType(o, typeof(TType)));
+                            current = selector((TType)o);
 
                         }
                         else
@@ -219,7 +217,7 @@ namespace This
                     if (o != null && type.IsAssignableFrom(o.GetType()))
                     {
 
-                        if (!predicate((TType)Convert.ChangeType(o, typeof(TType))))
+                        if (!predicate((TType)o))
                             continue;
 
                     }
