@@ -88,7 +88,7 @@ namespace This.Regions {
             // DetachView needs both.
             this.StrategyItems.ForEach(strategyItem => strategyItem.DetachView(this.View, this.UseCasePart.ViewModel));
 
-            if(this.Region.Target is System.Windows.Controls.ContentControl control)
+            if(this.Region.Target is System.Windows.Controls.ContentControl control && control.Content == this.View)
                 control.Content = null;
 
             this.View = null;
