@@ -146,6 +146,12 @@ namespace SharpPlayer
         {
             if (startButton.Content.ToString() == "start")
             {
+                dshowAID = -1;
+                dshowVID = -1;
+                desktopID = -1;
+                wasapiID = -1;
+                try
+                {
                 // The engine receives fixed arrays of 8 handles. At most four sources and three
                 // outputs are built below, and only the first sources.Count and curCon entries are
                 // counted by OpenSource.
@@ -310,8 +316,7 @@ namespace SharpPlayer
                     sHandles[i] = sources[i];
                 }
                 int curCon = 0;
-                // dshowVID is set only when a camera was added during this click or left over from
-                // a run not yet reset by state 0.
+                // dshowVID is set only when a camera was added during this click.
                 if (dshowVID != -1)
                 {
                     OutOptionHandle cameraOut = new OutOptionHandle();
@@ -375,6 +380,8 @@ namespace SharpPlayer
                     desktopOut.preset = "medium";
                     desktopOut.timescale = Single.Parse(playbackRateTextBox.Text);
                     desktopOut.codecName = "h264_qsv";
+                    desktopOut.width = 0;
+                    desktopOut.height = 0;
                     if (outWidthBox.Text != "")
                         desktopOut.width = Int32.Parse(outWidthBox.Text);
                     if (OutHeightBox.Text != "")
@@ -383,8 +390,6 @@ namespace SharpPlayer
                     
                     desktopOut.type = 0;
                     desktopOut.sourcesID[0] = desktopID;
-                    desktopOut.width = 0;
-                    desktopOut.height = 0;
                     desktopOut.outType = 1;
                     desktopOut.fileName = fileNameTextBox.Text;
                     if (outFramerateNum.Text != null && outFramerateDen.Text != null && outFramerateNum.Text != "" && outFramerateDen.Text != "")
@@ -413,6 +418,11 @@ namespace SharpPlayer
 
                 SharpIntrface.Start(video.manager);
                 startButton.Content = "stop";
+                }
+                catch (FormatException ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
             }
             else if (startButton.Content.ToString() == "stop")
             {
@@ -519,8 +529,9 @@ namespace SharpPlayer
 
             curAudioDev = JsonConvert.DeserializeObject<DshowAudioDeviceInfo>(opt.jsonAnsver);
 
-            // Sample rates, channels and bit depths are merged into the existing combo items
-            // without clearing them, so values from a previously selected device remain listed.
+            // Sample rates, channels and bit depths are rebuilt for the selected device, so only
+            // its own values are listed.
+            sampleRateCombo.Items.Clear();
             foreach (var item in curAudioDev.SampleRates)
             {
                 if (!sampleRateCombo.Items.Contains(item))
@@ -528,6 +539,7 @@ namespace SharpPlayer
             }
             sampleRateCombo.SelectedIndex = 0;
 
+            channelCombo.Items.Clear();
             foreach (var item in curAudioDev.Channels)
             {
                 if (!channelCombo.Items.Contains(item))
@@ -535,6 +547,7 @@ namespace SharpPlayer
             }
             channelCombo.SelectedIndex = 0;
 
+            bitsPerFrameCombo.Items.Clear();
             foreach (var item in curAudioDev.BitsPerFrame)
             {
                 if (!bitsPerFrameCombo.Items.Contains(item))
