@@ -32,6 +32,9 @@ namespace SharpPlayer
         /// </summary>
         bool started; // returns true if the camera is on the air
 
+        bool stoppedOnHide; // capture was stopped because the control was hidden
+        bool detached; // handlers and callbacks were removed by Unload
+
         int framesRecorded; // number of frames
         readonly Stopwatch sw; // stopwatch for synchronization of hardware and logical recording
         /// <summary>
@@ -67,6 +70,11 @@ namespace SharpPlayer
 
             // Stop the camera when hidden
             IsVisibleChanged += IsVisibleChangedHandler;
+
+            // Restore handlers and callbacks when loaded again or given a data context again; a new
+            // data context restarts capture through the CaptureDevicesInfo binding.
+            Loaded += (s, e) => Reattach(true);
+            DataContextChanged += (s, e) => { if (e.NewValue != null) Reattach(false); };
           
             // Initialize delegates
             sharpInterface = new SharpIntrface();        
@@ -332,6 +340,7 @@ namespace SharpPlayer
                     CameraDisplay.Visibility = Visibility.Hidden;
                     return;
                 }
+                WebcamError.Visibility = Visibility.Collapsed;
                 CameraDisplay.Visibility = Visibility.Visible;
                 SharpIntrface.Start(sharpInterface.manager);
                 // With a frame command set, started is left false so the first frame in OnFrame
@@ -448,8 +457,38 @@ namespace SharpPlayer
         {
             if (e.NewValue is bool isVisble && !isVisble) // if not visible
             {
+                sw.Stop();
                 Stop();
+                stoppedOnHide = true;
             }
+            else if (stoppedOnHide)
+            {
+                stoppedOnHide = false;
+                InitWebcam().ContinueWith(
+                    ex => Logger?.Log(LogLevel.Error, ex.Exception, ex.Exception.Message),
+                    TaskContinuationOptions.OnlyOnFaulted);
+            }
+        }
+
+        private void Reattach(bool restart)
+        {
+            if (!detached)
+                return;
+            detached = false;
+            stoppedOnHide = false;
+
+            SizeChanged += OnSizeChanged;
+            SharpIntrface.SetFrameUpdateDelegate(sharpInterface.manager, frameUpdateDelegate);
+            SharpIntrface.SetMessageDelegate(messageDelegate);
+            SharpIntrface.SetStateChangeDelegate(sharpInterface.manager, stateChangeDelegate);
+            Unloaded += Unload;
+            DataContextChanged += OnDataContextChanged;
+            IsVisibleChanged += IsVisibleChangedHandler;
+
+            if (restart)
+                InitWebcam().ContinueWith(
+                    ex => Logger?.Log(LogLevel.Error, ex.Exception, ex.Exception.Message),
+                    TaskContinuationOptions.OnlyOnFaulted);
         }
         private void Unload(object sender, RoutedEventArgs args)
         {
@@ -475,6 +514,7 @@ namespace SharpPlayer
                 started = false;
 
                 IsVisibleChanged -= IsVisibleChangedHandler;
+                detached = true;
             }
             catch(Exception)
             {
