@@ -186,7 +186,7 @@ namespace DrameDor
 			var installerUri = Package.Current.GetAppInstallerInfo()?.Uri?.AbsoluteUri;
 
 			if (installerUri == null) logger.Warning("App installer info returned null");
-			installerUri = "https://downloads.example/staging/DrameDorInstaller.appinstaller";
+			installerUri ??= "https://downloads.example/staging/DrameDorInstaller.appinstaller";
 			logger.Debug($"Attempting to contact update server at " + installerUri);
 			using var client = new HttpClient();
 
@@ -198,9 +198,9 @@ namespace DrameDor
 			var bundleUri = doc.Descendants(ns + "MainBundle").First().Attribute($"Uri").Value;
 			var newVersion = new Version(doc.Descendants(ns + "MainBundle").First().Attribute($"Version").Value);
 
-			if (newVersion.CompareTo(Version) != 0)
+			if (newVersion.CompareTo(Version) > 0)
 			{
-				logger.Information($"Server version is different, starting installer: \n{installerUri}");
+				logger.Information($"Server version is newer, starting installer: \n{installerUri}");
 				logger.Information("Attempting to patch");
 				DownloadAndStartAppInstaller(installerUri);
 			}
