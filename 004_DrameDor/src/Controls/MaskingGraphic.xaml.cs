@@ -36,7 +36,7 @@ namespace DrameDor.Controls {
         /// Colour of INNER border
         /// </summary>
         public static readonly DependencyProperty InnerBorderColourProperty =
-           DependencyProperty.Register("BorderColour", typeof(Color), typeof(MaskingGraphic),
+           DependencyProperty.Register("InnerBorderColour", typeof(Color), typeof(MaskingGraphic),
            new PropertyMetadata(Colors.Transparent, new PropertyChangedCallback(OnInnerBorderColourChanged)));
 
         /// <summary>
