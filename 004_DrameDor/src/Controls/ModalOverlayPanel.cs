@@ -10,8 +10,8 @@ namespace DrameDor.Controls
     public class ModalOverlayPanel : System.Windows.Controls.ContentControl
     {
         /// <summary>
-        /// Held so the ActualWidth change handler added in the constructor stays tied to this
-        /// instance; the handler is never removed.
+        /// Held so the ActualWidth change handler added on Loaded stays tied to this
+        /// instance; the handler is removed on Unloaded.
         /// </summary>
         private readonly System.ComponentModel.DependencyPropertyDescriptor actualWidthPropertyDescriptor;
 
@@ -174,11 +174,22 @@ namespace DrameDor.Controls
         public ModalOverlayPanel()
         {
             // Descriptors are used instead of SizeChanged so the inner size follows every
-            // ActualWidth or ActualHeight change, including the first layout pass.
+            // ActualWidth or ActualHeight change while loaded; it is also recomputed on Loaded.
             actualWidthPropertyDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(ActualWidthProperty, typeof(ModalOverlayPanel));
-            actualWidthPropertyDescriptor.AddValueChanged(this, OuterSizeChanged);
             actualheightPropertyDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(ActualHeightProperty, typeof(ModalOverlayPanel));
-            actualheightPropertyDescriptor.AddValueChanged(this, OuterSizeChanged);
+            Loaded += (s, e) =>
+            {
+                actualWidthPropertyDescriptor.RemoveValueChanged(this, OuterSizeChanged);
+                actualheightPropertyDescriptor.RemoveValueChanged(this, OuterSizeChanged);
+                actualWidthPropertyDescriptor.AddValueChanged(this, OuterSizeChanged);
+                actualheightPropertyDescriptor.AddValueChanged(this, OuterSizeChanged);
+                UpdateInnerSize();
+            };
+            Unloaded += (s, e) =>
+            {
+                actualWidthPropertyDescriptor.RemoveValueChanged(this, OuterSizeChanged);
+                actualheightPropertyDescriptor.RemoveValueChanged(this, OuterSizeChanged);
+            };
         }
 
         ///
