@@ -14,12 +14,12 @@ namespace DrameDor.Models
         public HardwareService.DeviceType Type => HardwareService.DeviceType.Audio;
         public bool IsErrorDevice { get; set; }
 
-        public AudioDeviceInfo(string name, string id)
+        public AudioDeviceInfo(string name, string id, bool isErrorDevice = false)
         {
             DisplayName = name;
             Id = id;
-            // The handle is built before an object initialiser can set IsErrorDevice, so the early
-            // return in GetInfo never happens while constructing.
+            // Set before the handle is built, so GetInfo leaves the error device's handle unset.
+            IsErrorDevice = isErrorDevice;
             Info = GetInfo();
         }
 
@@ -41,10 +41,7 @@ namespace DrameDor.Models
         {
             // The error device has a null Id, so under Equals it matches any other device whose Id
             // is null.
-            return new AudioDeviceInfo("No audio device detected", null)
-            {
-                IsErrorDevice = true
-            };
+            return new AudioDeviceInfo("No audio device detected", null, true);
         }
 
         private SourceOptionsHandle GetInfo()
