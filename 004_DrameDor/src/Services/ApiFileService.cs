@@ -314,11 +314,20 @@ namespace DrameDor.Services
                     await network.DoRequest<Stream>(request, NetworkBufferService.Priority.High);
                     using (Stream httpStream = await request.Awaitable)
                     {
-                        using (FileStream fileStream = File.Create(chunk.LocalFilePath))
+                        try
                         {
-                            using var streamReader = new StreamReader(httpStream);
-                            httpStream.CopyTo(fileStream);
-                            fileStream.Flush();
+                            using (FileStream fileStream = File.Create(chunk.LocalFilePath))
+                            {
+                                using var streamReader = new StreamReader(httpStream);
+                                httpStream.CopyTo(fileStream);
+                                fileStream.Flush();
+                            }
+                        }
+                        catch
+                        {
+                            // A partly written file would otherwise be taken as complete later.
+                            File.Delete(chunk.LocalFilePath);
+                            throw;
                         }
                     }
 
@@ -436,7 +445,7 @@ namespace DrameDor.Services
                 } catch(Exception e) {
                     // Any other failure is logged at Debug level and ends with the final false.
                     // The caller never sees an exception from the download stage.
-                    logger.Debug("Error while downloading poster: " + e.Message, e);
+                    logger.Debug(e, "Error while downloading poster: " + e.Message);
                 }
             }
             return false;
@@ -767,9 +776,18 @@ namespace DrameDor.Services
 
             using (Stream stream = await httpClient.GetStreamAsync(uri))
             {
-                using (FileStream fileStream = new FileStream(destPath, FileMode.CreateNew))
+                try
                 {
-                    await stream.CopyToAsync(fileStream);
+                    using (FileStream fileStream = new FileStream(destPath, FileMode.CreateNew))
+                    {
+                        await stream.CopyToAsync(fileStream);
+                    }
+                }
+                catch
+                {
+                    // A partly written logo would otherwise be taken as downloaded later.
+                    File.Delete(destPath);
+                    throw;
                 }
             }
         }
