@@ -100,6 +100,7 @@ namespace DrameDor.Services
             if (success)
             {
                 CurrentUserId = id;
+                IsLoggedIn = true;
                 sync.SetCurrentUserId(id);
                 events.GetEvent<LoggedInEvent>().Publish(CurrentUserId.ToString());
                 return true;
@@ -120,6 +121,7 @@ namespace DrameDor.Services
                 // Clearing the id to Guid.Empty only after a successful browser logout keeps sync
                 // tied to the user if logout fails.
                 this.sync.SetCurrentUserId(Guid.Empty);
+                IsLoggedIn = false;
             }
 
             return success;
