@@ -109,12 +109,13 @@ namespace Program.Tests
         /// <summary>The app's NotificationService needs a WPF dispatcher; the network checks' notices are not shown here.</summary>
         private class Notifications : INotificationService
         {
+            public int Removed;
             public event PropertyChangedEventHandler PropertyChanged;
             public ObservableCollection<Notification> GetCurrentNotifications() => new();
             public Notification Notify(Notification notification) => notification;
             public Notification Notify(string shortText, NotificationType type, string detailText = "", Exception exception = null, bool progressSpinner = false) => null;
             public void RenewNotification(Notification notification) { }
-            public void RemoveNotification(Notification notification) { }
+            public void RemoveNotification(Notification notification) => Removed++;
         }
 
         /// <summary>ContentCachingService starts a WPF DispatcherTimer; Redact's calls to the cache after the server's redaction are answered here.</summary>
@@ -179,6 +180,16 @@ namespace Program.Tests
             await content.Redact(new List<VideoSectionUIModel> { new(Guid.NewGuid(), 200, 700, session.SessionId, "Face", false, true) });
             // Read at once: the playback reloaded after Redact must find the video redacted.
             lock (data) Assert.NotEqual(File.ReadAllBytes(chunk.LocalFilePath), File.ReadAllBytes(Path.Combine(server.Backend.FilesFolder, data.Videos[chunk.Chunk.ChunkId])));
+        }
+
+        [Fact(Timeout = TimeoutMs)]
+        public async Task FailedRedactTakesDownItsProgressNotice()
+        {
+            var (signedOut, _, _) = server.Join(null);
+            var notices = new Notifications();
+            var content = new ContentService(signedOut, null, DispatchProxy.Create<IContentCachingService, Cache>(), new EventAggregator(), notices, null, new TestDispatcherWrapper(), logger);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => content.Redact(new List<VideoSectionUIModel> { new(Guid.NewGuid(), 200, 700, Guid.NewGuid(), "Face", false, true) }));
+            Assert.Equal(1, notices.Removed);
         }
 
         [Fact(Timeout = TimeoutMs)]

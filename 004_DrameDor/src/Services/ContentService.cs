@@ -691,6 +691,8 @@ namespace DrameDor.Services
                 // The server redaction finishes before local state is touched. Each affected
                 // session is then marked updated and its chunks are downloaded again, so the local
                 // copies match the redacted video.
+                try
+                {
                 await api.Redact(redactions);
                 var modifiedSessionIds = new List<Guid>();
                 foreach (Guid sessionId in redactions.Select(r => r.SessionId).Distinct())
@@ -711,11 +713,15 @@ namespace DrameDor.Services
                     Project project = cache.GetProject(modifiedProjectId);
                     events.GetEvent<ProjectUpdatedEvent>().Publish(new ProjectUpdatedEventArgs(this, UpdateType.Changed, project, project));
                 }
-                // This cancel stops the renewal loop. The source is then replaced for the same
-                // reason as in the fault path.
-                redactionNotifyCancelsource.Cancel();
-                redactionNotifyCancelsource = new CancellationTokenSource();
-                notification.RemoveNotification(progressNotification);
+                }
+                finally
+                {
+                    // This cancel stops the renewal loop. The source is then replaced for the same
+                    // reason as in the fault path.
+                    redactionNotifyCancelsource.Cancel();
+                    redactionNotifyCancelsource = new CancellationTokenSource();
+                    notification.RemoveNotification(progressNotification);
+                }
                 notification.Notify("Redact succeeded", NotificationType.Success);
             });
         }
