@@ -57,7 +57,7 @@ namespace DrameDor.Services
         {
             if (notification.Error != null)
             {
-                logger.Error(notification.ShortText + "; " + notification.DetailText + "; " + notification.Error.Message, notification.Error);
+                logger.Error(notification.Error, notification.ShortText + "; " + notification.DetailText + "; " + notification.Error.Message);
             }
             else
             {
