@@ -16,18 +16,16 @@ namespace DrameDor.Utils
         /// </summary>
         public static void InsertSort<T>(this IList<T> collection, T item, Func<T, T, bool> sortFunc)
         {
-            var result = collection.FirstOrDefault(i => sortFunc.Invoke(item, i));
-            // A null match also occurs when a value-type default or a null element matches, so
-            // those cases append too.
-            if (result == null)
+            var index = collection.TakeWhile(i => !sortFunc.Invoke(item, i)).Count();
+            // No matching element leaves the index at the end, so the item is appended.
+            if (index == collection.Count)
             {
                 collection.Insert(collection.Count, item);
             }
             else
             {
-                // IndexOf finds the first equal element, which may precede the matched one when
-                // duplicates exist.
-                collection.Insert(collection.IndexOf(result), item);
+                // The index is that of the first matching element.
+                collection.Insert(index, item);
             }
         }
 
