@@ -140,7 +140,11 @@ namespace DrameDor.Views
                     "Audio/Video synchronisation for captured audio is unlikely to match perfectly. In addition if you are not using headphones there may be an echo through your microphone",
                     new DialogResult[] { DialogResult.Ok, DialogResult.Cancel });
 
-                    if (result == DialogResult.Cancel) return;
+                    if (result == DialogResult.Cancel)
+                    {
+                        RaisePropertyChanged("IsSystemAudioEnabled");
+                        return;
+                    }
                 }
                 
                 // Disabling is stored at once, without asking for confirmation.
