@@ -284,11 +284,13 @@ namespace DrameDor.Views
 					return;
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				this.notify.Notify("Error processing external media file", NotificationType.Failure, "Error processing external media file " + this.FilePath, e);
 				this.events.GetEvent<DisableMainButtonsEvent>().Publish(false);
 				this.IsVideoProcessing = false;
 				RaisePropertyChanged(nameof(IsVideoProcessing));
+				debounce = false;
 				return;
 			}
 
