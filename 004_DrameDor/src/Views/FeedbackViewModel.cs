@@ -75,6 +75,10 @@ namespace DrameDor.Views
 		protected override void OnActivate(UseCasePart part)
 		{
 			this.events.GetEvent<ModalPromptToggledEvent>().Publish(true);
+			if (this.specsTask.IsCompleted && this.dxDiagPath == null)
+			{
+				this.specsTask = Task.Run(() => GetDXDiagFile());
+			}
 			base.OnActivate(part);
 			this.IsUploading = false;
 		}
@@ -86,6 +90,7 @@ namespace DrameDor.Views
 			if (this.dxDiagPath != null && File.Exists(this.dxDiagPath))
 			{
 				File.Delete(this.dxDiagPath);
+				this.dxDiagPath = null;
 			}
 			base.OnDeactivate(part);
 		}
@@ -244,8 +249,14 @@ namespace DrameDor.Views
 			this.IsUploading = true;
 			RaisePropertyChanged(() => this.IsUploading);
 
-			// If the dxdiag task threw, awaiting it rethrows here and nothing is sent.
-			await this.specsTask;
+			// If the dxdiag task threw, the feedback is sent without specs.
+			try
+			{
+				await this.specsTask;
+			}
+			catch (Exception)
+			{
+			}
 
 			var filesToSend = new Dictionary<string, string>();
 			if (this.SendLogs && this.logPath != null)
