@@ -220,9 +220,8 @@ namespace DrameDor.Views
                 ResultType = BrowserResultType.UnknownError
             };
 
-            // A new handler is attached on every call and never detached, so handlers from earlier
-            // calls also run on each navigation.
-            Browser.Navigating += async (object s, NavigatingCancelEventArgs e) =>
+            // A new handler is attached on every call and detached once the call has its result.
+            NavigatingCancelEventHandler handler = async (object s, NavigatingCancelEventArgs e) =>
             {
                 logger.Debug($"Embedded browser loaded page: {e.Uri}");
                 // The order matters: the redirect check comes before the list of known pages, and
@@ -291,10 +290,12 @@ namespace DrameDor.Views
                 // The loading indicator shows whenever the browser is not visible.
                 events.GetEvent<IsLoadingEvent>().Publish(!Browser.IsVisible);
             };
+            Browser.Navigating += handler;
 
             Browser.Source = new Uri(this.options.StartUrl);
 
             await semaphore.WaitAsync(CancellationToken.None);
+            Browser.Navigating -= handler;
             return result;
         }
 
