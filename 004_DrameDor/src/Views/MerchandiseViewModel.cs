@@ -123,7 +123,7 @@ namespace DrameDor.Views
         }
         catch (Exception e)
         {
-          logger.Error("Error opening logo file", e);
+          logger.Error(e, "Error opening logo file");
         }
       }
     }
@@ -195,13 +195,15 @@ namespace DrameDor.Views
           {
             // One temp file is reused for every logo picked, so OnConfirmClicked copies only the
             // latest resized image.
-            if (string.IsNullOrWhiteSpace(tempPath))
+            var resizedPath = tempPath;
+            if (string.IsNullOrWhiteSpace(resizedPath))
             {
-              tempPath = Path.GetTempFileName();
+              resizedPath = Path.GetTempFileName();
             }
 
             // Letterboxes the chosen image into a 2048 x 2048 square written to tempPath.
-            LogoImage = ImageUtils.CreateResizedLetterBoxedImage(logoPath, tempPath, 2048, 2048, 2048, 0, 0);
+            LogoImage = ImageUtils.CreateResizedLetterBoxedImage(logoPath, resizedPath, 2048, 2048, 2048, 0, 0);
+            tempPath = resizedPath;
             hasTShirtChanged = true;
             // A new logo withdraws any earlier agreement, so the conditions must be accepted
             // again.
@@ -282,7 +284,9 @@ namespace DrameDor.Views
 
     private void ViewStore()
     {
-      // Needs user to be set; called before SetUser completes, user.User throws.
+      // Needs user to be set; does nothing until SetUser completes.
+      if (user == null)
+        return;
       var address = config.Get<string>(ConfigKeys.Website, null) + "store/" + user.User.UserId;
       ProcessStartInfo sInfo = new ProcessStartInfo(address) { UseShellExecute = true };
       Process.Start(sInfo);
@@ -388,7 +392,7 @@ namespace DrameDor.Views
         }
         catch (IOException e)
         {
-          logger.Error("Failed to process new logo image: probably previous logo image still uploading", e);
+          logger.Error(e, "Failed to process new logo image: probably previous logo image still uploading");
         }
       }
 
