@@ -361,7 +361,7 @@ namespace DrameDor.Views
 			{
 				// Lowers the previous project's buffer priority before raising the new one's, so
 				// only the open project loads at high priority.
-				selectedProject.ResetPriority(content, NetworkBufferService.Priority.Normal);
+				selectedProject?.ResetPriority(content, NetworkBufferService.Priority.Normal);
 				this.SelectedProject = p;
 				selectedProject.ResetPriority(content, NetworkBufferService.Priority.High);
 				var menu = this.Manager.GetUseCase(UseCaseKeys.FullProjectOpenMenu);
