@@ -216,6 +216,7 @@ namespace DrameDor.Views
                 && eventArgs.NewValue.ProjectId == this.Session?.Session?.ProjectId
                 && this.content.GetSession(this.Session.Session.SessionId) is null)
             {
+                this.InitSessions();
                 this.UpdateSelectedSession();
             }
         }
