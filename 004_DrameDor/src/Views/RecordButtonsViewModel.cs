@@ -160,7 +160,7 @@ namespace DrameDor.Views
                 }
                 else
                 {
-                    captureArea = GetScaledPosition(rect, hardware.SelectedMonitor);
+                    captureArea = GetScaledPosition(rect, hardware.SelectedMonitor ?? (MonitorInfo)hardware.ConnectedMonitors.First());
                 }
             }
 
