@@ -73,15 +73,22 @@ namespace DrameDor.Views {
             // The status bar doesn't want to show or track previous state values
             currentlyUploading.Clear();
             currentlyProcessing.Clear();
+            if (subscriptionTokens.Count == 0) {
+                subscriptionTokens.Add(events.GetEvent<ChunkUploadingFinishedEvent>().Subscribe(UploadingDone));
+                subscriptionTokens.Add(events.GetEvent<ChunkProcessingFinishedEvent>().Subscribe(ProcessingDone));
+                subscriptionTokens.Add(events.GetEvent<ChunkProcessingStartedEvent>().Subscribe(RecordingDone));
+                subscriptionTokens.Add(events.GetEvent<UIStateChangedEvent>().Subscribe(StateChanged));
+            }
             // make sure we're 'reset'ish when we come into record mode
             App.Current.MainWindow.Hide();
             base.OnActivate(part);
         }
 
         protected override void OnDeactivate(UseCasePart part) {
-            // Subscriptions are taken once in the constructor but disposed here, so a second
-            // activation of the same instance receives no chunk or state events.
+            // Subscriptions are disposed here and taken again on the next activation of the
+            // same instance.
             subscriptionTokens.ForEach(s => s.Dispose());
+            subscriptionTokens.Clear();
             base.OnDeactivate(part);
         }
 
