@@ -4,10 +4,12 @@ using This.ViewModels;
 using System.Windows;
 using DrameDor.Configuration;
 using DrameDor.Events;
+using DrameDor.Models;
 using DrameDor.Services;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Collections.Generic;
+using System.Linq;
 using System;
 
 namespace DrameDor.Views {
@@ -94,6 +96,8 @@ namespace DrameDor.Views {
             if (savedWebcamPosition.HasValue) {
                 WebcamXPosition = savedWebcamPosition.Value.X;
                 WebcamYPosition = savedWebcamPosition.Value.Y;
+                savedWebcamPosition = null;
+                savedScreenRegion = null;
             }
 
             config.Set(ConfigKeys.WebcamXPos, WebcamXPosition);
@@ -294,7 +298,7 @@ namespace DrameDor.Views {
             if (rect != default(Rect)) {
                 // Relative position comes from the previous crop when there is one, so chained
                 // crops keep the webcam at the same relative spot.
-                Rect monitor = savedScreenRegion ?? hardware.SelectedMonitor.MonitorArea;
+                Rect monitor = savedScreenRegion ?? (hardware.SelectedMonitor ?? (MonitorInfo)hardware.ConnectedMonitors.First()).MonitorArea;
 
                 // Figure out the webcam's relative position to the monitor
                 var relX = (webcamXPosition - monitor.Left) / monitor.Width;
@@ -352,7 +356,7 @@ namespace DrameDor.Views {
             // A stored percent of zero or less falls back to 20, so the ratio is always positive,
             // e.g. 20 gives 0.2.
             this.relativeWebcamHeight = (config > 0 ? config : 20.0) / 100.0;
-            this.WebcamHeight = hardware.SelectedMonitor.ScreenSize.Y * this.relativeWebcamHeight;
+            this.WebcamHeight = (hardware.SelectedMonitor ?? (MonitorInfo)hardware.ConnectedMonitors.First()).ScreenSize.Y * this.relativeWebcamHeight;
         }
     }
 }
