@@ -57,10 +57,12 @@ namespace DrameDor.Views {
             if (part.UseCase.Parameter is bool isnew) {
                 // work out which use case to come back to
                 IsTutorial = isnew;
+                CanExit = false;
                 ChangeSelection(SettingsTabEnum.User);
                 events.GetEvent<DisableMainButtonsEvent>().Publish(true);
             }
             else {
+                IsTutorial = false;
                 ChangeSelection(SettingsTabEnum.User);
                 CanExit = true;
             }
