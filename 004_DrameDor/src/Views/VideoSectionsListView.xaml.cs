@@ -274,6 +274,7 @@ namespace DrameDor.Views
                     } catch (InvalidOperationException e)
                     {
                         notifications.Notify("Redact failed", NotificationType.Failure, e.InnerException?.Message, e, false);
+                        events.GetEvent<ModalPromptToggledEvent>().Publish(false);
                         processing.Deactivate();
                         return;
                     }
@@ -325,16 +326,22 @@ namespace DrameDor.Views
 
             dispatcher.Invoke(async () =>
             {
-                // Sections are sorted by start time, which also sets the order
-                // UpdateCurrentlyPlaying searches.
-                var sections = (await content.GetHighlightSections(sessionId)).OrderBy(v => v.StartTime);
-                lock (videoSectionsLock)
+                try
                 {
-                    VideoSections.Clear();
-                    VideoSections.AddRange(sections);
+                    // Sections are sorted by start time, which also sets the order
+                    // UpdateCurrentlyPlaying searches.
+                    var sections = (await content.GetHighlightSections(sessionId)).OrderBy(v => v.StartTime);
+                    lock (videoSectionsLock)
+                    {
+                        VideoSections.Clear();
+                        VideoSections.AddRange(sections);
+                    }
+                    RaisePropertyChanged(nameof(IsRedactMode), nameof(IsPlaybackMode), nameof(IsHighlightMode), nameof(IsUserProfileMode));
                 }
-                RaisePropertyChanged(nameof(IsRedactMode), nameof(IsPlaybackMode), nameof(IsHighlightMode), nameof(IsUserProfileMode));
-                isUpdatingSections = false;
+                finally
+                {
+                    isUpdatingSections = false;
+                }
             });
         }
 
