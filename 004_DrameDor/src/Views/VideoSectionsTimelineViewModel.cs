@@ -23,6 +23,7 @@ using This.ViewModels;
 using DrameDor.Events;
 using DrameDor.Models;
 using DrameDor.Services;
+using DrameDor.Services.DispatcherInterface;
 using DrameDor.Utils;
 
 namespace DrameDor.Views
@@ -70,13 +71,14 @@ namespace DrameDor.Views
         private readonly IContentService content;
         private readonly ISynchronisationService sync;
         private readonly IEventAggregator events;
+        private readonly IDispatcherWrapper dispatcher;
         private readonly ILogger logger;
 
         #endregion Fields
 
         #region Constructor
 
-        public VideoSectionsTimelineViewModel(IContentService contentService, ISynchronisationService synchronisationService, IEventAggregator eventAggregator, ILogger logger)
+        public VideoSectionsTimelineViewModel(IContentService contentService, ISynchronisationService synchronisationService, IEventAggregator eventAggregator, IDispatcherWrapper dispatcher, ILogger logger)
         {
             LeftHandleMouseMove = new SimpleCommand((p) => DoMove(p, Handle.Left));
             RightHandleMouseMove = new SimpleCommand((p) => DoMove(p, Handle.Right));
@@ -95,6 +97,7 @@ namespace DrameDor.Views
             this.content = contentService;
             this.sync = synchronisationService;
             this.events = eventAggregator;
+            this.dispatcher = dispatcher;
             this.logger = logger;
             TimelineThumbnails = new ObservableCollection<Tuple<double, string, BitmapImage>>();
         }
@@ -375,8 +378,13 @@ namespace DrameDor.Views
                         await content.RefreshChunkDuration(chunk);
                     }
                 }
-                SessionDurationMs = chunks.Sum(c => c.Chunk.Duration ?? 0);
-                UpdateThumbnails();
+                var total = chunks.Sum(c => c.Chunk.Duration ?? 0);
+                await dispatcher.InvokeAsync(() =>
+                {
+                    SessionDurationMs = total;
+                    UpdateThumbnails();
+                    UpdateSectionPositions(this, null);
+                });
             }).ContinueWith((ex) => logger.Error(ex.Exception, ex.Exception.Message), TaskContinuationOptions.OnlyOnFaulted);
         }
 
