@@ -122,8 +122,10 @@ namespace DrameDor.Views
                 // before the new state is published.
                 if (wasWebCamError is not null)
                 {
-                    OnHardwareChanged(wasWebCamError);
+                    var pending = wasWebCamError;
                     wasWebCamError = null;
+                    previousWebcam = null;
+                    OnHardwareChanged(pending);
                 }
                 events.GetEvent<WebCamStatusChangedEvent>().Publish(value);
             }
