@@ -184,6 +184,7 @@ namespace This.Controls
             SelectionStart = 0;
             SelectionLength = 0;
             CaretBrush = System.Windows.Media.Brushes.Transparent;
+            base.OnLostFocus(e);
         }
 
         protected override void OnGotFocus(RoutedEventArgs e)
@@ -195,6 +196,7 @@ namespace This.Controls
                 SelectAll();
             }
             CaretBrush = System.Windows.Media.Brushes.Black;
+            base.OnGotFocus(e);
         }
 
         protected override void OnPreviewTextInput(TextCompositionEventArgs e)
@@ -398,6 +400,9 @@ namespace This.Controls
                 }
             }
 
+            // Text set here already reflects NumericValue, so it needs no re-parse.
+            isDirty = false;
+
             // A zero that equals the empty value is selected whole so the next keystroke replaces
             // it instead of appending to it.
             if (Text == "0" && EmptyValue == 0)
@@ -490,14 +495,14 @@ namespace This.Controls
             {
                 // From an empty value the step starts at zero, giving one increment, clamped to
                 // the limits.
-                NumericValue = EnsureMinMaxLimits(increment);
+                NumericValue = IsPercentage ? EnsureMinMaxLimits(Increment) / 100 : EnsureMinMaxLimits(increment);
             }
             else
             {
                 var newValue = (double)NumericValue + increment;
                 if (IsPercentage)
                 {
-                    NumericValue = EnsureMinMaxLimits(newValue);
+                    NumericValue = EnsureMinMaxLimits(newValue * 100) / 100;
                 }
                 else
                 {
@@ -524,14 +529,14 @@ namespace This.Controls
 
             if (NumericValue == null || double.IsNaN((double)NumericValue))
             {
-                NumericValue = EnsureMinMaxLimits(-increment);
+                NumericValue = IsPercentage ? EnsureMinMaxLimits(-Increment) / 100 : EnsureMinMaxLimits(-increment);
             }
             else
             {
                 var newValue = (double)NumericValue - increment;
                 if (IsPercentage)
                 {
-                    NumericValue = EnsureMinMaxLimits(newValue);
+                    NumericValue = EnsureMinMaxLimits(newValue * 100) / 100;
                 }
                 else
                 {
