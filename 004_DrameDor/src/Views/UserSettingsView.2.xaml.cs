@@ -237,13 +237,15 @@ namespace DrameDor.Views
                     {
                         // One temp file is reused for every logo pick in this view, so SetUpStore
                         // copies only the latest resized image.
-                        if (string.IsNullOrWhiteSpace(tempPath))
+                        var resizedPath = tempPath;
+                        if (string.IsNullOrWhiteSpace(resizedPath))
                         {
-                            tempPath = Path.GetTempFileName();
+                            resizedPath = Path.GetTempFileName();
                         }
                         // The picked file is letterboxed into a 2048 by 2048 image written to
                         // tempPath; the original file is never copied.
-                        LogoImage = value.CreateResizedLetterBoxedImage(tempPath, 2048, 2048, 2048, 0, 0);
+                        LogoImage = value.CreateResizedLetterBoxedImage(resizedPath, 2048, 2048, 2048, 0, 0);
+                        tempPath = resizedPath;
                         hasLogoChanged = true;
                         // Any new image resets agreement, and the setter saves that reset to
                         // config straight away.
@@ -329,6 +331,8 @@ namespace DrameDor.Views
 
         private void ViewStore()
         {
+            if (user == null)
+                return;
             string url = config.Get<string>(ConfigKeys.Website)+"store/"+user.User.UserId;
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
@@ -371,7 +375,7 @@ namespace DrameDor.Views
                 }
                 catch (IOException e)
                 {
-                    logger.Error("Failed to process new logo image: probably previous logo image still uploading", e);
+                    logger.Error(e, "Failed to process new logo image: probably previous logo image still uploading");
                 }
             }
 
