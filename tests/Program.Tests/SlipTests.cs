@@ -19,5 +19,12 @@ namespace Program.Tests
 			Assert.Equal(new[] { "mic-2" }, scanned.Except(cached).Select(d => d.Id));
 			Assert.Empty(cached.Except(scanned));
 		}
+
+		[Fact]
+		public void NoDevicePlaceholdersGiveNoCaptureSource()
+		{
+			Assert.Equal(0, MicrophoneInfo.GetErrorDevice().Info.enable);
+			Assert.Equal(0, AudioDeviceInfo.GetErrorDevice().Info.enable);
+		}
 	}
 }

@@ -25,10 +25,11 @@ namespace DrameDor.Models
 		public HardwareService.DeviceType Type => HardwareService.DeviceType.Microphone;
 		public bool IsErrorDevice { get; set; }
 
-		public MicrophoneInfo(string name, string id)
+		public MicrophoneInfo(string name, string id, bool isErrorDevice = false)
 		{
 			Id = id;
 			DisplayName = name;
+			IsErrorDevice = isErrorDevice;
 			Info = GetInfo();
 		}
 
@@ -66,12 +67,12 @@ namespace DrameDor.Models
 		/// </summary>
 		public static MicrophoneInfo GetErrorDevice()
 		{
-			return new MicrophoneInfo("No microphone detected", null) { IsErrorDevice = true };
+			return new MicrophoneInfo("No microphone detected", null, true);
 		}
 
 		/// <summary>
-		/// Runs from the constructor before IsErrorDevice can be set by an object initializer, so
-		/// the early return is never taken for devices built there.
+		/// Runs from the constructor after IsErrorDevice is set, so the error device's handle stays
+		/// unset.
 		/// </summary>
 		private SharpPlayer.SourceOptionsHandle GetInfo()
 		{
