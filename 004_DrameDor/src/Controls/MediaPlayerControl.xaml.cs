@@ -42,6 +42,7 @@ namespace DrameDor.Controls
         private static int lastSource = -1;
         private double progressValue = 0;
         private bool findingFirstFrame = false;
+        private bool cleanedUp = false;
         public MediaPlayerControl()
         {
             // Snapshot taken before any playback writes to savedTime. A null value means there is
@@ -772,6 +773,7 @@ namespace DrameDor.Controls
             Unloaded -= CleanUp;
             DataContextChanged -= OnDataContextChanged;
             Application.Current.Exit -= CleanUp;
+            cleanedUp = true;
             DeInitPlayer();
             // libVLC is disposed immediately, while the player is disposed later on a pool thread.
             libVLC?.Dispose();
@@ -788,6 +790,17 @@ namespace DrameDor.Controls
             // player only after this has run.
             LibVLCSharp.Shared.Core.Initialize();
             libVLC = new LibVLC();
+            // Loaded again after an unload: the handlers that CleanUp removed are taken again.
+            if (cleanedUp)
+            {
+                cleanedUp = false;
+                MouseEnter += OnMouseEnterPlayer;
+                MouseLeave += OnMouseLeavePlayer;
+                KeyDown += OnKeyPressed;
+                Unloaded += CleanUp;
+                DataContextChanged += OnDataContextChanged;
+                Application.Current.Exit += CleanUp;
+            }
             if (VideoPlaybackSource is not null && VideoPlaybackSource.Length > sourceIndexPlaying)
             {
                 InitPlayer();
