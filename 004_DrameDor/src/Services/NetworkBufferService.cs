@@ -200,7 +200,7 @@ namespace DrameDor.Services
                         // retry.
                         e.Handle(x =>
                         {
-                            logger.Debug($"Exception in network request: {x.GetType()} {x.Message}", x);
+                            logger.Debug(x, $"Exception in network request: {x.GetType()} {x.Message}");
                             if (x is HttpRequestException)
                             {
                                 return true;
@@ -246,7 +246,7 @@ namespace DrameDor.Services
                         }
                         catch (Exception x)
                         {
-                            logger.Error(x.Message, x);
+                            logger.Error(x, x.Message);
                             request.Response = response;
                             request.FailPermanently($"HttpRequest ({request}) returned invalid data: {await response.Content.ReadAsStringAsync()}", x);
                             request = null;
