@@ -6,6 +6,7 @@ using DrameDor.Services;
 using Ninject;
 using This;
 using This.Commands;
+using This.Data;
 using This.Events;
 using This.Internal;
 using This.Modularity;
@@ -107,6 +108,35 @@ namespace Program.Tests
 
             var failure = Assert.Throws<ArgumentNullException>(() => ((object)null).ThrowArgumentNullException());
             Assert.Contains(nameof(CollectionAndGuardRules), failure.Message);
+        }
+
+        [Fact]
+        public void TransformedCollectionFollowsItsSourceOnceAfterARefresh()
+        {
+            var source = new ObservableCollection<int> { 1 };
+            var view = new TransformedCollection<int, string>(source, i => i.ToString());
+            view.RefreshSource();
+            source.Add(2);
+            Assert.Equal(new[] { "1", "2" }, view);
+        }
+
+        [Fact]
+        public void TypeIteratorsTakeItemsOfABaseType()
+        {
+            var items = new object[] { new List<int> { 1, 2 }, "x" };
+            Assert.Equal(new object[] { 2, "x" }, items.SelectIf<IEnumerable<int>, int>(l => l.Count()).ToArray());
+            Assert.Equal(new object[] { "x" }, items.WhereIf<IEnumerable<int>>(l => l.Count() > 5).ToArray());
+            Assert.Equal(new object[] { 2, "x" }, items.SelectIf<IEnumerable<int>>(l => l.Any(), l => l.Count()).ToArray());
+        }
+
+        [Fact]
+        public void CompositeCollectionFollowsAClearedSource()
+        {
+            var first = new ObservableCollection<int> { 1, 2 };
+            var composite = new CompositeCollection<int>(first, new HashSet<int> { 3 });
+            first.Clear();
+            first.Add(4);
+            Assert.Equal(new[] { 4, 3 }, composite);
         }
     }
 }
