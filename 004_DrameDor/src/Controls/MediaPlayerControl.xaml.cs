@@ -753,8 +753,7 @@ namespace DrameDor.Controls
         private Media GetMedia(LocalChunk chunk)
         {
 
-            var mediaToReturn = new Media(libVLC!, new Uri(chunk.LocalFilePath!), System.Array.Empty<string>()); ;
-            return mediaToReturn;
+            return new Media(libVLC!, new Uri(chunk.LocalFilePath!), System.Array.Empty<string>());
         }
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)

@@ -15,8 +15,7 @@ namespace DrameDor.Converters
             if (value is UIStateMachine.UIState state && parameter is string key)
             {
                 // Null when no transition has this key, so no tooltip is shown.
-                var tooltip = state.Transitions.FirstOrDefault(s => s.Key == key)?.Tooltip;
-                return tooltip;
+                return state.Transitions.FirstOrDefault(s => s.Key == key)?.Tooltip;
             }
             return DependencyProperty.UnsetValue;
         }

@@ -174,8 +174,7 @@ namespace DrameDor.Services
             {
                 var targetUri = "api/Project/List";
                 var request = new BufferedNetworkRequest<List<Project>>(targetUri, HttpMethod.Get, null);
-                var result = await network.DoRequest<List<Project>>(request, NetworkBufferService.Priority.High);
-                return result;
+                return await network.DoRequest<List<Project>>(request, NetworkBufferService.Priority.High);
             }
             catch (JsonReaderException e)
             {
@@ -194,8 +193,7 @@ namespace DrameDor.Services
             {
                 var targetUri = "api/Project/content";
                 var request = new BufferedNetworkRequest<JArray>(targetUri, HttpMethod.Get, null);
-                var result = await network.DoRequest<JArray>(request, NetworkBufferService.Priority.High);
-                return result;
+                return await network.DoRequest<JArray>(request, NetworkBufferService.Priority.High);
             }
             catch (JsonReaderException e)
             {
@@ -250,8 +248,7 @@ namespace DrameDor.Services
             {
                 var targetUri = $"api/Session/list/{projectId}";
                 var request = new BufferedNetworkRequest<List<Session>>(targetUri, HttpMethod.Get, null);
-                var result = await network.DoRequest<List<Session>>(request, NetworkBufferService.Priority.High);
-                return result;
+                return await network.DoRequest<List<Session>>(request, NetworkBufferService.Priority.High);
             }
             catch (JsonReaderException e)
             {
@@ -270,8 +267,7 @@ namespace DrameDor.Services
             {
                 var targetUri = $"api/Chunk/List/{sessionId}";
                 var request = new BufferedNetworkRequest<List<Chunk>>(targetUri, HttpMethod.Get, null);
-                var result = await network.DoRequest<List<Chunk>>(request, NetworkBufferService.Priority.High);
-                return result;
+                return await network.DoRequest<List<Chunk>>(request, NetworkBufferService.Priority.High);
             }
             catch (JsonReaderException e)
             {
@@ -550,8 +546,7 @@ namespace DrameDor.Services
             {
                 var targetUri = $"api/Session/{sessionId}/HighlightSections";
                 var request = new BufferedNetworkRequest<List<VideoSection>>(targetUri, HttpMethod.Get, null);
-                var result = await network.DoRequest<List<VideoSection>>(request, NetworkBufferService.Priority.High);
-                return result;
+                return await network.DoRequest<List<VideoSection>>(request, NetworkBufferService.Priority.High);
             }
             catch (JsonReaderException e)
             {
@@ -644,8 +639,7 @@ namespace DrameDor.Services
             {
                 var targetUri = $"api/user";
                 var request = new BufferedNetworkRequest<User>(targetUri, HttpMethod.Get, null);
-                var result = await network.DoRequest<User>(request, NetworkBufferService.Priority.High);
-                return result;
+                return await network.DoRequest<User>(request, NetworkBufferService.Priority.High);
             } catch (JsonReaderException jre)
             {
                 logger.Error(jre, "Error getting current user profile");

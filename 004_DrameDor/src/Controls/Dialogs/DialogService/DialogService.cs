@@ -38,8 +38,7 @@ namespace DrameDor.Controls.Dialogs.DialogService
             // ShowDialog blocks until the window closes, so the result is read only afterwards.
             dialogWindow.ShowDialog();
             // Stays null if the window closed without CloseDialogWithResult being called.
-            var result = (dialogWindow.DataContext as DialogViewModelBase).UserDialogResult;
-            return result;
+            return (dialogWindow.DataContext as DialogViewModelBase).UserDialogResult;
         }
     }
 }
