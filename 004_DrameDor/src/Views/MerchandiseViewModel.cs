@@ -133,7 +133,7 @@ namespace DrameDor.Views
       // Clears the saving flag when the merch video upload finishes, which re-enables the save
       // command.
       events.GetEvent<ChunkUploadingFinishedEvent>().Subscribe(OnUploadFinished);
-      IsTutorialMode = (UseCaseKeys)((UseCaseObject)part.UseCase).Key == UseCaseKeys.MerchandiseSetupTutorial;
+      IsTutorialMode = (UseCaseKeys)part.UseCase.Key == UseCaseKeys.MerchandiseSetupTutorial;
       IsStartPopupShowing = IsTutorialMode;
       ConditionsAgreed = config.Get<bool>(ConfigKeys.ConditionsAgreed, false);
       base.OnActivate(part);

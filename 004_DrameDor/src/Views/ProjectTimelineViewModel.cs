@@ -190,7 +190,7 @@ namespace DrameDor.Views
             if (session is SessionUIWrapper s)
             {
                 this.Session = s;
-                this.events.GetEvent<SessionSelectionChangedEvent>().Publish(((SessionUIWrapper)session).Session.SessionId);
+                this.events.GetEvent<SessionSelectionChangedEvent>().Publish(s.Session.SessionId);
             }
         }
 

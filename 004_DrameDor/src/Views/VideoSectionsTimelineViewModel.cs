@@ -396,7 +396,7 @@ namespace DrameDor.Views
         {
             // The same view model serves both use cases, and the activating use case key chooses
             // redact or highlight behaviour and colours.
-            IsRedactMode = (UseCaseKeys)((UseCaseObject)part.UseCase).Key == UseCaseKeys.Redact;
+            IsRedactMode = (UseCaseKeys)part.UseCase.Key == UseCaseKeys.Redact;
             base.OnActivate(part);
 
             session = content.GetSession(sync.GetSelectedSessionId());
@@ -629,7 +629,7 @@ namespace DrameDor.Views
             // session end.
             if (end > SessionDurationMs) end = SessionDurationMs;
 
-            CurrentSection = new Models.VideoSectionUIModel(Guid.NewGuid(), (int)start, (int)end, session.SessionId, $"{(IsRedactMode ? "Redact" : "Highlight")} {StringUtils.GetNextNumber(VideoSections.Select(vs => vs.Title).DefaultIfEmpty("0").ToArray())}", false, IsRedactMode);
+            CurrentSection = new Models.VideoSectionUIModel(Guid.NewGuid(), start, end, session.SessionId, $"{(IsRedactMode ? "Redact" : "Highlight")} {StringUtils.GetNextNumber(VideoSections.Select(vs => vs.Title).DefaultIfEmpty("0").ToArray())}", false, IsRedactMode);
 
             // The backing fields are written directly so the setters do not overwrite the new
             // section's times from stale pixels before it is added.
