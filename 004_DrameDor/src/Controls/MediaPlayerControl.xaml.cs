@@ -317,9 +317,9 @@ namespace DrameDor.Controls
         /// Assumes 12 frames per second. Example: 2583 ms gives 583/1000*12 = 6.99, truncated to 6,
         /// plus 1, which is frame 7. Frames are numbered from 1.
         /// </summary>
-        public int CurrentPositionOnlyFrames => (int)((ProgressValue % 1000) / 1000 * 12) + 1;
+        public int CurrentPositionOnlyFrames => (int)((ProgressValue % 1000) / 1000 * App.PlaybackFramesPerSecond) + 1;
         public string TotalTimeString => TimeSpan.FromMilliseconds(progress.Maximum).ToShortStringWithMinutes();
-        public int TotalTimeOnlyFrames => (int)((progress.Maximum % 1000) / 1000 * 12) + 1;
+        public int TotalTimeOnlyFrames => (int)((progress.Maximum % 1000) / 1000 * App.PlaybackFramesPerSecond) + 1;
         public string CurrentChunkName => CurrentlyPlaying is null ? "" : CurrentlyPlaying.DisplayTitle;
         public bool IsBuffering
         {
@@ -394,21 +394,21 @@ namespace DrameDor.Controls
             var factor = direction;
             if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
             {
-                factor *= 12;
+                factor *= App.FrameSkipmediumStep;
             }
             else if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
             {
-                factor *= 120;
+                factor *= App.FrameSkipLargeStep;
             }
             else
             {
-                factor *= 1;
+                factor *= App.FrameSkipSmallStep;
             }
 
             // 83.33333 ms is one frame at 12 fps. Shift steps 12 frames (one second) and Ctrl
             // steps 120 frames (ten seconds). If both keys are held, Shift wins. The result is
             // clamped to the timeline.
-            ProgressValue = Math.Clamp(ProgressValue + 83.33333 * factor, 0, progress.Maximum);
+            ProgressValue = Math.Clamp(ProgressValue + App.MillisecondsPerFrame * factor, 0, progress.Maximum);
             RaisePropertyChanged(nameof(CurrentPosition));
             RaisePropertyChanged(nameof(CurrentPositionString));
             RaisePropertyChanged(nameof(CurrentPositionOnlyFrames));

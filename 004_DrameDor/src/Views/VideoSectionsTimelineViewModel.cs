@@ -448,13 +448,13 @@ namespace DrameDor.Views
             var v = (double)p;
             // One step is 83.33333 ms, about one frame at 12 fps. Shift multiplies it by 12 and
             // Ctrl by 120. The result is truncated to whole milliseconds before conversion.
-            var change = 83.33333 * v;
+            var change = App.MillisecondsPerFrame * v;
             if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
-                change *= 12;
+                change *= App.FrameSkipmediumStep;
             else if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
-                change *= 120;
+                change *= App.FrameSkipLargeStep;
             else
-                change *= 1;
+                change *= App.FrameSkipSmallStep;
 
             ChangeCurrentSection(MsToPixels((int)change), handle);
         }
