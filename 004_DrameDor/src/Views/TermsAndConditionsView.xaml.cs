@@ -195,7 +195,7 @@ namespace DrameDor.Views
         {
             // Agreement is recorded as DWORD 4 under the current user's key before the edit use
             // case opens.
-            Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\Stone", "TAC", 4, Microsoft.Win32.RegistryValueKind.DWord);
+            Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\Stone", "TAC", App.TermsAgreementVersion, Microsoft.Win32.RegistryValueKind.DWord);
             this.Manager.GetUseCase(UseCaseKeys.Edit).ActivatePath();
         }
 
