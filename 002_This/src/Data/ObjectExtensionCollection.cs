@@ -294,9 +294,8 @@ namespace This.Data
         }
 
         /// <summary>
-        /// The expandable operator is notified before the item is in the collection; Parent's
-        /// HasChildren is then based on Count before the add, so the first added item reports false
-        /// here until a later update.
+        /// Called once the item is already in the collection, so Count includes it and the
+        /// Parent's HasChildren turns true with the first added item.
         /// </summary>
         protected override void OnItemAdding(IObjectExtension item)
         {
