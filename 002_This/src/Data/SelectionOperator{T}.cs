@@ -142,10 +142,10 @@ namespace This.Data
             if (delegateToDescriptor)
             {
                 // The cast throws if the descriptor does not implement the internal interface.
-                IObjectExtensionDescriptorInternal ddd = (IObjectExtensionDescriptorInternal)item.GetDescriptor();
-                if (ddd.SelectablePropertyDescriptor != null &&
-                    !ddd.SelectablePropertyDescriptor.IsSelected(item))
-                    ddd.SelectablePropertyDescriptor.SetSelected(item, true);
+                IObjectExtensionDescriptorInternal itemDescriptor = (IObjectExtensionDescriptorInternal)item.GetDescriptor();
+                if (itemDescriptor.SelectablePropertyDescriptor != null &&
+                    !itemDescriptor.SelectablePropertyDescriptor.IsSelected(item))
+                    itemDescriptor.SelectablePropertyDescriptor.SetSelected(item, true);
             }
             return result;
         }
@@ -166,10 +166,10 @@ namespace This.Data
 
             if (delegateToDescriptor)
             {
-                IObjectExtensionDescriptorInternal ddd = (IObjectExtensionDescriptorInternal)item.GetDescriptor();
-                if (ddd.SelectablePropertyDescriptor != null &&
-                    ddd.SelectablePropertyDescriptor.IsSelected(item))
-                    ddd.SelectablePropertyDescriptor.SetSelected(item, false);
+                IObjectExtensionDescriptorInternal itemDescriptor = (IObjectExtensionDescriptorInternal)item.GetDescriptor();
+                if (itemDescriptor.SelectablePropertyDescriptor != null &&
+                    itemDescriptor.SelectablePropertyDescriptor.IsSelected(item))
+                    itemDescriptor.SelectablePropertyDescriptor.SetSelected(item, false);
             }
             return result;
         }
