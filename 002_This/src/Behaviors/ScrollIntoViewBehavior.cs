@@ -58,8 +58,7 @@ namespace This.Behaviors
             }
             else
             {
-                var asos = AssociatedObject;
-                var datagrid = asos as DataGrid;
+                var datagrid = AssociatedObject as DataGrid;
                 if (datagrid != null)
                 {
                     if (datagrid == null || datagrid.SelectedItem == null || datagrid.SelectedItems.Count != 1)

@@ -50,9 +50,8 @@ namespace This.Commands
             {
                 if (!HasKeyGestures)
                     return null;
-                var header = String.Join(", ",
+                return String.Join(", ",
                     keyGestures.Select(k => k.GetDisplayStringForCulture(CultureInfo.CurrentUICulture)));
-                return header;
             }
         }
 

@@ -768,20 +768,18 @@ namespace This.Controls
         /// </summary>
         List<MatrixCell> GetContiguousCellsInColumn(int column, int startRow = 0)
         {
-            var result = Enumerable.Range(startRow, Int32.MaxValue - startRow - 1)
-                                   .Select(i => GetCellAt(column, i))
-                                   .TakeWhile(c => c != null)
-                                   .ToList();
-            return result;
+            return Enumerable.Range(startRow, Int32.MaxValue - startRow - 1)
+                             .Select(i => GetCellAt(column, i))
+                             .TakeWhile(c => c != null)
+                             .ToList();
         }
 
         List<MatrixCell> GetContiguousCellsInRow(int row, int startColumn = 0)
         {
-            var result = Enumerable.Range(startColumn, Int32.MaxValue - startColumn - 1)
-                                   .Select(i => GetCellAt(i, row))
-                                   .TakeWhile(c => c != null)
-                                   .ToList();
-            return result;
+            return Enumerable.Range(startColumn, Int32.MaxValue - startColumn - 1)
+                             .Select(i => GetCellAt(i, row))
+                             .TakeWhile(c => c != null)
+                             .ToList();
         }
 
         List<MatrixCell> GetCells()

@@ -344,15 +344,14 @@ namespace This.Data
             if (item == null)
                 return;
 
-            var bitem = item;
             // Only the first item set up while nothing is expanded gets auto-expanded.
             if (!HasExpandedItems && AutoExpandFirstItem)
-                ExpandItem(bitem, true, true, true);
+                ExpandItem(item, true, true, true);
 
             // Runs even if the item was just auto-expanded; ExpandItem ignores items already
             // expanded.
-            if (ExpandPredicate != null && ExpandPredicate((T)bitem.GetSourceItem()))
-                ExpandItem(bitem, true, true, true);
+            if (ExpandPredicate != null && ExpandPredicate((T)item.GetSourceItem()))
+                ExpandItem(item, true, true, true);
         }
 
         public override bool GetState(object item)

@@ -51,17 +51,16 @@ namespace This.Data
             if (item is null)
                 return;
 
-            IObjectExtension extension = item;
             if (!HasSelectedItems && AutoSelectFirstItem)
                 if (this.SelectPredicate != null)
                 {
-                    if (this.SelectPredicate((T)extension.GetSourceItem())) SelectItem(extension, true, true, true);
+                    if (this.SelectPredicate((T)item.GetSourceItem())) SelectItem(item, true, true, true);
                 }
-                else SelectItem(extension, true, true, true);
+                else SelectItem(item, true, true, true);
 
             if ((!HasSelectedItems && AutoSelectFirstItem || !AutoSelectFirstItem) &&
-                SelectPredicate != null && SelectPredicate((T)extension.GetSourceItem()))
-                SelectItem(extension, true, true, true);
+                SelectPredicate != null && SelectPredicate((T)item.GetSourceItem()))
+                SelectItem(item, true, true, true);
         }
 
         public override bool GetState(IObjectExtension item)

@@ -73,8 +73,7 @@ namespace This.Data
 
             // Errors with no message are skipped, so an invalid result can still return an empty
             // string.
-            var errString = string.Join(" ", Errors.Where(e => !string.IsNullOrEmpty(e.ErrorMessage)).Select(e => e.ErrorMessage));
-            return errString;
+            return string.Join(" ", Errors.Where(e => !string.IsNullOrEmpty(e.ErrorMessage)).Select(e => e.ErrorMessage));
         }
     }
 }

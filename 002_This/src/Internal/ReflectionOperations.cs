@@ -77,8 +77,7 @@ namespace This.Internal
 
       try
       {
-        var types = onlyExported ? assembly.GetExportedTypes() : assembly.GetTypes();
-        return types;
+        return onlyExported ? assembly.GetExportedTypes() : assembly.GetTypes();
       }
       catch (ReflectionTypeLoadException ex)
       {

@@ -27,8 +27,7 @@ namespace This.Configuration.Markup
         {
             get
             {
-                var value = GetValue(Default);
-                return value;
+                return GetValue(Default);
             }
             // PropertyChanged is raised after every set, even with an equal value, so the bound
             // target rereads Value.

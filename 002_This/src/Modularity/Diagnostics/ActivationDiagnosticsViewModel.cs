@@ -658,8 +658,7 @@ namespace This.Modularity.Diagnostics
         private bool HasError(UseCasePart item)
         {
             var views = this.GetRegionViews(item);
-            var result = views == null ? true : !views.Any();
-            return result;
+            return views == null ? true : !views.Any();
         }
 
         /// <summary>
@@ -762,8 +761,7 @@ namespace This.Modularity.Diagnostics
             if (view == null) return null;
 
             var bindings = DependencyObjectHelper.GetBindingsRecursive(view as DependencyObject);
-            var result = bindings.Select((b) => new PartViewBinding { Binding = b.Binding, Name = GetBindingName(b.Binding), Element = b.Element }).ToList();
-            return result;
+            return bindings.Select((b) => new PartViewBinding { Binding = b.Binding, Name = GetBindingName(b.Binding), Element = b.Element }).ToList();
         }
 
         private string GetBindingName(BindingBase binding)
@@ -962,8 +960,7 @@ namespace This.Modularity.Diagnostics
         {
             // For example, an enum value Orders of type App.Keys becomes "App.Keys.Orders"; keys
             // of any other type use their ToString text.
-            var keyname = key.GetType().IsEnum ? key.GetType().FullName + "." + key.ToString() : key.ToString();
-            return keyname;
+            return key.GetType().IsEnum ? key.GetType().FullName + "." + key.ToString() : key.ToString();
         }
 
         public static string GetUseCaseKeyNameWithAssembly(UseCase usecase)
