@@ -7,7 +7,7 @@ namespace This.Controls {
   /// Floating copy of the dragged item, painted over the drop target through a VisualBrush.
   /// </summary>
   internal class MatrixDragAdorner : Adorner {
-    public MatrixDragAdorner(FrameworkElement child, FrameworkElement adornedElement) : base((UIElement) adornedElement) {
+    public MatrixDragAdorner(FrameworkElement child, FrameworkElement adornedElement) : base(adornedElement) {
       // The pointer must reach the drop target underneath the preview, not the adorner.
       IsHitTestVisible = false;
 

@@ -49,7 +49,7 @@ namespace This.Data
         }
         void IExpandableExtensiblePropertyDescriptor.SetExpanded(object extension, bool value)
         {
-            SetValue(extension, (object)value);
+            SetValue(extension, value);
         }
         void IExpandableExtensiblePropertyDescriptor.InitExpanded(object extension)
         {

@@ -353,7 +353,7 @@ namespace This.Data {
             // The descriptor is frozen on first internal use, so its configuration must be
             // complete before any property is read or any notification is raised.
             Descriptor.Freeze();
-            return (IObjectExtensionDescriptorInternal)Descriptor;
+            return Descriptor;
         }
 
         /// <summary>

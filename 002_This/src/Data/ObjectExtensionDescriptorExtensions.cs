@@ -237,7 +237,7 @@ namespace This.Data
             // The expression is not null-checked before this call, unlike Property.
             Guard.ThrowIfWrongReflectedType<T, P>(propertyExpression);
             CollectionExtensiblePropertyDescriptor<T, P> propertyDescriptor = new CollectionExtensiblePropertyDescriptor<T, P>(PropertySupport.ExtractPropertyName<T, P>(propertyExpression), action);
-            IObjectExtensionDescriptorInternal des = (IObjectExtensionDescriptorInternal)extensionDescriptor;
+            IObjectExtensionDescriptorInternal des = extensionDescriptor;
             // The wrapper is registered over the origin property as well as added, so the origin
             // property of the same name resolves to the child list.
             des.AddOriginWrapper(propertyDescriptor);
@@ -262,7 +262,7 @@ namespace This.Data
             Guard.ThrowIfWrongReflectedType<T, P>(propertyExpression);
             // With no getter, the descriptor is built from the property name alone.
             CollectionExtensiblePropertyDescriptor<T, P> propertyDescriptor = new CollectionExtensiblePropertyDescriptor<T, P>(PropertySupport.ExtractPropertyName<T, P>(propertyExpression));
-            IObjectExtensionDescriptorInternal des = (IObjectExtensionDescriptorInternal)extensionDescriptor;
+            IObjectExtensionDescriptorInternal des = extensionDescriptor;
             des.AddOriginWrapper(propertyDescriptor);
             des.Add(propertyDescriptor);
             return new DefineCollectionExtensionProperty<T, P>(extensionDescriptor, propertyDescriptor);

@@ -19,7 +19,7 @@ namespace This.Data
             base.SetValue(extension, value);
 
             var op = extension.GetSelectorOperator();
-            op?.SetState((IObjectExtension)extension, value);
+            op?.SetState(extension, value);
         }
 
         bool ISelectableExtensiblePropertyDescriptor.IsSelected(object extension)
@@ -45,7 +45,7 @@ namespace This.Data
 
             var value = (bool)GetValue(ext);
             if (value)
-                op.SetState((IObjectExtension)ext, value);
+                op.SetState(ext, value);
             else if (value == false && op.AutoSelectFirstItem && !op.HasSelectedItems)
                 SetValue(ext, true);
         }

@@ -256,7 +256,7 @@ namespace This.Prototyping
         /// Source as clearing its output.
         /// </summary>
         protected virtual void OnSourceChanged(object newValue, object oldValue) { GenerateHeader(); GenerateCommands(); GenerateProperties(); GenerateCollectionProperties(); GenerateItemsProperties(); GenerateSubRegions(); }
-        static void OnSourceChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e) { if (sender is SketchControl target) target.OnSourceChanged((object) e.NewValue, (object) e.OldValue); }
+        static void OnSourceChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e) { if (sender is SketchControl target) target.OnSourceChanged(e.NewValue, e.OldValue); }
        
         void IViewActivation.Activate(UseCasePart part)
         {

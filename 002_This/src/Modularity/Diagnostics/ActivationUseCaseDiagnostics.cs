@@ -8,7 +8,7 @@ namespace This.Modularity.Diagnostics
     public UseCase UseCase => (UseCase)this.Source;
 
     public ActivationUseCaseDiagnostics(UseCase source, string description)
-      : base((UseCaseObject)source, description)
+      : base(source, description)
     {
     }
   }

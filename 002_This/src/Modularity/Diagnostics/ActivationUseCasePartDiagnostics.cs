@@ -8,7 +8,7 @@ namespace This.Modularity.Diagnostics
     public UseCasePart UseCasePart => (UseCasePart)this.Source;
 
     public ActivationUseCasePartDiagnostics(UseCasePart source, string description)
-      : base((UseCaseObject)source, description)
+      : base(source, description)
     {
     }
   }
