@@ -10,8 +10,8 @@ namespace This.Data
 	internal class FilterOperator<T> : FilterOperator
 	{
 		private Func<IObjectExtension, T, bool> filter;
-		private Func<T, bool> filter2;
-		private Func<IObjectExtension<T>, bool> filter3;
+		private Func<T, bool> itemFilter;
+		private Func<IObjectExtension<T>, bool> extensionFilter;
 
 		public FilterOperator(Func<IObjectExtension, T, bool> filter)
 		{
@@ -22,23 +22,23 @@ namespace This.Data
 		public FilterOperator(Func<IObjectExtension<T>, bool> filter)
 		{
 			Guard.ThrowArgumentNullException(filter);
-			this.filter3 = filter;
+			this.extensionFilter = filter;
 		}
 
 		public FilterOperator(Func<T, bool> filter)
 		{
 			Guard.ThrowArgumentNullException(filter);
-			this.filter2 = filter;
+			this.itemFilter = filter;
 		}
 
 		public override bool Filter(IObjectExtension extension)
 		{
 			if (filter != null)
 				return filter(extension, (T)extension.GetSourceItem());
-			else if (filter2 != null)
-				return filter2((T)extension.GetSourceItem());
-			else if (filter3 != null)
-				return filter3((IObjectExtension<T>)extension);
+			else if (itemFilter != null)
+				return itemFilter((T)extension.GetSourceItem());
+			else if (extensionFilter != null)
+				return extensionFilter((IObjectExtension<T>)extension);
 			return false;
 		}
 	}

@@ -60,14 +60,14 @@ namespace This.Behaviors.DragAndDrop
         protected IEnumerable<ListBoxItem> GetSelectedVisuals(ListBox dragElement)
         {
             if (dragElement.SelectedItems == null) return new List<ListBoxItem>();
-            var z = new List<ListBoxItem>();
+            var visuals = new List<ListBoxItem>();
             foreach (var item in dragElement.SelectedItems)
             {
                 var fe = FindVisual(dragElement, item);
                 if (fe != null)
-                    z.Add(fe);
+                    visuals.Add(fe);
             }
-            return z;
+            return visuals;
         }
 
         protected static bool IsMouseOverScrollbar(object sender, Point mousePosition)
