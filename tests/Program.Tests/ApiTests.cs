@@ -201,8 +201,8 @@ namespace Program.Tests
             var back = Assert.Single(await api.GetHighlightSections(sessionId));
             Assert.Equal((section.VideoSectionId, "Goal", 100, 900), (back.VideoSectionId, back.Title, back.StartTime, back.EndTime));
 
-            // A body that is not JSON reaches GetHighlightSections as the JsonReaderException it
-            // catches (issue 8 item 2; it was an InvalidOperationException).
+            // A body that is not JSON must reach GetHighlightSections as the JsonReaderException it
+            // catches, not as an InvalidOperationException that it lets through.
             var garbled = Guid.NewGuid();
             lock (data) data.HighlightSections[garbled] = new JArray(new JRaw("<html>"));
             Assert.Null(await api.GetHighlightSections(garbled));
@@ -229,7 +229,7 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// Issue 8 item 1: a failure status completed no request, so these waited for ever.
+        /// A failure status must complete the request, or these would wait for ever.
         /// </summary>
         [Fact(Timeout = TimeoutMs)]
         public async Task FailureStatusIsRetriedUpToMaxRetriesThenReachesTheCaller()
