@@ -49,7 +49,7 @@ namespace SharpPlayer
         /// Per-plane line sizes in bytes; the first entry is used as the stride, which may exceed
         /// width times three.
         /// </summary>
-        public int* linalise;
+        public int* linesize;
         public int height;
         public int width;
         public int pts;

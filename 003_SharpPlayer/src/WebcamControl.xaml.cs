@@ -407,7 +407,7 @@ namespace SharpPlayer
         public static unsafe BitmapSource FrameToBitmap(FrameInfo frameInfo)
         {
             // Buffer size is stride times height, e.g. 1920 × 480 for a 640-wide BGR24 frame.
-            var stride = *frameInfo.linalise;
+            var stride = *frameInfo.linesize;
             var byteArray = new byte[stride * frameInfo.height];
             Marshal.Copy((IntPtr)(*frameInfo.frame), byteArray, 0, byteArray.Length);
             return BitmapSource.Create(frameInfo.width, frameInfo.height, 96, 96, PixelFormats.Bgr24, null, byteArray, stride);

@@ -54,7 +54,7 @@ typedef struct {
 
 typedef struct {
     uint8_t **frame;
-    int *linalise;
+    int *linesize;
     int height, width, pts, type, channels, channelLayout, sampleRate, sampleSize, sourceID;
     char format[10];
     AVRational timebase;
