@@ -158,7 +158,7 @@ namespace SharpPlayer
                 SourceOptionsHandle[] sHandles = new SourceOptionsHandle[8];
                 List<SourceOptionsHandle> sources = new List<SourceOptionsHandle>();
 
-                OutOptionHandle[] oHndls = new OutOptionHandle[8];
+                OutOptionHandle[] oHandles = new OutOptionHandle[8];
 
                 OutOptionHandle audio;
                 audio = new OutOptionHandle();
@@ -169,7 +169,7 @@ namespace SharpPlayer
                 for (int i = 0; i < 8; i++)
                 {
                     sHandles[i].init();
-                    oHndls[i].init();
+                    oHandles[i].init();
                 }
 
                 audio.sampleFmt = 8;
@@ -342,7 +342,7 @@ namespace SharpPlayer
                         cameraOut.framerate.den = Int32.Parse(outFramerateDen.Text);
                     }
 
-                    oHndls[curCon] = cameraOut;
+                    oHandles[curCon] = cameraOut;
                     curCon++;
                 }
 
@@ -358,7 +358,7 @@ namespace SharpPlayer
 
                     audio.outType = 1;
                     audio.fileName = fileNameTextBox.Text;
-                    oHndls[curCon] = audio;
+                    oHandles[curCon] = audio;
                     curCon++;
                 }
                 else if (dshowAID != -1)
@@ -367,7 +367,7 @@ namespace SharpPlayer
                     audio.sourcesID[0] = dshowAID;
                     audio.outType = 1;
                     audio.fileName = fileNameTextBox.Text;
-                    oHndls[curCon] = audio;
+                    oHandles[curCon] = audio;
                     curCon++;
                 }
 
@@ -397,18 +397,18 @@ namespace SharpPlayer
                         desktopOut.framerate.num = Int32.Parse(outFramerateNum.Text);
                         desktopOut.framerate.den = Int32.Parse(outFramerateDen.Text);
                     }
-                    oHndls[curCon] = desktopOut;
+                    oHandles[curCon] = desktopOut;
                     curCon++;
                 }
 
                 // Both handle arrays are written to the working directory before opening,
                 // including the unused initialized slots.
                 JsonSerealizer.Serialize(sHandles, "in.json");
-                JsonSerealizer.Serialize(oHndls, "out.json");
+                JsonSerealizer.Serialize(oHandles, "out.json");
                 
                 // A nonzero result from OpenSource leaves the button as "start" and enabled, so
                 // the user can adjust settings and try again.
-                if (SharpIntrface.OpenSource(video.manager, sHandles, sources.Count, oHndls, curCon) != 0)
+                if (SharpIntrface.OpenSource(video.manager, sHandles, sources.Count, oHandles, curCon) != 0)
                 {
                     return;
                 }

@@ -84,11 +84,11 @@ namespace Program.Tests
             // The handles MainWindow's start button builds for desktop capture alone, cropped to 800x600.
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
             var sHandles = new SourceOptionsHandle[8];
-            var oHndls = new OutOptionHandle[8];
+            var oHandles = new OutOptionHandle[8];
             for (int i = 0; i < 8; i++)
             {
                 sHandles[i].init();
-                oHndls[i].init();
+                oHandles[i].init();
             }
             sHandles[0].format = "gdigrab";
             sHandles[0].name = "desktop";
@@ -97,20 +97,20 @@ namespace Program.Tests
             sHandles[0].type = 0;
             sHandles[0].otherOptions = JsonConvert.SerializeObject(new { options = new object[] { new { name = "crop", left = 100, top = 50, width = 800, height = 600 } } });
             sHandles[0].framerate = new AVRational(30, 1);
-            oHndls[0].crf = 23;
-            oHndls[0].preset = "medium";
-            oHndls[0].codecName = "h264_qsv";
-            oHndls[0].format = "";
-            oHndls[0].type = 0;
-            oHndls[0].sourcesID[0] = 0;
-            oHndls[0].outType = 1;
-            oHndls[0].fileName = file;
+            oHandles[0].crf = 23;
+            oHandles[0].preset = "medium";
+            oHandles[0].codecName = "h264_qsv";
+            oHandles[0].format = "";
+            oHandles[0].type = 0;
+            oHandles[0].sourcesID[0] = 0;
+            oHandles[0].outType = 1;
+            oHandles[0].fileName = file;
 
             var stopped = new ManualResetEventSlim();
             SharpIntrface.AboutStateChange onState = state => { if (state == 0) stopped.Set(); };
             var video = new SharpIntrface();
             SharpIntrface.SetStateChangeDelegate(video.manager, onState);
-            Assert.Equal(0, SharpIntrface.OpenSource(video.manager, sHandles, 1, oHndls, 1));
+            Assert.Equal(0, SharpIntrface.OpenSource(video.manager, sHandles, 1, oHandles, 1));
             SharpIntrface.Start(video.manager);
             await Task.Delay(3000);
             SharpIntrface.Stop(video.manager);
