@@ -124,7 +124,7 @@ namespace SharpPlayer
             if (frameInfo.type == (int)StreamTypeEnum.VS_VIDEO)
                 Dispatcher.Invoke(() => Draw(WebcamControl.FrameToBitmap(frameInfo)));
         }
-        public void AboutMessage(ref Message _frameInfo)
+        public void AboutMessage(ref Message _message)
         {
         }
 
@@ -284,15 +284,15 @@ namespace SharpPlayer
                 //enableDesktopCapture
                 if (enableDesktopCapture.IsChecked == true)
                 {
-                    SourceOptionsHandle dshowAStream = new SourceOptionsHandle();
-                    dshowAStream.init();
-                    dshowAStream.format = "gdigrab";
-                    dshowAStream.name = "desktop";
+                    SourceOptionsHandle desktopStream = new SourceOptionsHandle();
+                    desktopStream.init();
+                    desktopStream.format = "gdigrab";
+                    desktopStream.name = "desktop";
                     desktopID = currentID;
-                    dshowAStream.sourceID = currentID;
+                    desktopStream.sourceID = currentID;
 
-                    dshowAStream.enable = 1;
-                    dshowAStream.type = 0;
+                    desktopStream.enable = 1;
+                    desktopStream.type = 0;
 
                     // The crop options serialize as
                     // {"options":[{"name":"crop","left":0,"top":0,"width":1920,"height":1080}]}
@@ -302,11 +302,11 @@ namespace SharpPlayer
                     var par = new { options = new object[1] };
                     par.options[0] = optCrop;
 
-                    dshowAStream.otherOptions = JsonConvert.SerializeObject(par);
-                    dshowAStream.framerate.num = Int32.Parse(desktopFramerateNum.Text);
-                    dshowAStream.framerate.den = Int32.Parse(desktopFramerateDen.Text);
+                    desktopStream.otherOptions = JsonConvert.SerializeObject(par);
+                    desktopStream.framerate.num = Int32.Parse(desktopFramerateNum.Text);
+                    desktopStream.framerate.den = Int32.Parse(desktopFramerateDen.Text);
 
-                    sources.Add(dshowAStream);
+                    sources.Add(desktopStream);
                 }
 
                 // Source handles are copied into the fixed array in the order they were added:

@@ -413,9 +413,9 @@ namespace SharpPlayer
             return BitmapSource.Create(frameInfo.width, frameInfo.height, 96, 96, PixelFormats.Bgr24, null, byteArray, stride);
         }
 
-        public void MessageCallback(ref Message frameInfo)
+        public void MessageCallback(ref Message message)
         {
-            if (frameInfo.messageType == (int)StreamTypeEnum.VS_ERROR) //error
+            if (message.messageType == (int)StreamTypeEnum.VS_ERROR) //error
             {
             }
         }
