@@ -444,7 +444,7 @@ namespace SharpPlayer
                     // State 0 is the idle state. It re-enables the button and resets all stream
                     // IDs to -1 so the next start rebuilds the outputs only from the sources
                     // chosen then.
-                    case 0:
+                    case (int)RecorderStateEnum.Stopped:
                         startButton.Content = "start";
                         startButton.IsEnabled = true;
                         stateLable.Content = "None";
@@ -456,14 +456,14 @@ namespace SharpPlayer
                     // State 1 means recording is running. Only here does the button become usable
                     // again after a start, because Button_Click disables it until the engine
                     // reports back.
-                    case 1:
+                    case (int)RecorderStateEnum.Running:
                         startButton.Content = "stop";
                         startButton.IsEnabled = true;
                         stateLable.Content = "Work";
                         break;
                     // Error leaves the button and the IDs untouched. Only a later state 0 re-arms
                     // them.
-                    case 2:
+                    case (int)RecorderStateEnum.Error:
                         stateLable.Content = "Error";
                         break;
                 }

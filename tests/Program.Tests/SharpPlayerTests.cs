@@ -107,7 +107,7 @@ namespace Program.Tests
             oHandles[0].fileName = file;
 
             var stopped = new ManualResetEventSlim();
-            SharpIntrface.AboutStateChange onState = state => { if (state == 0) stopped.Set(); };
+            SharpIntrface.AboutStateChange onState = state => { if (state == (int)RecorderStateEnum.Stopped) stopped.Set(); };
             var video = new SharpIntrface();
             SharpIntrface.SetStateChangeDelegate(video.manager, onState);
             Assert.Equal(0, SharpIntrface.OpenSource(video.manager, sHandles, 1, oHandles, 1));
