@@ -42,7 +42,7 @@ namespace SharedFunctions
                
                 // The exit code is not checked, so a failed run shows up only as empty or partial
                 // output.
-                int exitCode = await StartProcess(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), (useProbe?"ffprobe" : "ffmpeg") + ".exe"), arguments, workingDirectory, timeout, stdOut, stdErr, progress);
+                await StartProcess(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), (useProbe?"ffprobe" : "ffmpeg") + ".exe"), arguments, workingDirectory, timeout, stdOut, stdErr, progress);
 
             }
             catch (TaskCanceledException)
@@ -147,9 +147,7 @@ namespace SharedFunctions
             // Skips the 9 characters of "bit_rate=", so "bit_rate=1500000" gives 1500000.
             string result = output.Substring(9, output.Length - 9);
 
-            int rate = int.Parse(result,CultureInfo.InvariantCulture);
-
-            return rate;
+            return int.Parse(result,CultureInfo.InvariantCulture);
         }
 
         
@@ -163,9 +161,7 @@ namespace SharedFunctions
 
             // Any output from the audio-stream query counts as having audio, so an empty result or
             // a timeout is read as no audio.
-            var hasAudio = !string.IsNullOrWhiteSpace(result);
-
-            return hasAudio;
+            return !string.IsNullOrWhiteSpace(result);
         }
 
         /// <summary>
