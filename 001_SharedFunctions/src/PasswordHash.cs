@@ -29,7 +29,7 @@ namespace SharedFunctions
             }
             if (password == null) throw new ArgumentNullException(nameof(password));
 
-            byte[] buffer4;
+            byte[] generatedKey;
             // Throws FormatException if the stored value is not valid Base64.
             byte[] src = Convert.FromBase64String(hashedPassword); //we convert our hashed password from base64
 
@@ -39,18 +39,18 @@ namespace SharedFunctions
                 return false;
             }
 
-            byte[] dst = new byte[0x10];
-            byte[] buffer3 = new byte[0x20];
-            Buffer.BlockCopy(src, 1, dst, 0, 0x10);
-            Buffer.BlockCopy(src, 0x11, buffer3, 0, 0x20);
+            byte[] salt = new byte[0x10];
+            byte[] storedKey = new byte[0x20];
+            Buffer.BlockCopy(src, 1, salt, 0, 0x10);
+            Buffer.BlockCopy(src, 0x11, storedKey, 0, 0x20);
 
             // The same salt and iteration count as HashPassword, or equal passwords would not give
             // equal keys.
-            using (var bytes = new Rfc2898DeriveBytes(password, dst, 0x3e8))
+            using (var bytes = new Rfc2898DeriveBytes(password, salt, 0x3e8))
             {
-                buffer4 = bytes.GetBytes(0x20);
+                generatedKey = bytes.GetBytes(0x20);
             }
-            return buffer3.SequenceEqual(buffer4);
+            return storedKey.SequenceEqual(generatedKey);
         }
 
         public static string HashPassword(string password)
@@ -61,17 +61,17 @@ namespace SharedFunctions
             }
 
             byte[] salt;
-            byte[] buffer2;
+            byte[] key;
             // A fresh 16-byte random salt per call, so hashing the same password twice gives
             // different strings.
             using (var bytes = new Rfc2898DeriveBytes(password, 0x10, 0x3e8))
             {
                 salt = bytes.Salt;
-                buffer2 = bytes.GetBytes(0x20);
+                key = bytes.GetBytes(0x20);
             }
             byte[] dst = new byte[0x31];
             Buffer.BlockCopy(salt, 0, dst, 1, 0x10);
-            Buffer.BlockCopy(buffer2, 0, dst, 0x11, 0x20);
+            Buffer.BlockCopy(key, 0, dst, 0x11, 0x20);
             return Convert.ToBase64String(dst);
         }
     }
