@@ -103,16 +103,16 @@ namespace SharpPlayer
             }
         }
 
-        private void CreateThumbnail(string filename, BitmapSource image5)
+        private void CreateThumbnail(string filename, BitmapSource image)
         {
             // An empty file name skips writing. FileMode.Create overwrites any existing file.
             if (filename != String.Empty)
             {
-                using (FileStream stream5 = new FileStream(filename, FileMode.Create))
+                using (FileStream stream = new FileStream(filename, FileMode.Create))
                 {
-                    PngBitmapEncoder encoder5 = new PngBitmapEncoder();
-                    encoder5.Frames.Add(BitmapFrame.Create(image5));
-                    encoder5.Save(stream5);
+                    PngBitmapEncoder encoder = new PngBitmapEncoder();
+                    encoder.Frames.Add(BitmapFrame.Create(image));
+                    encoder.Save(stream);
                 }
             }
         }
