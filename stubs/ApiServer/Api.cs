@@ -1,4 +1,4 @@
-// Stand-in for the backend API that 004_DrameDor calls through ApiFileService (setting StoneApiUrl), and for
+// Stand-in for the backend API that DrameDor calls through ApiFileService (setting StoneApiUrl), and for
 // the public site it opens in the browser (setting Website). Only the routes that the app calls.
 using System.Diagnostics;
 using System.Net;
@@ -10,7 +10,7 @@ namespace ApiServer;
 
 public static class Api
 {
-    // ChunkTypeEnum in 004_DrameDor/src/Models/ChunkTypeEnum.cs.
+    // ChunkTypeEnum in DrameDor/src/Models/ChunkTypeEnum.cs.
     const int VideoBio = 2, Merchandise = 3;
 
     // Fields that only the server sets: an upload or update of a stored entity keeps their stored values.

@@ -1,4 +1,4 @@
-// Stand-in for the servers that 004_DrameDor talks to: its backend API (setting StoneApiUrl), the public site
+// Stand-in for the servers that DrameDor talks to: its backend API (setting StoneApiUrl), the public site
 // it opens in the browser (setting Website) and its OpenID Connect sign-in service (setting AuthUrl), all on
 // one address. Data is kept in memory per signed-in user, uploaded files in a folder on disk.
 namespace ApiServer;

@@ -1,4 +1,4 @@
-// Stand-in for the OpenID Connect sign-in service that 004_DrameDor's AuthorisationService uses (setting
+// Stand-in for the OpenID Connect sign-in service that DrameDor's AuthorisationService uses (setting
 // AuthUrl): the authorization code flow with PKCE as IdentityModel.OidcClient drives it, a sign-in page that
 // asks only for a user name, RS256 id tokens signed with a key made at start. No other account features.
 using System.Collections.Concurrent;

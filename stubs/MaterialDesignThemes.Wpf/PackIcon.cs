@@ -1,5 +1,5 @@
 // Stand-in for MaterialDesignThemes.Wpf (not served): PackIcon with the icon kinds that
-// 004_DrameDor's XAML uses, each drawn as a plain text glyph.
+// DrameDor's XAML uses, each drawn as a plain text glyph.
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;

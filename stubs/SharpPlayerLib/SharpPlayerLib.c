@@ -1,5 +1,5 @@
 /* Stand-in for SharpPlayerLib.dll, the native capture engine, which is not in the repository: the
-   exports of 003_SharpPlayer/src/SharpIntrface.cs, with the struct layouts of AVStructures.cs and
+   exports of SharpPlayer/src/SharpIntrface.cs, with the struct layouts of AVStructures.cs and
    DSHOWStructInterface.cs. It captures no device: while running, outputs that ask for frames get
    blank BGR24 frames at their size and rate, and outputs that ask for a file get blank video and
    silent audio written by ffmpeg (beside the program on Windows, on the PATH elsewhere). */

@@ -16,7 +16,7 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// 004_DrameDor's code that runs without WPF.
+    /// DrameDor's code that runs without WPF.
     /// </summary>
     public class DrameDorTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// 004_DrameDor's start and jobs as far as they run without WPF.
+    /// DrameDor's start and jobs as far as they run without WPF.
     /// </summary>
     public class JoinTests
     {

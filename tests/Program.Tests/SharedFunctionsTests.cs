@@ -22,7 +22,7 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// 001_SharedFunctions. VideoUtils runs the machine's ffmpeg, which the test project links as
+    /// SharedFunctions. VideoUtils runs the machine's ffmpeg, which the test project links as
     /// ffmpeg.exe/ffprobe.exe into its output folder; the media are made by ffmpeg here.
     /// </summary>
     public class SharedFunctionsTests : IDisposable

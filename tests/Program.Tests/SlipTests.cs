@@ -6,7 +6,7 @@ using Xunit;
 namespace Program.Tests
 {
 	/// <summary>
-	/// Slips in 004_DrameDor's jobs that show without WPF.
+	/// Slips in DrameDor's jobs that show without WPF.
 	/// </summary>
 	public class SlipTests
 	{
