@@ -18,15 +18,7 @@ namespace DrameDor.Utils
         {
             var index = collection.TakeWhile(i => !sortFunc.Invoke(item, i)).Count();
             // No matching element leaves the index at the end, so the item is appended.
-            if (index == collection.Count)
-            {
-                collection.Insert(collection.Count, item);
-            }
-            else
-            {
-                // The index is that of the first matching element.
-                collection.Insert(index, item);
-            }
+            collection.Insert(index, item);
         }
 
         public static void DispatcherAdd<T>(this IList<T> collection, T item, WS.DispatcherInterface.IDispatcherWrapper dispatcher)
