@@ -17,6 +17,7 @@ using DrameDor.Services.DispatcherInterface;
 using IdentityModel.OidcClient;
 using MainDBEntities.Models;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using SharedFunctions;
@@ -65,9 +66,9 @@ namespace Program.Tests
             /// LoginViewModel, which can't run here: the stand-in's sign-in gives the access token,
             /// put where AuthorisationService.Login keeps it, then LoggedInEvent hands it on.
             /// </summary>
-            public (ApiFileService api, NetworkBufferService network, List<object> authFailures) Join(string user)
+            public (ApiFileService api, NetworkBufferService network, List<object> authFailures) Join(string user, string url = null)
             {
-                var settings = new Settings { [ConfigKeys.StoneApiUrl] = App.Urls.First() + "/", [ConfigKeys.ConnectivityCheckAddress] = "127.0.0.1" };
+                var settings = new Settings { [ConfigKeys.StoneApiUrl] = (url ?? App.Urls.First()) + "/", [ConfigKeys.ConnectivityCheckAddress] = "127.0.0.1" };
                 var events = new EventAggregator();
                 var authFailures = new List<object>();
                 events.GetEvent<AuthenticationFailedEvent>().Subscribe(authFailures.Add);
@@ -248,6 +249,14 @@ namespace Program.Tests
             var (signedOut, _, authFailures) = server.Join(null);
             Assert.Null(await signedOut.GetVideoBio());
             Assert.NotEmpty(authFailures);
+
+            // A network failure in the auth check after a 401 must leave the request to its retries.
+            await using var dropping = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            dropping.MapMethods("api/Stream/AuthCheck", new[] { "HEAD" }, (HttpContext c) => c.Abort());
+            dropping.MapFallback(() => Results.Unauthorized());
+            await dropping.StartAsync();
+            var request = new BufferedNetworkRequest<Project>($"api/Project/{Guid.NewGuid()}", HttpMethod.Get) { MaxRetries = 1 };
+            await Assert.ThrowsAsync<InvalidOperationException>(() => server.Join(null, dropping.Urls.First()).network.DoRequest(request));
         }
     }
 }

@@ -137,6 +137,7 @@ namespace DrameDor.Controls {
             bottomBlurWindow.Hide();
             leftBlurWindow.Hide();
             rightBlurWindow.Hide();
+            Unloaded += OnUnloaded;
         }
 
         /// <summary>
@@ -397,6 +398,16 @@ namespace DrameDor.Controls {
 
         private void OnSizeChanged(object sender, SizeChangedEventArgs e) {
             Recalculate();
+        }
+
+        private void OnUnloaded(object sender, RoutedEventArgs e) {
+            // Hidden windows stay in the application's window list until closed. They are never
+            // shown (showBlur is off), and a closed window ignores the Hide calls that may follow.
+            Unloaded -= OnUnloaded;
+            topBlurWindow.Close();
+            bottomBlurWindow.Close();
+            leftBlurWindow.Close();
+            rightBlurWindow.Close();
         }
 
         private void SelectionMouseMove(object sender, MouseEventArgs e) {

@@ -449,23 +449,24 @@ namespace DrameDor.Controls
                 mediaPlayer.EndReached -= OnVideoFinished;
                 mediaPlayer.PositionChanged -= OnPositionChanged;
                 mediaPlayer.Playing -= OnPlayStarted;
-                // Stop and Dispose run off the UI thread after a short delay. The field is cleared
-                // only after Dispose succeeds, so a new player cannot be created in between unless
-                // Dispose throws.
+                // Stop and Dispose run off the UI thread after a short delay, on the player taken
+                // here. The field is cleared at once, so InitPlayer can create a new player in
+                // between without the old one's disposal taking it away.
+                var player = mediaPlayer;
+                mediaPlayer = null;
                 ThreadPool.QueueUserWorkItem(async _ =>
                 {
                     await Task.Delay(100);
-                    if (mediaPlayer is not null)
+                    if (player is not null)
                     {
                         try
                         {
-                            var state = mediaPlayer.State;
+                            var state = player.State;
                             if (state == VLCState.Playing || state == VLCState.Buffering)
                             {
-                                mediaPlayer.Stop();
+                                player.Stop();
                             }
-                            mediaPlayer.Dispose();
-                            mediaPlayer = null;
+                            player.Dispose();
                         }
                         catch
                         {
@@ -627,10 +628,11 @@ namespace DrameDor.Controls
         private void OnPositionChanged(object? sender, EventArgs e)
         {
             // Ignores position ticks while paused or while the UI is paused. This stops stale
-            // ticks from overwriting a seek the user just made.
+            // ticks from overwriting a seek the user just made. The update is queued, not waited
+            // for: the UI thread may be waiting on libvlc in Stop.
             if ((mediaPlayer?.IsPlaying ?? false) && IsPlaying)
             {
-                App.Current.InjectedDispatcherWrapper.Invoke(() =>
+                _ = App.Current.InjectedDispatcherWrapper.InvokeAsync(() =>
                 {
                     // Writes the backing field instead of ProgressValue so that it does not seek
                     // back into the player.
@@ -723,7 +725,8 @@ namespace DrameDor.Controls
 
         private void OnPlayStarted(object? sender, EventArgs e)
         {
-            App.Current.InjectedDispatcherWrapper.Invoke(() =>
+            // Queued like the position ticks, so libvlc's thread never waits on the UI thread.
+            _ = App.Current.InjectedDispatcherWrapper.InvokeAsync(() =>
             {
                 // libvlc starts playing on Play, so it is paused again when the UI is paused. This
                 // lets a paused load show a frame.

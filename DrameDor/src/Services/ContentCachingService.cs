@@ -416,14 +416,15 @@ namespace DrameDor.Services
 				if (localChunk.LocalFileExists && upload)
 				{
 					this.api.Upload(localChunk).ContinueWith(ex => this.logger.Error(ex.Exception, ex.Exception.Message), TaskContinuationOptions.OnlyOnFaulted).ConfigureAwait(false);
-					this.localChunks[localChunk.Chunk.ChunkId] = (localChunk, localChunk, false);
+					// Actual is a copy, so the caller's later edits to its instance show as changes.
+					this.localChunks[localChunk.Chunk.ChunkId] = (localChunk.CloneSyncObject(), localChunk, false);
 				}
 				return;
 			}
 			if (localChunk.LocalFileExists && upload)
 			{
 				this.api.Update(localChunk.Chunk).ContinueWith(ex => this.logger.Error(ex.Exception, ex.Exception.Message), TaskContinuationOptions.OnlyOnFaulted).ConfigureAwait(false);
-				this.localChunks[localChunk.Chunk.ChunkId] = (localChunk, localChunk, false);
+				this.localChunks[localChunk.Chunk.ChunkId] = (localChunk.CloneSyncObject(), localChunk, false);
 			}
 		}
 
@@ -901,11 +902,19 @@ namespace DrameDor.Services
 
 				// TryTake removes the item in no set order. Sessions that are not ready yet are
 				// put back, and the loop checks one session every 20 seconds until the bag is
-				// empty.
+				// empty. A session that the server can't give is dropped, so the loop goes on.
 				this.prepublishingSessions.TryTake(out Guid sessionId);
 
-				Session session = await this.api.GetSession(sessionId);
-				if (string.IsNullOrWhiteSpace(session.PublishedStreamUrl))
+				Session session = null;
+				try
+				{
+					session = await this.api.GetSession(sessionId);
+				}
+				catch (InvalidOperationException ex)
+				{
+					this.logger.Error(ex, ex.Message);
+				}
+				if (session != null && string.IsNullOrWhiteSpace(session.PublishedStreamUrl))
 				{
 					this.prepublishingSessions.Add(sessionId);
 				}
@@ -934,37 +943,48 @@ namespace DrameDor.Services
 			this.publishingProjects.TryAdd(project.ProjectId, (project, publishingNotification, currentStatus == PublishStatusEnum.PublishedChanged));
 			this.events.GetEvent<IsPublishingChangedEvent>().Publish(true);
 
-			// wait for all the sessions to be finished being processed
-			if (this.isCheckingSessionStatus)
+			try
 			{
-				// When a polling loop is running, publishing waits until none of this project's
-				// sessions are still being prepublished.
-				while (this.prepublishingSessions.Any(s => this.GetSession(s).ProjectId == project.ProjectId))
+				// wait for all the sessions to be finished being processed
+				if (this.isCheckingSessionStatus)
 				{
+					// When a polling loop is running, publishing waits until none of this project's
+					// sessions are still being prepublished.
+					while (this.prepublishingSessions.Any(s => this.GetSession(s).ProjectId == project.ProjectId))
+					{
+						await Task.Delay(10 * 1000);
+					}
+				}
+
+				// Local edits must reach the server before Publish is called. ResetAll afterwards
+				// replaces them with the server state.
+				await this.CommitAll(projectId);
+				try
+				{
+					await this.api.Publish(project);
+				}
+				catch (InvalidOperationException)
+				{
+					this.logger.Debug("Publish took longer than the http timeout");
+				}
+
+				// Check back every 10 seconds to see if the project has published successfully
+				while (true)
+				{
+					if (await this.CheckProjectPublished(project))
+					{
+						break;
+					}
 					await Task.Delay(10 * 1000);
 				}
 			}
-
-			// Local edits must reach the server before Publish is called. ResetAll afterwards
-			// replaces them with the server state.
-			await this.CommitAll(projectId);
-			try
+			catch
 			{
-				await this.api.Publish(project);
-			}
-			catch (InvalidOperationException)
-			{
-				this.logger.Debug("Publish took longer than the http timeout");
-			}
-
-			// Check back every 10 seconds to see if the project has published successfully
-			while (true)
-			{
-				if (await this.CheckProjectPublished(project))
-				{
-					break;
-				}
-				await Task.Delay(10 * 1000);
+				// A failure before the project is published takes down its publishing state and
+				// notice; the caller logs the failure.
+				this.publishingProjects.Remove(project.ProjectId, out _);
+				this.notification.RemoveNotification(publishingNotification);
+				throw;
 			}
 
 			// Remove the project publishing status

@@ -211,10 +211,11 @@ namespace DrameDor.Services
 
 					// A newly connected device whose Id matches the saved one becomes the
 					// selection again, for example a webcam that is unplugged and then plugged
-					// back in.
+					// back in, and is announced like any other selection.
 					if (device.Id == defaultString)
 					{
 						selectedDevice = device;
+						events.GetEvent<HardwareChangedEvent>().Publish(new HardwareChangedEventArgs(DeviceEventType.Selected, selectedDevice));
 					}
 				}
 

@@ -224,15 +224,23 @@ namespace DrameDor.Services
 
                     // A 401 is checked with a HEAD to the auth endpoint; only a second 401 raises
                     // AuthenticationFailedEvent, so a 401 caused by the request itself does not
-                    // force sign-in again.
+                    // force sign-in again. A network failure in that check leaves the request to
+                    // its retries below.
                     if (response?.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         var httpRequest = new HttpRequestMessage(HttpMethod.Head, "api/Stream/AuthCheck");
-                        var secondResponse = await client.SendAsync(httpRequest);
-                        if (secondResponse.StatusCode == HttpStatusCode.Unauthorized)
+                        try
                         {
-                            logger.Debug($"Authentication failed, attempting to reauthenticate");
-                            events.GetEvent<AuthenticationFailedEvent>().Publish(null);
+                            var secondResponse = await client.SendAsync(httpRequest);
+                            if (secondResponse.StatusCode == HttpStatusCode.Unauthorized)
+                            {
+                                logger.Debug($"Authentication failed, attempting to reauthenticate");
+                                events.GetEvent<AuthenticationFailedEvent>().Publish(null);
+                            }
+                        }
+                        catch (HttpRequestException x)
+                        {
+                            logger.Debug(x, $"Exception in authentication check: {x.Message}");
                         }
                     }
                     if (response?.IsSuccessStatusCode == true)

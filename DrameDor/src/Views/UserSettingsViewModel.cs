@@ -387,9 +387,9 @@ namespace DrameDor.Views
 
             UpdateValidationState();
 
-            // ValidationMessage is empty only when a merchandise video exists; user must be
-            // non-null at this point.
-            if (hasLogoChanged && ValidationMessage == "")
+            // ValidationMessage is empty only when a merchandise video exists; a user that has
+            // not loaded yet can't be updated.
+            if (hasLogoChanged && ValidationMessage == "" && user != null)
             {
                 user.User.EnableMerchandiseScreen = true;
                 await content.UpdateUser(user);
@@ -442,9 +442,8 @@ namespace DrameDor.Views
         {
             if (HasMerchVideo)
             {
-                // Property change is raised only for the failing message, so a UI bound to
-                // ValidationMessage can keep showing a stale warning after a video appears.
                 ValidationMessage = string.Empty;
+                RaisePropertyChanged(() => ValidationMessage);
             }
             else
             {

@@ -222,10 +222,8 @@ namespace DrameDor.Views
                 return;
             }
             SelectedSessionId = arg;
-            // The thumbnail notification fires before currentSession is replaced, so a binding
-            // that reads it then may still get the previous session's poster.
-            RaisePropertyChanged<System.Windows.Media.Imaging.BitmapSource>(() => SessionThumbnail);
             currentSession = content.GetLocalSessionUIWrapper(SelectedSessionId);
+            RaisePropertyChanged<System.Windows.Media.Imaging.BitmapSource>(() => SessionThumbnail);
             dispatcher.Invoke(async () =>
             {
                 await RefreshPlayer();

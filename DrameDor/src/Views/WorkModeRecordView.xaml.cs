@@ -71,8 +71,8 @@ namespace DrameDor.Views
         {
             base.OnDeactivate(part);
             timer.Stop();
-            // Removing the handler here means a reactivated use case runs the timer with no Tick
-            // handler attached.
+            // Deactivating also clears the use case's IsReactivated, so the next activation
+            // attaches the handler again.
             timer.Tick -= TimerTick;
         }
 

@@ -33,9 +33,9 @@ namespace This.Converter
                 }
             }
 
-            // An unchecked target or a parameter not in T yields default(T), which sets the source
-            // to T's zero member.
-            return default(T);
+            // An unchecked target or a parameter not in T leaves the source as it is, so the
+            // radio button that is unchecked when another is picked doesn't overwrite its choice.
+            return Binding.DoNothing;
         }
     }
 }

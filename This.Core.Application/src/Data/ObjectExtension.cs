@@ -67,11 +67,8 @@ namespace This.Data {
         }
 
         public void RefreshProperties() {
-            // A null name tells bindings that all properties changed. Cached extension values are
-            // cleared afterwards, so a listener reading them during the event may still see cached
-            // values.
-            RaisePropertyChanged(null);
-
+            // Cached extension values are cleared first, so a listener reading them during the
+            // event gets fresh values. A null name tells bindings that all properties changed.
             foreach (ExtensiblePropertyDescriptor extensiblePropertyDescriptor in GetDescriptorInternal().GetExtensibleDescriptors()) {
                 if (extensiblePropertyDescriptor.CacheValue) {
                     if (extensionValues != null && extensionValues.ContainsKey(extensiblePropertyDescriptor.GetHashCode())) {
@@ -79,13 +76,13 @@ namespace This.Data {
                     }
                 }
             }
+
+            RaisePropertyChanged(null);
         }
 
         public void RefreshProperty(string name) {
             // Same as above for one property: only the cache of the extensible property with this
-            // exact name is cleared, after notifying.
-            RaisePropertyChanged(name);
-
+            // exact name is cleared, before notifying.
             foreach (ExtensiblePropertyDescriptor extensiblePropertyDescriptor in GetDescriptorInternal().GetExtensibleDescriptors()) {
                 if (extensiblePropertyDescriptor.Name == name) {
                     if (extensiblePropertyDescriptor.CacheValue) {
@@ -95,6 +92,8 @@ namespace This.Data {
                     }
                 }
             }
+
+            RaisePropertyChanged(name);
         }
 
         public PropertyType GetPropertyValue<PropertyType>(string name) {
