@@ -457,21 +457,18 @@ namespace DrameDor.Controls
                 ThreadPool.QueueUserWorkItem(async _ =>
                 {
                     await Task.Delay(100);
-                    if (player is not null)
+                    try
                     {
-                        try
+                        var state = player.State;
+                        if (state == VLCState.Playing || state == VLCState.Buffering)
                         {
-                            var state = player.State;
-                            if (state == VLCState.Playing || state == VLCState.Buffering)
-                            {
-                                player.Stop();
-                            }
-                            player.Dispose();
+                            player.Stop();
                         }
-                        catch
-                        {
+                        player.Dispose();
+                    }
+                    catch
+                    {
 
-                        }
                     }
                 });
             }

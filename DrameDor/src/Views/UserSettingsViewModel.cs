@@ -443,13 +443,12 @@ namespace DrameDor.Views
             if (HasMerchVideo)
             {
                 ValidationMessage = string.Empty;
-                RaisePropertyChanged(() => ValidationMessage);
             }
             else
             {
                 ValidationMessage = "Please record a call to action to continue";
-                RaisePropertyChanged(() => ValidationMessage);
             }
+            RaisePropertyChanged(() => ValidationMessage);
 
             // Listeners get only whether a video exists; the logo state does not take part in
             // validation.
